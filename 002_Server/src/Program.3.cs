@@ -1,0 +1,50 @@
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Security.Claims;
+using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Net.Http.Headers;
+using Microsoft.IdentityModel.Tokens;
+using QRCoder;
+using System.Text.Json;
+using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.AspNetCore.Mvc;
+
+
+using PasswortSafe.Server.Data;
+using PasswortSafe.Server.Services;
+using PasswortSafe.Shared;
+
+internal partial class Program
+{
+    /// <summary>
+    /// Lists one department's trashed entries, newest deletion first, to members only; each row
+    /// carries the deleter's display name and the purge date.
+    /// </summary>
+    private async static Task<IResult> GetAdminTrash(Guid id, System.Security.Claims.ClaimsPrincipal principal, AppDbContext db, SettingsService settings)
+    {
+        var uid = Of(principal);
+        // Membership is checked before any item is read, so non-members get 403 and learn nothing
+        // about the trash contents.
+        if (!await db.DepartmentMemberships.AnyAsync(x => x.DepartmentId == id && x.UserId == uid))
+            return Results.Forbid();
+
+        var days = await Program.DemoDaysOrDefault(settings);
+        var items = await db.DepartmentItems.Where(i => i.DepartmentId == id && i.DeletedAt != null).ToListAsync();
+        var byIds = items.Where(i => i.DeletedByUserId.HasValue).Select(i => i.DeletedByUserId!.Value).Distinct().ToList();
+        // One query resolves every deleter; the name falls back to email when blank, and a deleted
+        // user yields a null name.
+        var names = await db.Users.Where(u => byIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => string.IsNullOrWhiteSpace(u.Name) ? u.Email : u.Name);
+        var list = items.OrderByDescending(i => i.DeletedAt)
+            .Select(i => new PasswortSafe.Shared.TrashItemDto(
+                i.Id, i.Title, i.Username, i.UrlHost, i.DeletedAt, i.DeletedByUserId,
+                i.DeletedByUserId.HasValue && names.TryGetValue(i.DeletedByUserId.Value, out var n) ? n : null,
+                i.DeletedAt.HasValue ? i.DeletedAt.Value.AddDays(days) : null
+            )).ToList();
+        return Results.Ok(list);
+    }
+}

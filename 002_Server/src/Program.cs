@@ -1,0 +1,909 @@
+using System.Runtime.InteropServices;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Hosting.WindowsServices;
+using Microsoft.Net.Http.Headers;
+using PasswortSafe.Server.Data;
+using PasswortSafe.Server.Security;
+using PasswortSafe.Server.Services;
+using PasswortSafe.Shared;
+
+internal class Program
+{
+    public static void Main(string[] args)
+    {
+        var isWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+
+        var contentRoot = isWindows
+            ? AppContext.BaseDirectory
+            : Directory.GetCurrentDirectory();
+
+        var options = new WebApplicationOptions
+        {
+            Args = isWindows ? [.. args, $"--contentRoot={contentRoot}"] : args,
+            ContentRootPath = contentRoot
+        };
+
+        var builder = WebApplication.CreateBuilder(options);
+
+        if (isWindows) builder.Host.UseWindowsService(o => { o.ServiceName = ProductInfo.ServiceName; });
+
+        builder.Services.AddHttpClient();
+
+        builder.Services.AddSingleton<RateLimitScopes>();
+        builder.Services.AddSingleton<HealthcheckService>();
+        builder.Services.AddScoped<GetKeyRateLimiterService>();
+
+        builder.Services.AddDataProtection();
+
+        builder.Services.AddProblemDetails();
+        builder.Services.AddAuthorization(options =>
+        {
+            options.AddPolicy(Roles.AdminPolicy, policy => { policy.RequireRole(Roles.Admin); });
+        });
+
+        builder.Services.AddCors(options =>
+        {
+            options.AddPolicy("pc", policy =>
+            {
+                policy.WithOrigins("http://127.0.0.1:5180", "http://localhost:5180");
+
+                policy.AllowAnyHeader().AllowAnyMethod();
+            });
+        });
+
+        builder.Services.AddRateLimiter(options =>
+        {
+            options.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
+            options.AddPolicy<string>(RateLimitScopes.KeyGuess, _ =>
+                RateLimitPartition.GetFixedWindowLimiter("global", _ => new FixedWindowRateLimiterOptions
+                { Window = TimeSpan.FromSeconds(30), PermitLimit = 5 }));
+        });
+
+        builder.Services.AddDbContext<AppDbContext>(o =>
+        {
+            o.UseSqlite(builder.Configuration.GetConnectionString("Default") ?? ProductInfo.DefaultConnectionString);
+        });
+
+        builder.Services.AddScoped<ServerKeyService>();
+        builder.Services.AddScoped<ServerPasswordHasher>();
+        builder.Services.AddScoped<TokenService>();
+        builder.Services.AddScoped<PasskeyService>();
+        builder.Services.AddScoped<SettingsService>();
+        builder.Services.AddScoped<TwoFactorProtector>();
+        builder.Services.AddScoped<AuthCryptoService>();
+        builder.Services.AddScoped<LicenseService>();
+        builder.Services.AddScoped<EmailService>();
+        builder.Services.AddSingleton<AdSyncStateService>();
+        builder.Services.AddScoped<AdVerificationService>();
+        builder.Services.AddScoped<AdOuComparerService>();
+        builder.Services.AddScoped<AdService>();
+
+        builder.Services.AddHostedService<DbStartup>();
+
+        var app = builder.Build();
+
+        app.UseCors("pc");
+
+        app.UseRateLimiter();
+
+        app.UseDefaultFiles();
+
+        app.UseStaticFiles();
+
+        app.MapGet("/health", () => Results.Ok(new { ok = true }));
+
+        app.MapPost("/api/auth/get-key-from-otp", async (
+            GetKeyFromOtpRequest req,
+            AppDbContext db,
+            ServerKeyService keys,
+            ServerPasswordHasher hasher,
+            HealthcheckService localPortCheckService,
+            GetKeyRateLimiterService getKeyRateLimiter) =>
+        {
+            var hasDatabase = await db.Database.CanConnectAsync();
+
+            var port = localPortCheckService.CheckPort();
+            bool hasLocalPort;
+
+            switch (port)
+            {
+                case PortStatus.Available:
+                    hasLocalPort = true;
+                    break;
+                case PortStatus.UnknownError:
+                case PortStatus.PortUnavailable:
+                default:
+                    hasLocalPort = false;
+                    break;
+            }
+
+            var healthState = hasDatabase && hasLocalPort ? HealthState.Healthy : HealthState.Unhealthy;
+
+            if (healthState != HealthState.Healthy) return Results.Forbid();
+
+            var username = req.Username.Trim();
+            var user = await db.Users.SingleOrDefaultAsync(u => u.Username == username);
+
+            if (user is null || !hasher.Verify(req.OtpCode, user.OtpHash))
+            {
+                getKeyRateLimiter.RetryAfterSeconds.value = getKeyRateLimiter.Register();
+                return Results.Unauthorized();
+            }
+
+
+            getKeyRateLimiter.Reset();
+
+            var key = keys.Protect(user.KeyBytes);
+            return Results.Json(new GetKeyFromOtpResponse(key));
+        }).RequireRateLimiting(RateLimitScopes.KeyGuess);
+
+        //--Setup route--
+        app.MapGet("/api/setup/status", async (AppDbContext db) =>
+        {
+            var stat = new PasswortSafe.Shared.SetupStatus(
+                await SetupGuard.IsCompleteAsync(db),
+                await SetupGuard.HasAdminAsync(db),
+                await SetupGuard.HasMailAsync(db));
+            return Results.Ok(stat);
+        });
+
+        app.MapPost("/api/activate-license", async (ActivateLicenseRequest req, LicenseService license,
+                SettingsService settings) =>
+            await license.TryActivate(req.LicenseKey, req.ActivationCode, req.SetupToken, settings) is null
+                ? Results.Unauthorized()
+                : Results.NoContent());
+
+
+        //--Auth Operations--
+        app.MapPost("/api/setup/complete", async (AppDbContext db, SettingsService settings) =>
+        {
+            //Prevents halfway creation
+            if (await SetupGuard.IsCompleteAsync(db))
+                return Results.Conflict();
+
+            if (await db.Users.AnyAsync(u => u.Role == Roles.Admin))
+                return Results.Conflict();
+
+            var err = await settings.CheckMailConfigAsync();
+            if (err is not null)
+                return Results.BadRequest(err);
+
+            await settings.SetSetupCompleteAsync(true);
+            return Results.NoContent();
+        });
+
+        app.MapGet("/api/setup/mail-settings",
+            async (SettingsService settings) => Results.Ok(await settings.GetMailSettingsAsync()));
+
+        app.MapPost("/api/setup/mail-settings", async (SaveMailSettingsRequest req, SettingsService settings) =>
+        {
+            await settings.SaveMailSettingsAsync(req);
+            return Results.NoContent();
+        });
+
+        app.MapPost("/api/setup/test-email", async (TestEmailRequest req, EmailService email) =>
+        {
+            var (ok, error) = await email.SendTestAsync(req.To);
+            return ok ? Results.Ok(new OkResult(ok)) : Results.BadRequest(new ErrorResult(error));
+        });
+
+        app.MapPost("/api/auth/login", async (LoginRequest req, AppDbContext db, ServerPasswordHasher hasher,
+                TwoFactorProtector tfp, TokenService tokens, AuthCryptoService crypto, ServerKeyService keys,
+                SettingsService settings,
+                EmailService email) =>
+            await AuthEndpointsService.LoginAsync(req, db, hasher, tfp, tokens, crypto, keys, settings, email));
+
+        app.MapPost("/api/auth/refresh", async (RefreshRequest req, TokenService tokens, AppDbContext db) =>
+        {
+            if (string.IsNullOrWhiteSpace(req.RefreshToken))
+                return Results.BadRequest(new ErrorResult(ErrorMessageService.RefreshRequired));
+            var (tok, err) = await tokens.RedeemRefreshAsync(req.RefreshToken);
+            if (tok is null)
+                return Results.BadRequest(new ErrorResult(err));
+            // Refresh re-signs the JWT and re-reads the Role claim. Without this
+            // re-check a demoted user keeps Admin through every refresh forever:
+            // the only restart is logout + login, which they'd have stopped doing.
+            var current = await db.Users.FindAsync(tok.UserId);
+            if (current is null ||
+                (tok.Role == Roles.Admin && current.Role != Roles.Admin))
+                return Results.Unauthorized();
+            return Results.Ok(new LoginResponse(tokens.Create(tok.UserId, tok.FullName, current.Role), tok.Key, tok.Username,
+                tok.CanViewEmail, tok.UserId, tok.LicenseCheckedAt));
+        });
+
+        app.MapPost("/api/auth/logout",
+            async (RefreshRequest req, TokenService tokens) =>
+            {
+                await tokens.RevokeRefreshAsync(req.RefreshToken);
+                return Results.NoContent();
+            });
+
+        app.MapPost("/api/auth/set-keys", async (
+            SetKeysRequest req,
+            ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await AuthEndpointsService.SetKeysAsync(req, principal, db));
+
+        app.MapPost("/api/auth/name", async (
+            SetNameRequest req,
+            ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await AuthEndpointsService.UpdateNameAsync(req, principal, db));
+
+        app.MapPost("/api/auth/login-change-password", async (
+            ChangePasswordRequest req,
+            ClaimsPrincipal principal,
+            AppDbContext db,
+            ServerPasswordHasher hasher,
+            EmailService email) =>
+            await AuthEndpointsService.LoginChangePassword(req, principal, db, hasher, email));
+
+        app.MapPost("/api/auth/recovery/set", async (
+            SetRecoveryKeyRequest req,
+            ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await AuthEndpointsService.SetRecoveryKeyAsync(principal, db, req));
+
+        app.MapGet("/api/auth/recovery/status", async (
+            ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await AuthEndpointsService.GetRecoveryStatusAsync(principal, db));
+
+        // Start recovery
+        app.MapPost("/api/auth/login-2fa/recovery/start", async (
+            ClaimsPrincipal principal,
+            AppDbContext db,
+            TwoFactorProtector tfp) =>
+            await AuthEndpointsService.StartRecoveryLogin2Fa(principal, db, tfp));
+
+        // Complete login 2FA with code OR recovery key
+        app.MapPost("/api/auth/login-2fa", async (
+            TwoFactorCodeRequest req,
+            ClaimsPrincipal principal,
+            AppDbContext db,
+            EmailService email,
+            TwoFactorProtector tfp) =>
+            await AuthEndpointsService.PostLogin2Fa(req, principal, db, email, tfp));
+
+        app.MapPost("/api/auth/2fa/verify", async (
+            TwoFactorCodeRequest req,
+            ClaimsPrincipal principal,
+            AppDbContext db,
+            EmailService email,
+            TwoFactorProtector tfp) =>
+            await AuthEndpointsService.PostEmail2Fa(req, principal, db, email, tfp));
+
+        //--Vault Item requests--
+        app.MapGet("/api/vault-items", async (ClaimsPrincipal principal, AppDbContext db) =>
+        {
+            var access = AccessContext.From(principal);
+            var items = await db.VaultItems
+                .Where(i => i.UserId == access.UserId)
+                .ToListAsync();
+            var result = items
+                .OrderByDescending(i => i.UpdatedAt)
+                .Select(i => new VaultItemDto(i.Id, (VaultItemType)i.Type, i.Name, i.Data, i.FolderId,
+                    i.Favorite, i.CreatedAt, i.UpdatedAt));
+            return Results.Ok(result);
+        });
+
+        app.MapPost("/api/vault-items", async (SaveVaultItemRequest req, ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await VaultItemEndpointsService.CreateVaultItemAsync(req, principal, db));
+
+        //--Single Vault Item requests--
+        app.MapPut("/api/vault-items/{id:guid}", async (Guid id, SaveVaultItemRequest req, ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await VaultItemEndpointsService.SingleVaultAsync(id, req, principal, db));
+
+        //--Move item to another folder in the same vault--
+        app.MapPut("/api/vault-items/{id:guid}/move", async (
+            Guid id, MoveVaultItemRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+            await VaultItemEndpointsService.MoveVaultItemAsync(id, req, principal, db));
+
+        //--Restore vault item from trash--
+        app.MapPost("/api/vault-items/{id:guid}/restore", async (Guid id, ClaimsPrincipal principal,
+                AppDbContext db) =>
+            await VaultItemEndpointsService.RestoreAsync(id, principal, db));
+
+        //--Batch trash vault items--
+        app.MapPost("/api/vault-items/trash", async (TrashRequest req, ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await VaultItemEndpointsService.TrashAsync(req, principal, db));
+
+        //--Empty vault trash--
+        app.MapDelete("/api/vault-items/trash", async (ClaimsPrincipal principal,
+            AppDbContext db, SettingsService settings) =>
+        {
+            var access = AccessContext.From(principal);
+            await VaultItemEndpointsService.EmptyTrashAsync(db, access, settings);
+            return Results.NoContent();
+        });
+
+        //--Batch restore vault items--
+        app.MapPost("/api/vault-items/restore", async (IdsRequest req, ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await VaultItemEndpointsService.RestoreAsync(req, principal, db));
+
+        //--Batch permanently delete vault items--
+        app.MapPost("/api/vault-items/delete", async (IdsRequest req, ClaimsPrincipal principal,
+                AppDbContext db) =>
+            await VaultItemEndpointsService.DeleteAsync(req, principal, db));
+
+        //--Department requests--
+        app.MapGet("/api/departments", async (ClaimsPrincipal principal, AppDbContext db) =>
+        {
+            var access = AccessContext.From(principal);
+
+            if (access.IsAdmin)
+            {
+                var allOfThem = await db.Departments.Select(d => d.Id).ToListAsync();
+                return Results.Ok(allOfThem);
+            }
+
+            var ids = await db.DepartmentMembers.Where(m => m.UserId == access.UserId)
+                .Select(m => m.DepartmentId).ToListAsync();
+            return Results.Ok(ids);
+        });
+
+        app.MapPost("/api/sends", async (CreateSecureSendRequest req, ClaimsPrincipal principal, AppDbContext db,
+                SettingsService settings) =>
+            await SendEndpointsService.CreateSendAsync(req, principal, db, settings));
+
+        app.MapGet("/api/sends", async (SettingsService settings) => await settings.GetDefaultSendExpiryHoursAsync());
+
+        app.MapGet("/api/sends/all", async (ClaimsPrincipal principal, AppDbContext db) =>
+            await SendEndpointsService.GetAllSendsAsync(principal, db));
+
+        app.MapDelete("/api/sends/{id:guid}", async (Guid id, ClaimsPrincipal principal, AppDbContext db) =>
+            await SendEndpointsService.DeleteSend(id, principal, db));
+
+        app.MapPost("/api/sends/{id:guid}/email",
+            async (SecureSendEmailRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email,
+                HttpContext ctx) =>
+                await SendEndpointsService.SecureSendEmail(req, principal, db, email, ctx));
+
+        app.MapGet("/api/departments/managed", async (ClaimsPrincipal principal, AppDbContext db) =>
+            await SendEndpointsService.GetManagedDepartmentsAsync(principal, db));
+
+        app.MapGet("/api/departments/{id:guid}/items", async (Guid id, ClaimsPrincipal principal,
+            AppDbContext db) =>
+            await VaultItemEndpointsService.GetDepartmentItemsAsync(id, principal, db));
+
+        app.MapPost("/api/departments/{id:guid}/items", async (Guid id, SaveVaultItemRequest req,
+                ClaimsPrincipal principal,
+                AppDbContext db) =>
+            await VaultItemEndpointsService.CreateDepartmentItemAsync(id, req, principal, db));
+
+        app.MapPut("/api/departments/{deptId:guid}/items/{itemId:guid}", async (Guid deptId, Guid itemId,
+            SaveVaultItemRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+            await VaultItemEndpointsService.UpdateDepartmentItemAsync(deptId, itemId, req, principal,
+                db));
+
+        app.MapPut("/api/departments/{deptId:guid}/items/{itemId:guid}/move",
+            async (Guid deptId, Guid itemId, MoveVaultItemRequest req, ClaimsPrincipal principal,
+                AppDbContext db) =>
+                await VaultItemEndpointsService.MoveDepartmentItemAsync(deptId, itemId, req, principal,
+                    db));
+
+        app.MapPost("/api/departments/{deptId:guid}/items/{itemId:guid}",
+            async (Guid deptId, Guid itemId, TrashRequest req, ClaimsPrincipal principal,
+                    AppDbContext db) =>
+                await VaultItemEndpointsService.DeleteDepartmentItemAsync(deptId, itemId, req, principal,
+                    db));
+
+        //--User settings--
+        app.MapGet("/api/user-settings", async (ClaimsPrincipal principal, AppDbContext db,
+            SettingsService settings) =>
+            await UserSettingsEndpoint.GetSettingsAsync(principal, db, settings));
+
+        app.MapPost("/api/departments", async (CreateDepartmentRequest req, AppDbContext db) =>
+            await DepartmentEndpointsService.CreateDepartmentAsync(req, db));
+
+        app.MapPost("/api/departments/{id:guid}/rename",
+            async (Guid id, RenameDepartmentRequest req, AppDbContext db) =>
+                await DepartmentEndpointsService.RenameDepartmentAsync(id, req, db));
+
+        app.MapDelete("/api/departments/{id:guid}",
+            async (Guid id, AppDbContext db) =>
+                await DepartmentEndpointsService.DeleteDepartmentAsync(id, db));
+
+        app.MapGet("/api/departments/{id:guid}/members",
+            async (Guid id, AppDbContext db) =>
+                await DepartmentEndpointsService.GetUserMembersAsync(id, db));
+
+        app.MapPost("/api/departments/{id:guid}/members",
+            async (Guid id, AddMemberRequest req, AppDbContext db, EmailService email) =>
+                await DepartmentEndpointsService.AddMemberDepartmentAsync(id, req, db, email));
+
+        app.MapPost("/api/departments/{deptId:guid}/revoke/{memberUserId:guid}",
+            async (Guid deptId, Guid memberUserId, AppDbContext db, EmailService email) =>
+                await DepartmentEndpointsService.RevokeDepartmentMemberAsync(deptId, memberUserId, db, email));
+
+        app.MapGet("/api/invitations/{token}",
+            async (string token, AppDbContext db) =>
+                await DepartmentEndpointsService.GetInvitationsAsync(token, db));
+
+        app.MapGet("/api/invitations",
+            async (AppDbContext db) =>
+                await DepartmentEndpointsService.GetAllInvitationsAsync(db));
+
+        app.MapPost("/api/invitations",
+            async (CreateInvitationRequest req, AppDbContext db) =>
+                await DepartmentEndpointsService.CreateInvitationAsync(req, db));
+
+        app.MapDelete("/api/invitations/{token}",
+            async (string token, AppDbContext db) =>
+                await DepartmentEndpointsService.DeleteInvitationsAsync(token, db));
+
+        app.MapGet("/api/invitations/pending",
+            async (AppDbContext db) =>
+                await DepartmentEndpointsService.GetPendingInvitationsAsync(db));
+
+        app.MapPost("/api/departments/{deptId:guid}/members/{memberUserId:guid}/finalize-key",
+            async (Guid deptId, Guid memberUserId, FinalizeMemberKeyRequest req, AppDbContext db) =>
+                await DepartmentEndpointsService.FinalizeMemberKeyAsync(deptId, memberUserId, req, db));
+
+        app.MapPost("/api/departments/{deptId:guid}/members/{memberUserId:guid}/role",
+            async (Guid deptId, Guid memberUserId, SetMemberRoleRequest req, AppDbContext db) =>
+                await DepartmentEndpointsService.SetMemberRoleAsync(deptId, memberUserId, req, db));
+
+        app.MapPost("/api/departments/{id:guid}/request-key-rotation",
+            async (Guid id, AppDbContext db) =>
+                await DepartmentEndpointsService.RequestKeyRotationAsync(id, db));
+
+        app.MapPut("/api/user-settings", async (UserSettings req, ClaimsPrincipal principal, AppDbContext db,
+            SettingsService settings) =>
+            await UserSettingsEndpoint.SetSettingsAsync(req, principal, db, settings));
+
+        //--Admin settings--
+        app.MapGet("/api/admin/settings",
+            async (SettingsService settings) =>
+                await AdminEndpointsService.AdminGetSettingsAsync(settings));
+
+        app.MapPost("/api/admin/settings",
+            async (AdminSettingsDto req, SettingsService settings) =>
+                await AdminEndpointsService.AdminPostSettingsAsync(settings, req));
+
+        app.MapGet("/api/admin/analytics",
+            async (AppDbContext db, SettingsService settings) =>
+                await AdminEndpointsService.AdminGetAnalyticsAsync(db, settings));
+
+        //--Database Migration--
+        app.MapGet("/api/admin/migration/caps",
+            async (SettingsService settings) =>
+                await AdminEndpointsService.Get(settings));
+
+        app.MapGet("/api/admin/migration/export",
+            async (AppDbContext db, SettingsService settings) =>
+                await AdminEndpointsService.MigrationExportAsync(settings, db));
+
+        //--Backup Config--
+        app.MapGet("/api/admin/backup-settings",
+            async (SettingsService settings) =>
+                await AdminEndpointsService.AdminGetBackupAsync(settings));
+
+        app.MapPost("/api/admin/backup-settings",
+            async (SaveBackupSettingsRequest req, SettingsService settings) =>
+                await AdminEndpointsService.AdminPostBackup(settings, req));
+
+        app.MapGet("/api/admin/backups",
+            async (SettingsService settings) =>
+                await AdminEndpointsService.AdminGetBackupListAsync(settings));
+
+        app.MapPost("/api/admin/backups/restore",
+            async (RestoreRequest req, SettingsService settings) =>
+                await AdminEndpointsService.AdminGetBackupSettingsAsync(settings, req));
+
+        app.MapGet("/api/admin/http-config", async (SettingsService settings) =>
+            Results.Ok(await settings.GetHttpSettingsAsync()));
+
+        app.MapPost("/api/admin/http-config", async (
+            string port,
+            SettingsService settings) =>
+            await AdminEndpointsService.GetPostAsync(port, settings));
+
+        app.MapPost("/api/admin/http-disabled", async (HttpDisabledRequest req, SettingsService settings) =>
+        {
+            await settings.SetHttpDisabledAsync(req.Disabled);
+            return Results.NoContent();
+        });
+
+        //--Admin users--
+        app.MapGet("/api/admin/users",
+            async (AppDbContext db) =>
+                await AdminEndpointsService.AdminGetUserAsync(db));
+
+        //--Admin clear user lockout--
+        app.MapPost("/api/admin/users/{id:guid}/clear-lockout", async (Guid id, AppDbContext db) =>
+        {
+            var u = await db.Users.FindAsync(id);
+            if (u is null) return Results.NotFound();
+            u.FailedLoginCount = 0;
+            u.LockedUntil = null;
+            await db.SaveChangesAsync();
+            return Results.NoContent();
+        });
+
+        app.MapPost("/api/admin/users/{id:guid}/flag", async (Guid id, SetUserFlagRequest req, AppDbContext db) =>
+            await AdminEndpointsService.SetUserAsync(id, req, db));
+
+        app.MapPost("/api/admin/users/{id:guid}/role", async (Guid id, ClaimsPrincipal principal, AppDbContext db,
+            SettingsService settings) =>
+            await AdminEndpointsService.SetUserRoleAsync(id, principal, db, settings));
+
+        app.MapDelete("/api/admin/users/{id:guid}",
+            async (Guid id, AppDbContext db) =>
+                await AdminEndpointsService.DeleteUser(id, db));
+
+        app.MapPost("/api/admin/users/{id:guid}/reset-password",
+            async (Guid id, AdminResetPasswordRequest req, AppDbContext db, ServerPasswordHasher hasher) =>
+                await AdminEndpointsService.ResetAdminTempPassword(id, req, db, hasher));
+
+        //--Active Directory configuration / authentication--
+        app.MapGet("/api/admin/ad-config",
+            async (SettingsService settings) =>
+                await AdminEndpointsService.GetAdAsync(settings));
+
+        app.MapPost("/api/admin/ad-config",
+            async (SaveAdConfigRequest req, SettingsService settings) =>
+                await AdminEndpointsService.SaveAdConfigAsync(settings, req));
+
+        app.MapPost("/api/admin/ad-discover", async (SaveAdConfigRequest? req, AdService ad) =>
+            await AdminEndpointsService.DiscoverForestAsync(ad, req));
+
+        // --- AD Sync ---
+        app.MapGet("/api/admin/ad-sync", async (AdService ad) =>
+            await AdminEndpointsService.GetAdSync(ad));
+
+        app.MapPost("/api/admin/ad-sync/run", async (SaveAdConfigRequest? req, AdService ad) =>
+            await AdminEndpointsService.AdminAdSync(req, ad));
+
+        // --- Greylist ---
+        app.MapGet("/api/admin/ad-sync/greylist", async (AdService ad) =>
+            await AdminEndpointsService.GetAdList(ad));
+
+        app.MapDelete("/api/admin/ad-sync/greylist/{id:guid}", async (Guid id, AdService ad,
+            HttpContext http) => await AdminEndpointsService.DeleteAdList(id, ad,
+            http.User.FindFirstValue(ClaimTypes.NameIdentifier)));
+
+        app.MapPost("/api/admin/greylist/{id:guid}/action",
+            async (Guid id, Models.GreylistActionRequest req, ClaimsPrincipal principal, AppDbContext db,
+                HttpContext http) =>
+            {
+                var access = AccessContext.From(principal);
+
+                var greylisted = await db.GreylistedHits.FindAsync(id);
+                if (greylisted == null) return Results.NotFound();
+
+                switch (req.Action)
+                {
+                    case "move":
+                        if (req.TargetVaultId == null) return Results.BadRequest("Target vault required for move.");
+                        if (greylisted.DepartmentId.HasValue)
+                        {
+                            var dep =
+                                await db.DepartmentItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (dep != null) dep.DepartmentId = req.TargetVaultId.Value;
+                        }
+                        else
+                        {
+                            var item = await db.VaultItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (item != null) item.UserId = req.TargetVaultId.Value;
+                        }
+
+                        await db.AuditLogs.AddAsync(new AuditLog
+                        {
+                            Id = Guid.NewGuid(),
+                            UserId = access.UserId,
+                            Action = "GREYLIST_MOVE",
+                            At = DateTimeOffset.UtcNow
+                        });
+                        break;
+                    case "itemdelete":
+                        if (greylisted.DepartmentId.HasValue)
+                        {
+                            var dep =
+                                await db.DepartmentItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (dep != null) dep.DeletedAt = DateTimeOffset.UtcNow;
+                        }
+                        else
+                        {
+                            var item = await db.VaultItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (item != null) item.DeletedAt = DateTimeOffset.UtcNow;
+                        }
+
+                        await db.AuditLogs.AddAsync(new AuditLog
+                        {
+                            Id = Guid.NewGuid(),
+                            UserId = access.UserId,
+                            Action = "GREYLIST_ITEM_DELETE",
+                            At = DateTimeOffset.UtcNow
+                        });
+                        break;
+                    case "itemnuke":
+                        if (greylisted.DepartmentId.HasValue)
+                        {
+                            var dep =
+                                await db.DepartmentItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (dep != null) db.DepartmentItems.Remove(dep);
+                        }
+                        else
+                        {
+                            var item = await db.VaultItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (item != null) db.VaultItems.Remove(item);
+                        }
+
+                        await db.AuditLogs.AddAsync(new AuditLog
+                        {
+                            Id = Guid.NewGuid(),
+                            UserId = access.UserId,
+                            Action = "GREYLIST_ITEM_NUKE",
+                            At = DateTimeOffset.UtcNow
+                        });
+                        break;
+                    case "nuke":
+                        if (greylisted.DepartmentId.HasValue)
+                        {
+                            var dep =
+                                await db.DepartmentItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (dep != null) db.DepartmentItems.Remove(dep);
+                        }
+                        else
+                        {
+                            var item = await db.VaultItems.FirstOrDefaultAsync(i => i.Id == greylisted.VaultItemId);
+                            if (item != null)
+                            {
+                                db.VaultItems.Remove(item);
+
+                                var globalAdmin = db.Users
+                                    .AsEnumerable()
+                                    .SingleOrDefault(u => u.Role == Roles.Admin);
+
+                                greylisted.Status = GreylistStatus.Escalated;
+
+                                await db.UserAudits.AddAsync(new UserAudit
+                                {
+                                    AtFrom = DateTimeOffset.UtcNow,
+                                    AtTo = DateTimeOffset.UtcNow.AddDays(90),
+                                    ReceiverId = item.UserId,
+                                    SenderId = globalAdmin!.Id,
+                                    Summary =
+                                        $"The vaultitem {item.Name} has been nuked by the admin. Reason: {req.Reason}",
+                                    KeyboxItem = item.ToKeyBoxItem(),
+                                    VaultItemId = item.Id
+                                });
+
+                                await PostBoxService.New(db, Guid.NewGuid(), item.UserId, item.Id, item.FolderId,
+                                    item.UserId,
+                                    $"The vaultitem {item.Name} has been nuked by the admin. Reason: {req.Reason}",
+                                    "Greylist nuke");
+                            }
+                        }
+
+                        await db.AuditLogs.AddAsync(new AuditLog
+                        {
+                            Id = Guid.NewGuid(),
+                            UserId = access.UserId,
+                            Action = "GREYLIST_NUKE",
+                            At = DateTimeOffset.UtcNow
+                        });
+                        break;
+                    case "dismiss":
+                        await db.AuditLogs.AddAsync(new AuditLog
+                        {
+                            Id = Guid.NewGuid(),
+                            UserId = access.UserId,
+                            Action = "GREYLIST_DISMISS",
+                            At = DateTimeOffset.UtcNow
+                        });
+                        break;
+                    default:
+                        return Results.BadRequest($"Invalid action {req.Action}");
+                }
+
+                greylisted.Status = GreylistStatus.Resolved;
+
+                await db.SaveChangesAsync();
+                return Results.Ok();
+            });
+
+        // Set the AD match attribute
+        app.MapPatch("/api/admin/ad-config/match-attribute",
+            async (SetAdMatchAttributeRequest req, SettingsService settings) =>
+                await AdminEndpointsService.SetAdMatchAttributeAsync(req, settings));
+
+        // Browse the AD directory tree
+        app.MapPost("/api/admin/ad-browse", async (BrowseRequest? req, AdService ad) =>
+            await AdminEndpointsService.BrowseAsync(ad, req));
+
+        // Nested OU tree
+        app.MapPost("/api/admin/ad-ou-tree", async (BrowseRequest? req, AdService ad) =>
+            await AdminEndpointsService.OuTreeAsync(ad, req));
+
+        // List the users in an OU tree
+        app.MapPost("/api/admin/ad-ou-users", async (BrowseRequest? req, AdService ad) =>
+            await AdminEndpointsService.OuUsersAsync(ad, req));
+
+        // Validate a username + password against AD
+        app.MapPost("/api/admin/ad-test-auth",
+            async (VerifyAdAuthRequest req, AdVerificationService verify) =>
+                await AdminEndpointsService.VerifyAdAsync(req, verify));
+
+        app.MapPost("/api/admin/ad-groups/test-lookup",
+            async (AdGroupLookupRequest req, AdVerificationService verify) =>
+                await AdminEndpointsService.GroupLookupAsync(req, verify));
+
+        // Inspect one AD user
+        app.MapPost("/api/admin/ad-inspect", async (InspectAdUserRequest req, AdService ad) =>
+            await AdminEndpointsService.InspectAdAsync(ad, req));
+
+        app.MapDelete("/api/admin/sync-log", async (AppDbContext db) =>
+            await AdminEndpointsService.AdminDeleteLog(db));
+
+        app.MapGet("/api/admin/ad-schedules", async (AppDbContext db) => Results.Ok(await db.AdSyncSchedules
+            .OrderByDescending(s => s.CreatedAt).ToListAsync()));
+
+        app.MapPost("/api/admin/ad-schedules",
+            async (CreateScheduleRequest req, AppDbContext db, HttpContext ctx) =>
+            {
+                var adminId = ctx.User.FindFirstValue(ClaimTypes.NameIdentifier)!;
+                var h = Math.Clamp(req.IntervalHours, 1, 672);
+                var m = Math.Clamp(req.IntervalMinutes, 0, 59);
+                var next = DateTimeOffset.UtcNow;
+                if (next.Second != 0 || next.Millisecond != 0)
+                    next = new DateTimeOffset(next.Year, next.Month, next.Day,
+                        next.Hour, next.Minute, 0, TimeSpan.Zero);
+                next = next.AddHours(h).AddMinutes(m);
+                var entity = new AdSyncSchedule
+                {
+                    Id = Guid.NewGuid(),
+                    MatchAttribute = req.MatchAttribute,
+                    Direction = req.Direction,
+                    CreateUsers = req.CreateUsers,
+                    RemoveUsers = req.RemoveUsers,
+                    GreylistRemovals = req.GreylistRemovals,
+                    MergeDuplicateItems = req.MergeDuplicateItems,
+                    BackupBeforeRun = req.BackupBeforeRun,
+                    IntervalHours = h,
+                    IntervalMinutes = m,
+                    GroupsCsv = string.IsNullOrWhiteSpace(req.GroupsCsv) ? null : req.GroupsCsv,
+                    OusCsv = string.IsNullOrWhiteSpace(req.OusCsv) ? null : req.OusCsv,
+                    OuRecursive = req.OuRecursive,
+                    NextRunAt = next,
+                    CreatedAt = DateTimeOffset.UtcNow,
+                    CreatedBy = adminId
+                };
+                db.AdSyncSchedules.Add(entity);
+                await db.SaveChangesAsync();
+                return Results.Ok(entity);
+            });
+
+        app.MapPut("/api/admin/ad-schedules/{id:guid}",
+            async (Guid id, UpdateScheduleRequest req, AppDbContext db) =>
+            {
+                var s = await db.AdSyncSchedules.FindAsync(id);
+                if (s == null) return Results.NotFound();
+                s.MatchAttribute = req.MatchAttribute;
+                s.Direction = req.Direction;
+                s.CreateUsers = req.CreateUsers;
+                s.RemoveUsers = req.RemoveUsers;
+                s.GreylistRemovals = req.GreylistRemovals;
+                s.MergeDuplicateItems = req.MergeDuplicateItems;
+                s.BackupBeforeRun = req.BackupBeforeRun;
+                s.IntervalHours = Math.Clamp(req.IntervalHours, 1, 672);
+                s.IntervalMinutes = Math.Clamp(req.IntervalMinutes, 0, 59);
+                s.GroupsCsv = string.IsNullOrWhiteSpace(req.GroupsCsv) ? null : req.GroupsCsv;
+                s.OusCsv = string.IsNullOrWhiteSpace(req.OusCsv) ? null : req.OusCsv;
+                s.OuRecursive = req.OuRecursive;
+                await db.SaveChangesAsync();
+                return Results.Ok(s);
+            });
+
+        app.MapDelete("/api/admin/ad-schedules/{id:guid}", async (Guid id, AppDbContext db) =>
+        {
+            var s = await db.AdSyncSchedules.FindAsync(id);
+            if (s == null) return Results.NotFound();
+            db.AdSyncSchedules.Remove(s);
+            await db.SaveChangesAsync();
+            return Results.Ok();
+        });
+
+        app.MapGet("/api/admin/ad-config/service", (AdMatchSettingsService match) =>
+        {
+            var cfg = new ConfigDto(
+                match.MatchAttribute,
+                match.Seed,
+                match.Direction,
+                match.GroupsCsv,
+                match.OusCsv,
+                match.OuRecursive,
+                match.CreateUsers,
+                match.RemoveUsers,
+                match.GreylistRemovals);
+            return Results.Ok(cfg);
+        });
+
+        // Manage Department
+        app.MapGet("/api/admin/departments", async (AppDbContext db) =>
+            await DepartmentEndpointsService.GetDepartmentAsync(db));
+
+        //--Posts--
+        app.MapGet("/api/posts", async (ClaimsPrincipal principal, AppDbContext db) =>
+            await PostsEndpointsService.GetPostsAsync(principal, db));
+
+        app.MapPost("/api/posts/{id:guid}/reply",
+            async (Guid id, ReplyRequest req, ClaimsPrincipal principal, AppDbContext db,
+                EmailService email) =>
+                await PostsEndpointsService.DoReplyAsync(id, req, principal, db, email));
+
+        //--Audit--
+        app.MapGet("/api/audits", async (ClaimsPrincipal principal, AppDbContext db) =>
+            await PostsEndpointsService.GetAuditsAsync(principal, db));
+
+        app.MapGet("/api/analytics", async (ClaimsPrincipal principal, AppDbContext db) =>
+            await PostsEndpointsService.GetAnalyticsAsync(principal, db));
+
+        app.MapDelete("/api/posts/{id:guid}",
+            async (Guid id, ClaimsPrincipal principal, AppDbContext db) =>
+                await PostsEndpointsService.DeletePostsAsync(id, principal, db));
+
+        //-Branding-
+        app.MapGet("/api/branding",
+            async (SettingsService settings) =>
+                await SetupEndpointsService.GetBrandingAsync(settings));
+
+        app.MapPut("/api/admin/branding",
+            async (SaveBrandingRequest req, SettingsService settings) =>
+                await SetupEndpointsService.SetBrandingAsync(req, settings));
+
+        app.MapPost("/api/admin/branding-image",
+            async (HttpContext http,
+                IWebHostEnvironment env,
+                SettingsService settings
+            ) =>
+                await SetupEndpointsService.PostBrandingImageAsync(http, env, settings));
+
+        app.MapDelete("/api/admin/branding-image",
+            async (
+                IWebHostEnvironment env,
+                SettingsService settings
+            ) =>
+                await SetupEndpointsService.DeleteBrandingAsync(settings, env));
+
+        app.MapGet("/api/branding/image",
+            async (
+                HttpContext http,
+                IWebHostEnvironment env,
+                SettingsService settings
+            ) =>
+                await SetupEndpointsService.GetBrandingAsync(http, env, settings));
+
+
+        app.MapFallback((HttpContext ctx, IWebHostEnvironment env) =>
+        {
+            if (ctx.Request.Path.StartsWithSegments("/api"))
+                return Results.NotFound();
+            var file = Path.Combine(env.WebRootPath, HttpConstants.Index);
+            if (File.Exists(file))
+            {
+                ctx.Response.Headers[HeaderNames.CacheControl] = "no-cache, no-store, must-revalidate";
+                ctx.Response.Headers[HeaderNames.Pragma] = "no-cache";
+                ctx.Response.Headers[HeaderNames.Expires] = "120";
+                ctx.Response.Headers[HeaderNames.XContentTypeOptions] = "nosniff";
+                ctx.Response.Headers["X-Frame-Options"] = "DENY";
+                return Results.File(file, "text/html");
+            }
+
+            return Results.NotFound();
+        });
+
+        app.Run();
+    }
+}
