@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
+using PasswortSafe.Server.Endpoints;
 using PasswortSafe.Server.Security;
 using PasswortSafe.Server.Services;
 using PasswortSafe.Shared;
@@ -39,6 +40,7 @@ if (string.IsNullOrWhiteSpace(jwtKey))
         File.WriteAllText(keyPath, jwtKey);
     }
 }
+builder.Configuration["Server:JwtKey"] = jwtKey;
 // Eigener Service-Account: die Schlüsselbund-/Cache-Ablage von DataProtection in den eigenen,
 // editierbaren Datenordner legen (sonst im veralteten %LOCALAPPDATA% des SYSTEM-Kontos)
 builder.Services.AddDataProtection()
@@ -58,7 +60,7 @@ builder.Services.AddSingleton<OutboundHttpClientFactory>();
 builder.Services.AddSingleton<AmParseCore>();
 builder.Services.AddSingleton<MaintenanceService>();
 builder.Services.AddSingleton<SyncOrchestrator>();
-builder.Services.AddSingleton<SettingsService>();
+builder.Services.AddScoped<SettingsService>();
 builder.Services.AddScoped<AuthService>();
 builder.Services.AddScoped<AdService>();
 builder.Services.AddScoped<InvitationService>();
@@ -69,6 +71,16 @@ builder.Services.AddHostedService<SyncService>();
 builder.Services.AddHostedService<MaintenanceService>(sp => sp.GetRequiredService<MaintenanceService>());
 builder.Services.AddHostedService<LicenseService>(sp => sp.GetRequiredService<LicenseService>());
 builder.Services.AddHostedService<OrphanSweeper>();
+builder.Services.AddHostedService<TrashCleanup>();
+builder.Services.AddHostedService<SecureSendCleanup>();
+builder.Services.AddHostedService<UpdateCheckService>();
+builder.Services.AddHttpClient();
+builder.Services.AddScoped<ServerPasswordHasher>();
+builder.Services.AddScoped<TokenService>();
+builder.Services.AddScoped<TwoFactorProtector>();
+// Verzeichnis: LDAP, sobald eine Domäne (AD:Server) eingetragen ist, sonst der Testmodus
+if (string.IsNullOrWhiteSpace(builder.Configuration["AD:Server"])) builder.Services.AddScoped<IDirectoryService, FakeDirectoryService>();
+else builder.Services.AddScoped<IDirectoryService, LdapDirectoryService>();
 
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>
 {
@@ -82,6 +94,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
     };
 });
 builder.Services.AddAuthorization();
+builder.Services.AddAuthorization(o => o.AddPolicy(Roles.AdminPolicy, p => p.RequireRole(Roles.Admin)));
 
 builder.Services.AddCors(o => o.AddPolicy("web", p => p.WithOrigins("http://localhost:5173", "https://localhost:7048", "http://localhost:5055")
     .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
@@ -112,6 +125,10 @@ var clientUpdateDir = PathHelper.DataFile("updates");
 // kurze Einmal-/Sitzungs-Tokens: begrenzt die Wirkung eines gestohlenen Tokens
 var tokenLifetime = int.TryParse(builder.Configuration["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20;
 
+// Ratenbegrenzung: eine Konfiguration für alle Richtlinien
+builder.Services.AddRateLimiter(o => o.RejectionStatusCode = StatusCodes.Status429TooManyRequests);
+builder.Services.AddRateLimiter(o => o
+    .AddPolicy("login", _ => RateLimitPartition.GetFixedWindowLimiter("login", _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) })));
 var app = builder.Build();
 var licenseSvc = app.Services.GetRequiredService<LicenseService>();
 
@@ -129,14 +146,13 @@ app.UseMiddleware<SecurityHeadersMiddleware>();
 // Update-Archive enthalten signierte App-Binaries → beim Herunterladen NICHT im Browser-/Proxy-Cache ablegen
 app.Use(async (ctx, next) =>
 {
-    if (ctx.Request.Path.StartsWithSegments("/api/client/update/file"))
+    if (ctx.Request.Path.StartsWithSegments("/api/update/client/download"))
         ctx.Response.Headers["Cache-Control"] = "no-store";
     await next();
 });
 app.UseHttpsRedirection();
 app.UseCors("web"); app.UseCors("desktop");
-app.UseRateLimiter(new RateLimiterOptions { RejectionStatusCode = StatusCodes.Status429TooManyRequests }
-    .AddPolicy("login", _ => RateLimitPartition.GetFixedWindowLimiter("login", _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) })));
+app.UseRateLimiter();
 app.Use(async (ctx, next) =>
 {
     // Abgelaufene Lizenz: API-Aufrufe außer Health, Branding und Lizenz mit 402 ablehnen
@@ -230,63 +246,18 @@ app.MapGet("/api/client/update", (string? platform) =>
     return Results.Ok(new ClientUpdateDto(true, latest.Value.version.ToString(), Path.GetFileName(latest.Value.path), latest.Value.size, notes));
 });
 
-app.MapGet("/api/client/update/file", (string? platform) =>
+app.MapGet("/api/update/client/download", (string? platform) =>
 {
     var latest = LatestClientUpdate(NormalizePlatform(platform));
     return latest is null ? Results.NotFound() : Results.File(File.OpenRead(latest.Value.path), "application/octet-stream", Path.GetFileName(latest.Value.path));
 });
 
-app.MapPost("/api/auth/login", async (LoginRequest req, AppDbContext db, AuthService auth) =>
-{
-    var email = req.Email.Trim().ToLowerInvariant();
-    var user = await db.Users.FirstOrDefaultAsync(u => u.Email == email);
-    if (user is null) return Results.BadRequest(new ApiError(invalid));
-    if (!user.IsApproved) return Results.StatusCode(StatusCodes.Status403Forbidden);
-
-    if (user.AdAuth)
-    {
-        var ad = app.Services.GetRequiredService<AdService>();
-        if (!ad.ValidateUser(user.AdUsername!, req.AuthHash)) return Results.BadRequest(new ApiError(invalid));
-        if (!user.AutoCreated && !user.PasswordSyncCompleted) return Results.StatusCode(StatusCodes.Status403Forbidden);
-    }
-    else if (!CryptoCompat.TimingSafeEquals(Convert.FromBase64String(user.AuthHash), Convert.FromBase64String(req.AuthHash)))
-        return Results.BadRequest(new ApiError(invalid));
-
-    if (!user.Enabled) return Results.StatusCode(StatusCodes.Status403Forbidden);
-
-    // 2FA-Pflicht
-    if (user.TotpRequired && !user.TotpEnabled)
-    {
-        var setupToken = auth.IssueToken(user, minutes: 10);
-        return Results.Ok(new LoginResponse(user.Id, user.Email, setupToken, true, true, false));
-    }
-    if (user.TotpEnabled)
-    {
-        if (string.IsNullOrWhiteSpace(req.TotpCode))
-        {
-            var challenge = auth.IssueToken(user, minutes: 5);
-            return Results.Ok(new LoginResponse(user.Id, user.Email, null, false, false, true, challenge));
-        }
-        if (!TotpService.Verify(user.TotpSecret, req.TotpCode))
-            return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
-    }
-
-    var cfg = app.Services.GetRequiredService<IConfiguration>();
-    var idleMinutes = int.TryParse(cfg["Settings:AppIdleTimeoutMinutes"], out var im) ? Math.Clamp(im, 5, 240) : 30;
-    var idleDeadline = DateTimeOffset.UtcNow.AddMinutes(idleMinutes);
-    var dataProtectionKey = Convert.ToBase64String(app.Services.GetRequiredService<TlsCertService>().DataProtectionKey());
-    var token = auth.IssueToken(user);
-    user.LastLoginAt = DateTimeOffset.UtcNow;
-    await db.SaveChangesAsync();
-    return Results.Ok(new LoginResponse(user.Id, user.Email, token, false, true, false, null, user.ProtectedSalt, user.ProtectedData!, user.IsAdmin, idleMinutes, dataProtectionKey, idleDeadline, user.IsAuditor, user.SyncOnly, user.KdfIterations, user.ProtectedDataSchemaVersion));
-}).RequireRateLimiting("login");
-
-app.MapPost("/api/auth/totp/recover", async (TotpRecoverRequest req, AppDbContext db, AuthService auth, IConfiguration cfg) =>
+app.MapPost("/api/auth/totp/recover", async (TotpRecoverRequest req, AppDbContext db, AuthService auth, IConfiguration cfg, ServerPasswordHasher hasher) =>
 {
     var user = await db.Users.FirstOrDefaultAsync(u => u.Email == req.Email.Trim().ToLower());
     if (user is null) return Results.BadRequest(new ApiError(invalid));
     if (string.IsNullOrWhiteSpace(cfg["Admin:Email"]) || !string.Equals(user.Email, cfg["Admin:Email"], StringComparison.OrdinalIgnoreCase)) return Results.StatusCode(StatusCodes.Status403Forbidden);
-    if (!CryptoCompat.TimingSafeEquals(Convert.FromBase64String(user.AuthHash), Convert.FromBase64String(req.AuthHash))) return Results.BadRequest(new ApiError(invalid));
+    if (!hasher.Verify(req.AuthHash, user.MasterPasswordHashStored)) return Results.BadRequest(new ApiError(invalid));
     user.TotpRequired = false;
     var log = app.Services.GetRequiredService<EventLogService>();
     log.Warning("Security:TotpRecovered", $"Admin-2FA per Wiederherstellungscode entfernt: {user.Email}");
@@ -299,36 +270,35 @@ app.MapPost("/api/auth/totp/recover", async (TotpRecoverRequest req, AppDbContex
 app.MapGet("/api/auth/totp/setup", (ClaimsPrincipal p, AppDbContext db, IConfiguration cfg) =>
 {
     var user = db.Users.First(u => u.Id == p.UserId());
-    return Results.Ok(new TotpSetupResponse(TotpService.ProvisioningUri(user.Email, user.TotpSecret, cfg["Server:Issuer"] ?? "PassCircle")));
+    return Results.Ok(new TotpSetupResponse(TotpService.ProvisioningUri(user.Email, user.TwoFactorSecret, cfg["Server:Issuer"] ?? "PassCircle")));
 }).RequireAuthorization();
 
 app.MapPost("/api/auth/totp/enable", async (ClaimsPrincipal p, TotpEnableRequest req, AppDbContext db) =>
 {
     var user = await db.Users.FirstAsync(u => u.Id == p.UserId());
-    if (!TotpService.Verify(user.TotpSecret, req.Code)) return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
-    user.TotpEnabled = true;
+    if (!TotpService.Verify(user.TwoFactorSecret, req.Code)) return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
+    user.TwoFactorEnabled = true;
     await db.SaveChangesAsync();
     return Results.NoContent();
 }).RequireAuthorization();
 
-app.MapPost("/api/auth/totp/disable", async (ClaimsPrincipal p, TotpDisableRequest req, AppDbContext db) =>
+app.MapPost("/api/auth/totp/disable", async (ClaimsPrincipal p, TotpDisableRequest req, AppDbContext db, ServerPasswordHasher hasher) =>
 {
     var user = await db.Users.FirstAsync(u => u.Id == p.UserId());
     // 2FA-Deaktivierung verlangt den Kennwort-Nachweis und zusätzlich den 2FA-Code (Admins ohne 2FA-Pflicht ausgenommen)
     var authHash = req.AdminAuthHash ?? req.CurrentAuthHash;
-    bool okAuth = authHash is not null && user.AuthHash is not null
-        && CryptoCompat.TimingSafeEquals(Convert.FromBase64String(user.AuthHash), Convert.FromBase64String(authHash));
+    bool okAuth = authHash is not null && hasher.Verify(authHash, user.MasterPasswordHashStored);
     if (!okAuth) return Results.BadRequest(new ApiError(invalid));
     if (!string.IsNullOrWhiteSpace(req.Code))
     {
-        if (!TotpService.Verify(user.TotpSecret, req.Code)) return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
+        if (!TotpService.Verify(user.TwoFactorSecret, req.Code)) return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
     }
     else
     {
         if (!user.IsAdmin) return Results.StatusCode(StatusCodes.Status403Forbidden);
         if (user.TotpRequired) return Results.BadRequest(new ApiError("2FA-Code ist erforderlich"));
     }
-    user.TotpEnabled = false;
+    user.TwoFactorEnabled = false;
     await db.SaveChangesAsync();
     return Results.NoContent();
 }).RequireAuthorization();
@@ -336,11 +306,11 @@ app.MapPost("/api/auth/totp/disable", async (ClaimsPrincipal p, TotpDisableReque
 app.MapPost("/api/auth/totp/rotate", async (ClaimsPrincipal p, TotpDisableRequest req, AppDbContext db, IConfiguration cfg) =>
 {
     var user = await db.Users.FirstAsync(u => u.Id == p.UserId());
-    if (user.TotpEnabled && (string.IsNullOrWhiteSpace(req.Code) || !TotpService.Verify(user.TotpSecret, req.Code))) return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
+    if (user.TwoFactorEnabled && (string.IsNullOrWhiteSpace(req.Code) || !TotpService.Verify(user.TwoFactorSecret, req.Code))) return Results.BadRequest(new ApiError("Ungültiger 6-stelliger 2FA-Code"));
     if (!user.IsAdmin) return Results.StatusCode(StatusCodes.Status403Forbidden);
-    user.TotpSecret = TotpService.GenerateSecret();
+    user.TwoFactorSecret = TotpService.GenerateSecret();
     await db.SaveChangesAsync();
-    return Results.Ok(new TotpSetupResponse(TotpService.ProvisioningUri(user.Email, user.TotpSecret, cfg["Server:Issuer"] ?? "PassCircle")));
+    return Results.Ok(new TotpSetupResponse(TotpService.ProvisioningUri(user.Email, user.TwoFactorSecret, cfg["Server:Issuer"] ?? "PassCircle")));
 }).RequireAuthorization();
 app.MapGet("/api/health", () => Results.Ok(new { status = "ok" }));
 
@@ -358,8 +328,8 @@ app.MapPost("/api/security/recover", async (SecureRecoveryRequest req, AppDbCont
     var user = await db.Users.FirstOrDefaultAsync(u => u.Email == req.Email.Trim().ToLower());
     if (user is null || !user.Enabled) return Results.BadRequest(new ApiError(invalid));
     var ok = !string.IsNullOrWhiteSpace(req.RecoveryCode) && !string.IsNullOrEmpty(user.RecoveryCodeHash) && CryptoCompat.VerifyPassword(req.RecoveryCode.Trim(), user.RecoverySalt!, user.RecoveryCodeHash);
-    if (!ok && user.IsAdmin && user.AdAuth && !string.IsNullOrWhiteSpace(req.AuthHash) && user.AdUsername is not null)
-        ok = ad.ValidateUser(user.AdUsername, req.AuthHash!);
+    if (!ok && user.IsAdmin && user.AdAuth && !string.IsNullOrWhiteSpace(req.AuthHash) && user.AdSamAccountName is not null)
+        ok = ad.ValidateUser(user.AdSamAccountName, req.AuthHash!);
     if (!ok) return Results.BadRequest(new ApiError(invalid));
 
     var log = app.Services.GetRequiredService<EventLogService>();
@@ -402,12 +372,12 @@ app.MapGet("/api/audit/logs", async (int take, int? severity, string? type, Date
     var logs = await q.OrderByDescending(l => l.Timestamp).Take(take).ToListAsync();
     var userRefs = logs.Where(l => l.EventUserId is not null).Select(l => l.EventUserId!.Value).Distinct().ToList();
     var userMap = await db.Users.AsNoTracking().Where(u => userRefs.Contains(u.Id)).Select(u => new { u.Id, u.Email }).ToDictionaryAsync(x => x.Id, x => x.Email);
-    static string Substitute(string t, string? uid, Dictionary<Guid, string> um, Dictionary<Guid, string> pm) =>
+    static string Substitute(string t, Guid? uid, Dictionary<Guid, string> um, Dictionary<Guid, string> pm) =>
         System.Text.RegularExpressions.Regex.Replace(t, @"\{(user|passwort):([0-9a-f\-]{36})\}", m =>
             m.Groups[1].Value == "passwort" ? (pm.TryGetValue(Guid.Parse(m.Groups[2].Value), out var tp) ? tp : "[gelöschtes Passwort]")
             : (um.TryGetValue(Guid.Parse(m.Groups[2].Value), out var n) ? n : "[gelöscht]"));
     var passwordIds = logs.SelectMany(l => System.Text.RegularExpressions.Regex.Matches(l.Type, @"\{passwort:([0-9a-f\-]{36})\}").Select(m => Guid.Parse(m.Groups[1].Value))).Distinct().ToList();
-    var passwordMap = await db.PasswordEntries.AsNoTracking().Where(p => passwordIds.Contains(p.Id)).Select(p => new { p.Id, Title = (p.ProtectedData ?? "").StartsWith("CE-") ? "[geschütztes Ereignis]" : "Passworteintrag" }).ToDictionaryAsync(x => x.Id, x => x.Title);
+    var passwordMap = await db.VaultItems.AsNoTracking().Where(p => passwordIds.Contains(p.Id)).Select(p => new { p.Id, Title = (p.Data ?? "").StartsWith("CE-") ? "[geschütztes Ereignis]" : "Passworteintrag" }).ToDictionaryAsync(x => x.Id, x => x.Title);
     var dtos = logs.Select(l => new EventLogDto(l.Id, l.Timestamp, l.Severity, Substitute(l.Type, l.UserId, userMap, passwordMap), Substitute(l.Description, l.UserId, userMap, passwordMap), l.EventUserId)).ToList();
     return Results.Ok(dtos);
 }).RequireAuthorization();
@@ -471,8 +441,29 @@ app.MapGet("/api/departments/{id:guid}/members", async (Guid id, AppDbContext db
     var memberships = await db.DepartmentMemberships.Where(m => m.DepartmentId == id).Select(m => new { m.UserId, m.CanWrite }).ToListAsync();
     var roleByUser = memberships.ToDictionary(m => m.UserId, m => m.CanWrite);
     var users = await db.Users.OrderBy(u => u.Email).ToListAsync();
-    var members = users.Select(u => ToDepartmentMember(u, roleByUser)).ToList();
+    var members = users.Select(u => ToDepartmentMemberDto(u, roleByUser)).ToList();
     return Results.Ok(members);
 }).RequireAuthorization();
+
+// Registrierung, Anmeldung, Geräte-Token und Verwaltung (Program.7.cs)
+var handlers = new EndpointHandlers(tokenLifetime * 60, appVersion, connectionString, provider, publicHost, httpsPort, LicenseHardLimit);
+app.MapPost("/api/auth/register", handlers.RegisterAsync);
+app.MapPost("/api/auth/login", handlers.LoginAsync).RequireRateLimiting("login");
+app.MapPost("/api/auth/ad-login", handlers.AdLoginAsync).RequireRateLimiting("login");
+app.MapPost("/api/auth/device/refresh", handlers.RefreshDeviceAsync);
+app.MapGet("/api/auth/registration-status", async (SettingsService settings) => Results.Ok(new RegistrationStatusDto(
+    await settings.GetBoolAsync("Auth:AllowOpenRegistration", true),
+    int.TryParse(await settings.GetAsync("Auth:RememberMaxHours", "8"), out var rememberMax) ? rememberMax : 8,
+    await settings.GetBoolAsync("Ad:Enabled", false) && await settings.GetAsync("Ad:AuthUsers", "invite") == "sso")));
+app.MapGet("/api/license", () => Results.Ok(licenseSvc.Status()));
+var admin = app.MapGroup("/api/admin").RequireAuthorization(Roles.AdminPolicy);
+admin.MapPost("/users", handlers.AdminCreateUserAsync);
+admin.MapPost("/users/{id:guid}/approve", handlers.ApproveUserAsync);
+admin.MapPost("/users/{id:guid}/flag", handlers.SetUserEnabledAsync);
+admin.MapGet("/update/status", handlers.GetUpdateStatusAsync);
+admin.MapPost("/update/check", handlers.CheckForUpdateAsync);
+admin.MapGet("/system-info", handlers.GetSystemInfo);
+admin.MapPost("/backup/run", handlers.RunBackupAsync);
+app.MapPasswortSafeAdmin();
 
 await app.RunAsync();

@@ -9,7 +9,7 @@ namespace PasswortSafe.Server.Security;
 ///  Key-Format bleibt kompatibel ("exp" optional). Anti-Manipulation: Best-Of(Datei, DB),
 ///  LastSeen nur vorwärts, Datum darf nie +6 h vor LastSeen liegen, Demo läuft immer
 ///  aus FirstRun.</summary>
-public class LicenseService
+public class LicenseService : IHostedService
 {
     public const int TrialDays = 30;
 
@@ -37,6 +37,20 @@ public class LicenseService
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PassCircle");
         Directory.CreateDirectory(dir); _file = Path.Combine(dir, "license.json");
     }
+
+    private readonly IServiceScopeFactory? _scopes;
+
+    public LicenseService(IServiceScopeFactory scopes) : this() => _scopes = scopes;
+
+    /// <summary>Beim Start des Hosts: Lizenzstand aus Datei und Datenbank einlesen.</summary>
+    public async Task StartAsync(CancellationToken cancellationToken)
+    {
+        if (_scopes is null) return;
+        using var scope = _scopes.CreateScope();
+        await InitializeAsync(scope.ServiceProvider.GetRequiredService<SettingsService>());
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
     public async Task InitializeAsync(SettingsService settings)
     {

@@ -518,4 +518,15 @@ public class AdService
         try { return _escrow.Unprotect(enc); }
         catch (Exception ex) { _log.LogWarning(ex, "Escrow-Schlüssel konnte nicht entschlüsselt werden"); return null; }
     }
+
+    /// <summary>Prüft Benutzername und Passwort direkt gegen das Verzeichnis (ohne Konto-Zuordnung).</summary>
+    public bool ValidateUser(string userName, string password)
+    {
+        var settings = EnsureBaseDnAsync(BuildSettingsAsync().GetAwaiter().GetResult(), persist: false).GetAwaiter().GetResult();
+        return _dir.ValidateUserAsync(settings, userName, password).GetAwaiter().GetResult();
+    }
+
+    /// <summary>AD-Zugangsdaten für den Export, verschlüsselt mit dem übergebenen Schlüssel.</summary>
+    public static byte[] ProtectCredential(byte[] key, string? user, string? password, string? server, string useSsl, string? baseDn)
+        => CryptoCompat.Seal(key, System.Text.Json.JsonSerializer.Serialize(new { user, password, server, useSsl, baseDn }));
 }

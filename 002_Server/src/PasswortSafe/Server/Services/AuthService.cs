@@ -1,0 +1,53 @@
+using PasswortSafe.Server.Data;
+using PasswortSafe.Server.Security;
+
+namespace PasswortSafe.Server.Services;
+
+/// <summary>Anmeldetoken für ein Konto (dasselbe JWT wie <see cref="TokenService.CreateToken"/>).</summary>
+public class AuthService(TokenService tokens, IConfiguration cfg)
+{
+    public string IssueToken(User user, int minutes = 0)
+    {
+        if (minutes <= 0)
+            minutes = int.TryParse(cfg["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20;
+        return tokens.CreateToken(user.Id, user.Email, user.IsAdmin, minutes * 60);
+    }
+}
+
+/// <summary>Fehler einer Einladungsprüfung mit dem HTTP-Status der Antwort.</summary>
+public record InviteFailure(int StatusCode);
+
+/// <summary>Prüft den Einladungscode eines eingeladenen Kontos.</summary>
+public class InvitationService(ServerPasswordHasher hasher)
+{
+    public bool TryValidate(User user, string code, out InviteFailure? failure)
+    {
+        failure = null;
+        if (user.InviteExpiresAt is { } until && until < DateTimeOffset.UtcNow)
+            failure = new InviteFailure(StatusCodes.Status410Gone);
+        else if (string.IsNullOrEmpty(user.InviteCodeHash) || !hasher.Verify(code, user.InviteCodeHash))
+            failure = new InviteFailure(StatusCodes.Status403Forbidden);
+        if (failure != null) return false;
+        // Einmal-Code: nach erfolgreicher Annahme verbraucht.
+        user.InviteToken = null;
+        user.InviteCodeHash = null;
+        return true;
+    }
+}
+
+/// <summary>Schreibt das Ereignisprotokoll (eigener Scope, sofort gespeichert).</summary>
+public class EventLogService(IServiceScopeFactory scopes)
+{
+    public void Notice(string type, string description) => Write(1, type, description);
+    public void Warning(string type, string description) => Write(2, type, description);
+
+    private void Write(int severity, string type, string description)
+    {
+        using var scope = scopes.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+        var log = new EventLog { Severity = severity, Type = type, Description = description };
+        log.Integrity = log.ComputeIntegrity();
+        db.EventLogs.Add(log);
+        db.SaveChanges();
+    }
+}
