@@ -9,30 +9,18 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Net.Http.Headers;
 using PasswortSafe.Server.Data;
+using PasswortSafe.Server.Features;
+using PasswortSafe.Server.Features.Admin;
+using PasswortSafe.Server.Features.Auth;
 using PasswortSafe.Server.Security;
 using PasswortSafe.Server.Services;
 using PasswortSafe.Shared;
 
-internal class Program
+internal partial class Program
 {
-    public static void Main(string[] args)
+    /// <summary>Dienste der Konto-, Tresor-, Abteilungs-, Versand- und Verwaltungs-Routen (vor Build).</summary>
+    internal static void AddAccountServices(WebApplicationBuilder builder)
     {
-        var isWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
-
-        var contentRoot = isWindows
-            ? AppContext.BaseDirectory
-            : Directory.GetCurrentDirectory();
-
-        var options = new WebApplicationOptions
-        {
-            Args = isWindows ? [.. args, $"--contentRoot={contentRoot}"] : args,
-            ContentRootPath = contentRoot
-        };
-
-        var builder = WebApplication.CreateBuilder(options);
-
-        if (isWindows) builder.Host.UseWindowsService(o => { o.ServiceName = ProductInfo.ServiceName; });
-
         builder.Services.AddHttpClient();
 
         builder.Services.AddSingleton<RateLimitScopes>();
@@ -65,11 +53,6 @@ internal class Program
                 { Window = TimeSpan.FromSeconds(30), PermitLimit = 5 }));
         });
 
-        builder.Services.AddDbContext<AppDbContext>(o =>
-        {
-            o.UseSqlite(builder.Configuration.GetConnectionString("Default") ?? ProductInfo.DefaultConnectionString);
-        });
-
         builder.Services.AddScoped<ServerKeyService>();
         builder.Services.AddScoped<ServerPasswordHasher>();
         builder.Services.AddScoped<TokenService>();
@@ -77,17 +60,14 @@ internal class Program
         builder.Services.AddScoped<SettingsService>();
         builder.Services.AddScoped<TwoFactorProtector>();
         builder.Services.AddScoped<AuthCryptoService>();
-        builder.Services.AddScoped<LicenseService>();
-        builder.Services.AddScoped<EmailService>();
         builder.Services.AddSingleton<AdSyncStateService>();
         builder.Services.AddScoped<AdVerificationService>();
         builder.Services.AddScoped<AdOuComparerService>();
-        builder.Services.AddScoped<AdService>();
+    }
 
-        builder.Services.AddHostedService<DbStartup>();
-
-        var app = builder.Build();
-
+    /// <summary>Middleware und Routen der Konto-, Tresor-, Abteilungs-, Versand- und Verwaltungs-Jobs.</summary>
+    internal static void MapAccountRoutes(WebApplication app)
+    {
         app.UseCors("pc");
 
         app.UseRateLimiter();
@@ -167,7 +147,7 @@ internal class Program
             if (await SetupGuard.IsCompleteAsync(db))
                 return Results.Conflict();
 
-            if (await db.Users.AnyAsync(u => u.Role == Roles.Admin))
+            if (await db.Users.AnyAsync(u => u.IsAdmin))
                 return Results.Conflict();
 
             var err = await settings.CheckMailConfigAsync();
@@ -193,12 +173,6 @@ internal class Program
             return ok ? Results.Ok(new OkResult(ok)) : Results.BadRequest(new ErrorResult(error));
         });
 
-        app.MapPost("/api/auth/login", async (LoginRequest req, AppDbContext db, ServerPasswordHasher hasher,
-                TwoFactorProtector tfp, TokenService tokens, AuthCryptoService crypto, ServerKeyService keys,
-                SettingsService settings,
-                EmailService email) =>
-            await AuthEndpointsService.LoginAsync(req, db, hasher, tfp, tokens, crypto, keys, settings, email));
-
         app.MapPost("/api/auth/refresh", async (RefreshRequest req, TokenService tokens, AppDbContext db) =>
         {
             if (string.IsNullOrWhiteSpace(req.RefreshToken))
@@ -211,9 +185,9 @@ internal class Program
             // the only restart is logout + login, which they'd have stopped doing.
             var current = await db.Users.FindAsync(tok.UserId);
             if (current is null ||
-                (tok.Role == Roles.Admin && current.Role != Roles.Admin))
+                (tok.Role == Roles.Admin && !current.IsAdmin))
                 return Results.Unauthorized();
-            return Results.Ok(new LoginResponse(tokens.Create(tok.UserId, tok.FullName, current.Role), tok.Key, tok.Username,
+            return Results.Ok(new LoginResponse(tokens.Create(tok.UserId, tok.FullName, current.IsAdmin ? Roles.Admin : Roles.User), tok.Key, tok.Username,
                 tok.CanViewEmail, tok.UserId, tok.LicenseCheckedAt));
         });
 
@@ -280,7 +254,7 @@ internal class Program
             await AuthEndpointsService.PostEmail2Fa(req, principal, db, email, tfp));
 
         //--Vault Item requests--
-        app.MapGet("/api/vault-items", async (ClaimsPrincipal principal, AppDbContext db) =>
+        app.MapGet("/api/vault/items", async (ClaimsPrincipal principal, AppDbContext db) =>
         {
             var access = AccessContext.From(principal);
             var items = await db.VaultItems
@@ -293,32 +267,32 @@ internal class Program
             return Results.Ok(result);
         });
 
-        app.MapPost("/api/vault-items", async (SaveVaultItemRequest req, ClaimsPrincipal principal,
+        app.MapPost("/api/vault/items", async (SaveVaultItemRequest req, ClaimsPrincipal principal,
             AppDbContext db) =>
             await VaultItemEndpointsService.CreateVaultItemAsync(req, principal, db));
 
         //--Single Vault Item requests--
-        app.MapPut("/api/vault-items/{id:guid}", async (Guid id, SaveVaultItemRequest req, ClaimsPrincipal principal,
+        app.MapPut("/api/vault/items/{id:guid}", async (Guid id, SaveVaultItemRequest req, ClaimsPrincipal principal,
             AppDbContext db) =>
             await VaultItemEndpointsService.SingleVaultAsync(id, req, principal, db));
 
         //--Move item to another folder in the same vault--
-        app.MapPut("/api/vault-items/{id:guid}/move", async (
+        app.MapPut("/api/vault/items/{id:guid}/move", async (
             Guid id, MoveVaultItemRequest req, ClaimsPrincipal principal, AppDbContext db) =>
             await VaultItemEndpointsService.MoveVaultItemAsync(id, req, principal, db));
 
         //--Restore vault item from trash--
-        app.MapPost("/api/vault-items/{id:guid}/restore", async (Guid id, ClaimsPrincipal principal,
+        app.MapPost("/api/vault/items/{id:guid}/restore", async (Guid id, ClaimsPrincipal principal,
                 AppDbContext db) =>
             await VaultItemEndpointsService.RestoreAsync(id, principal, db));
 
         //--Batch trash vault items--
-        app.MapPost("/api/vault-items/trash", async (TrashRequest req, ClaimsPrincipal principal,
+        app.MapPost("/api/vault/items/trash", async (TrashRequest req, ClaimsPrincipal principal,
             AppDbContext db) =>
             await VaultItemEndpointsService.TrashAsync(req, principal, db));
 
         //--Empty vault trash--
-        app.MapDelete("/api/vault-items/trash", async (ClaimsPrincipal principal,
+        app.MapDelete("/api/vault/items/trash", async (ClaimsPrincipal principal,
             AppDbContext db, SettingsService settings) =>
         {
             var access = AccessContext.From(principal);
@@ -327,30 +301,14 @@ internal class Program
         });
 
         //--Batch restore vault items--
-        app.MapPost("/api/vault-items/restore", async (IdsRequest req, ClaimsPrincipal principal,
+        app.MapPost("/api/vault/items/restore", async (IdsRequest req, ClaimsPrincipal principal,
             AppDbContext db) =>
             await VaultItemEndpointsService.RestoreAsync(req, principal, db));
 
         //--Batch permanently delete vault items--
-        app.MapPost("/api/vault-items/delete", async (IdsRequest req, ClaimsPrincipal principal,
+        app.MapPost("/api/vault/items/delete", async (IdsRequest req, ClaimsPrincipal principal,
                 AppDbContext db) =>
             await VaultItemEndpointsService.DeleteAsync(req, principal, db));
-
-        //--Department requests--
-        app.MapGet("/api/departments", async (ClaimsPrincipal principal, AppDbContext db) =>
-        {
-            var access = AccessContext.From(principal);
-
-            if (access.IsAdmin)
-            {
-                var allOfThem = await db.Departments.Select(d => d.Id).ToListAsync();
-                return Results.Ok(allOfThem);
-            }
-
-            var ids = await db.DepartmentMembers.Where(m => m.UserId == access.UserId)
-                .Select(m => m.DepartmentId).ToListAsync();
-            return Results.Ok(ids);
-        });
 
         app.MapPost("/api/sends", async (CreateSecureSendRequest req, ClaimsPrincipal principal, AppDbContext db,
                 SettingsService settings) =>
@@ -372,10 +330,6 @@ internal class Program
         app.MapGet("/api/departments/managed", async (ClaimsPrincipal principal, AppDbContext db) =>
             await SendEndpointsService.GetManagedDepartmentsAsync(principal, db));
 
-        app.MapGet("/api/departments/{id:guid}/items", async (Guid id, ClaimsPrincipal principal,
-            AppDbContext db) =>
-            await VaultItemEndpointsService.GetDepartmentItemsAsync(id, principal, db));
-
         app.MapPost("/api/departments/{id:guid}/items", async (Guid id, SaveVaultItemRequest req,
                 ClaimsPrincipal principal,
                 AppDbContext db) =>
@@ -392,10 +346,10 @@ internal class Program
                 await VaultItemEndpointsService.MoveDepartmentItemAsync(deptId, itemId, req, principal,
                     db));
 
-        app.MapPost("/api/departments/{deptId:guid}/items/{itemId:guid}",
-            async (Guid deptId, Guid itemId, TrashRequest req, ClaimsPrincipal principal,
+        app.MapPost("/api/departments/{deptId:guid}/items/trash",
+            async (Guid deptId, TrashRequest req, ClaimsPrincipal principal,
                     AppDbContext db) =>
-                await VaultItemEndpointsService.DeleteDepartmentItemAsync(deptId, itemId, req, principal,
+                await VaultItemEndpointsService.DeleteDepartmentItemAsync(deptId, req, principal,
                     db));
 
         //--User settings--
@@ -413,10 +367,6 @@ internal class Program
         app.MapDelete("/api/departments/{id:guid}",
             async (Guid id, AppDbContext db) =>
                 await DepartmentEndpointsService.DeleteDepartmentAsync(id, db));
-
-        app.MapGet("/api/departments/{id:guid}/members",
-            async (Guid id, AppDbContext db) =>
-                await DepartmentEndpointsService.GetUserMembersAsync(id, db));
 
         app.MapPost("/api/departments/{id:guid}/members",
             async (Guid id, AddMemberRequest req, AppDbContext db, EmailService email) =>
@@ -515,11 +465,6 @@ internal class Program
             return Results.NoContent();
         });
 
-        //--Admin users--
-        app.MapGet("/api/admin/users",
-            async (AppDbContext db) =>
-                await AdminEndpointsService.AdminGetUserAsync(db));
-
         //--Admin clear user lockout--
         app.MapPost("/api/admin/users/{id:guid}/clear-lockout", async (Guid id, AppDbContext db) =>
         {
@@ -530,9 +475,6 @@ internal class Program
             await db.SaveChangesAsync();
             return Results.NoContent();
         });
-
-        app.MapPost("/api/admin/users/{id:guid}/flag", async (Guid id, SetUserFlagRequest req, AppDbContext db) =>
-            await AdminEndpointsService.SetUserAsync(id, req, db));
 
         app.MapPost("/api/admin/users/{id:guid}/role", async (Guid id, ClaimsPrincipal principal, AppDbContext db,
             SettingsService settings) =>
@@ -664,7 +606,7 @@ internal class Program
 
                                 var globalAdmin = db.Users
                                     .AsEnumerable()
-                                    .SingleOrDefault(u => u.Role == Roles.Admin);
+                                    .FirstOrDefault(u => u.IsAdmin);
 
                                 greylisted.Status = GreylistStatus.Escalated;
 
@@ -855,10 +797,6 @@ internal class Program
                 await PostsEndpointsService.DeletePostsAsync(id, principal, db));
 
         //-Branding-
-        app.MapGet("/api/branding",
-            async (SettingsService settings) =>
-                await SetupEndpointsService.GetBrandingAsync(settings));
-
         app.MapPut("/api/admin/branding",
             async (SaveBrandingRequest req, SettingsService settings) =>
                 await SetupEndpointsService.SetBrandingAsync(req, settings));
@@ -903,7 +841,5 @@ internal class Program
 
             return Results.NotFound();
         });
-
-        app.Run();
     }
 }

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace PasswortSafe.Server.Data;
 
 /// <summary>Datenbank des Servers (SQLite, per Einstellung SQL Server).</summary>
-public class AppDbContext : DbContext
+public partial class AppDbContext : DbContext
 {
     public AppDbContext(DbContextOptions<AppDbContext> options) : base(options) { }
 
