@@ -606,7 +606,7 @@ internal partial class Program
 
                                 var globalAdmin = db.Users
                                     .AsEnumerable()
-                                    .FirstOrDefault(u => u.IsAdmin);
+                                    .SingleOrDefault(u => u.IsAdmin);
 
                                 greylisted.Status = GreylistStatus.Escalated;
 
