@@ -15,6 +15,7 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.Mvc;
 
 
+using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Services;
 using PasswortSafe.Shared;
@@ -27,24 +28,19 @@ internal partial class Program
     /// </summary>
     private async static Task<IResult> GetAdminTrash(Guid id, System.Security.Claims.ClaimsPrincipal principal, AppDbContext db, SettingsService settings)
     {
-        var uid = Of(principal);
+        var uid = principal.UserId();
         // Membership is checked before any item is read, so non-members get 403 and learn nothing
         // about the trash contents.
         if (!await db.DepartmentMemberships.AnyAsync(x => x.DepartmentId == id && x.UserId == uid))
             return Results.Forbid();
 
-        var days = await Program.DemoDaysOrDefault(settings);
+        var days = await TrashPurger.GetRetentionDaysAsync(settings);
         var items = await db.DepartmentItems.Where(i => i.DepartmentId == id && i.DeletedAt != null).ToListAsync();
         var byIds = items.Where(i => i.DeletedByUserId.HasValue).Select(i => i.DeletedByUserId!.Value).Distinct().ToList();
         // One query resolves every deleter; the name falls back to email when blank, and a deleted
         // user yields a null name.
-        var names = await db.Users.Where(u => byIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => string.IsNullOrWhiteSpace(u.Name) ? u.Email : u.Name);
-        var list = items.OrderByDescending(i => i.DeletedAt)
-            .Select(i => new PasswortSafe.Shared.TrashItemDto(
-                i.Id, i.Title, i.Username, i.UrlHost, i.DeletedAt, i.DeletedByUserId,
-                i.DeletedByUserId.HasValue && names.TryGetValue(i.DeletedByUserId.Value, out var n) ? n : null,
-                i.DeletedAt.HasValue ? i.DeletedAt.Value.AddDays(days) : null
-            )).ToList();
+        var names = await db.Users.Where(u => byIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => string.IsNullOrWhiteSpace(u.Name) ? u.Email : u.Name!);
+        var list = items.OrderByDescending(i => i.DeletedAt).Select(i => ToTrashItemDto(i, days, names)).ToList();
         return Results.Ok(list);
     }
 }

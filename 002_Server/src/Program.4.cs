@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Security;
 using PasswortSafe.Shared;
@@ -14,7 +15,7 @@ internal partial class Program
     {
         if (req.Ids == null || req.Ids.Length == 0)
             return Results.BadRequest(new ApiError("Keine Einträge angegeben."));
-        var uid = UidOf(principal);
+        var uid = principal.UserId();
         var mem = await db.DepartmentMemberships.FirstOrDefaultAsync(x => x.DepartmentId == id && x.UserId == uid);
         if (mem == null) return Results.Forbid();
         // Members without write access get 403 with a message, non-members a bare Forbid.
@@ -47,7 +48,7 @@ internal partial class Program
     {
         if (req.Ids == null || req.Ids.Length == 0)
             return Results.BadRequest(new ApiError("Keine Einträge angegeben."));
-        var uid = UidOf(principal);
+        var uid = principal.UserId();
         var mem = await db.DepartmentMemberships.FirstOrDefaultAsync(x => x.DepartmentId == id && x.UserId == uid);
         if (mem == null) return Results.Forbid();
         if (!mem.CanWrite) return Results.Json(new ApiError("Nur-Lese-Zugriff: Änderungen sind nicht erlaubt."), statusCode: 403);
@@ -62,7 +63,7 @@ internal partial class Program
 
     private static async Task<IResult> EmptyTrashAsync(Guid id, ClaimsPrincipal principal, AppDbContext db)
     {
-        var uid = UidOf(principal);
+        var uid = principal.UserId();
         var mem = await db.DepartmentMemberships.FirstOrDefaultAsync(x => x.DepartmentId == id && x.UserId == uid);
         if (mem == null) return Results.Forbid();
         if (!mem.CanWrite) return Results.Json(new ApiError("Nur-Lese-Zugriff: Änderungen sind nicht erlaubt."), statusCode: 403);

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Security;
 using PasswortSafe.Shared;
@@ -13,7 +14,7 @@ partial class Program
     /// </summary>
     static async Task<IResult> ListAttachments(ClaimsPrincipal principal, Guid? vaultItemId, Guid? departmentItemId, AppDbContext db)
     {
-        var uid = UserId(principal);
+        var uid = principal.UserId();
         if (vaultItemId is { } vid)
         {
             // Missing and foreign entries both get Forbid, so callers cannot tell whether a vault

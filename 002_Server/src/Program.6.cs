@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using PasswortSafe.Server;
+using PasswortSafe.Server.Config;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Endpoints;
 using PasswortSafe.Server.Security;
@@ -74,10 +75,6 @@ builder.Services.AddHostedService<OrphanSweeper>();
 builder.Services.AddHostedService<TrashCleanup>();
 builder.Services.AddHostedService<SecureSendCleanup>();
 builder.Services.AddHostedService<UpdateCheckService>();
-builder.Services.AddHttpClient();
-builder.Services.AddScoped<ServerPasswordHasher>();
-builder.Services.AddScoped<TokenService>();
-builder.Services.AddScoped<TwoFactorProtector>();
 // Verzeichnis: LDAP, sobald eine Domäne (AD:Server) eingetragen ist, sonst der Testmodus
 if (string.IsNullOrWhiteSpace(builder.Configuration["AD:Server"])) builder.Services.AddScoped<IDirectoryService, FakeDirectoryService>();
 else builder.Services.AddScoped<IDirectoryService, LdapDirectoryService>();
@@ -94,7 +91,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
     };
 });
 builder.Services.AddAuthorization();
-builder.Services.AddAuthorization(o => o.AddPolicy(Roles.AdminPolicy, p => p.RequireRole(Roles.Admin)));
+builder.Services.AddAuthorization(o => o.AddPolicy(AppPolicy.RequireUnlocked, p => p.RequireAuthenticatedUser()));
 
 builder.Services.AddCors(o => o.AddPolicy("web", p => p.WithOrigins("http://localhost:5173", "https://localhost:7048", "http://localhost:5055")
     .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
@@ -125,7 +122,8 @@ var clientUpdateDir = PathHelper.DataFile("updates");
 // kurze Einmal-/Sitzungs-Tokens: begrenzt die Wirkung eines gestohlenen Tokens
 var tokenLifetime = int.TryParse(builder.Configuration["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20;
 
-// Ratenbegrenzung: eine Konfiguration für alle Richtlinien
+// Dienste aus Program.cs; Ratenbegrenzung: eine Konfiguration für alle Richtlinien
+AddAccountServices(builder);
 builder.Services.AddRateLimiter(o => o.RejectionStatusCode = StatusCodes.Status429TooManyRequests);
 builder.Services.AddRateLimiter(o => o
     .AddPolicy("login", _ => RateLimitPartition.GetFixedWindowLimiter("login", _ => new FixedWindowRateLimiterOptions { PermitLimit = 10, Window = TimeSpan.FromMinutes(1) })));
@@ -465,5 +463,7 @@ admin.MapPost("/update/check", handlers.CheckForUpdateAsync);
 admin.MapGet("/system-info", handlers.GetSystemInfo);
 admin.MapPost("/backup/run", handlers.RunBackupAsync);
 app.MapPasswortSafeAdmin();
+MapAccountRoutes(app);
+MapDepartmentShareRoutes(app);
 
 await app.RunAsync();

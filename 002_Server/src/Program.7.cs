@@ -194,7 +194,7 @@ internal partial class Program
             return Results.Ok(new LoginResponse(token, "Bearer", lifeSeconds, user.KdfIterations, user.ProtectedSymmetricKey,
                 user.ProtectedPrivateKey, user.PublicKey, user.IsAdmin,
                 string.IsNullOrEmpty(recoveryPublicKey) ? null : recoveryPublicKey,
-                !string.IsNullOrEmpty(user.RecoveryKey), user.Name, tokens.CreateDeviceToken(user.Id, Program.DeviceTokenStamp(user.MasterPasswordHashStored))));
+                !string.IsNullOrEmpty(user.RecoveryKey), user.Name, tokens.CreateDeviceToken(user.Id, Program.DeviceTokenStamp(user.MasterPasswordHashStored))) { RefreshToken = await tokens.IssueRefreshAsync(user.Id, user.IsAdmin) });
         }
 
         // Anmeldung über Active Directory

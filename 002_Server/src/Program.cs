@@ -57,12 +57,13 @@ internal partial class Program
         builder.Services.AddScoped<ServerPasswordHasher>();
         builder.Services.AddScoped<TokenService>();
         builder.Services.AddScoped<PasskeyService>();
-        builder.Services.AddScoped<SettingsService>();
         builder.Services.AddScoped<TwoFactorProtector>();
         builder.Services.AddScoped<AuthCryptoService>();
         builder.Services.AddSingleton<AdSyncStateService>();
         builder.Services.AddScoped<AdVerificationService>();
         builder.Services.AddScoped<AdOuComparerService>();
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddScoped<AdMatchSettingsService>();
     }
 
     /// <summary>Middleware und Routen der Konto-, Tresor-, Abteilungs-, Versand- und Verwaltungs-Jobs.</summary>
@@ -233,8 +234,9 @@ internal partial class Program
         app.MapPost("/api/auth/login-2fa/recovery/start", async (
             ClaimsPrincipal principal,
             AppDbContext db,
-            TwoFactorProtector tfp) =>
-            await AuthEndpointsService.StartRecoveryLogin2Fa(principal, db, tfp));
+            TwoFactorProtector tfp,
+            EmailService email) =>
+            await AuthEndpointsService.StartRecoveryLogin2Fa(principal, db, tfp, email));
 
         // Complete login 2FA with code OR recovery key
         app.MapPost("/api/auth/login-2fa", async (
@@ -257,8 +259,9 @@ internal partial class Program
         app.MapGet("/api/vault/items", async (ClaimsPrincipal principal, AppDbContext db) =>
         {
             var access = AccessContext.From(principal);
+            if (!access.IsAuthenticated) return Results.Unauthorized();
             var items = await db.VaultItems
-                .Where(i => i.UserId == access.UserId)
+                .Where(i => i.UserId == access.UserId && i.DeletedAt == null)
                 .ToListAsync();
             var result = items
                 .OrderByDescending(i => i.UpdatedAt)
@@ -296,6 +299,7 @@ internal partial class Program
             AppDbContext db, SettingsService settings) =>
         {
             var access = AccessContext.From(principal);
+            if (!access.IsAuthenticated) return Results.Unauthorized();
             await VaultItemEndpointsService.EmptyTrashAsync(db, access, settings);
             return Results.NoContent();
         });
@@ -357,56 +361,56 @@ internal partial class Program
             SettingsService settings) =>
             await UserSettingsEndpoint.GetSettingsAsync(principal, db, settings));
 
-        app.MapPost("/api/departments", async (CreateDepartmentRequest req, AppDbContext db) =>
-            await DepartmentEndpointsService.CreateDepartmentAsync(req, db));
+        app.MapPost("/api/departments", async (CreateDepartmentRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+            await DepartmentEndpointsService.CreateDepartmentAsync(req, principal, db));
 
         app.MapPost("/api/departments/{id:guid}/rename",
-            async (Guid id, RenameDepartmentRequest req, AppDbContext db) =>
-                await DepartmentEndpointsService.RenameDepartmentAsync(id, req, db));
+            async (Guid id, RenameDepartmentRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.RenameDepartmentAsync(id, req, principal, db));
 
         app.MapDelete("/api/departments/{id:guid}",
-            async (Guid id, AppDbContext db) =>
-                await DepartmentEndpointsService.DeleteDepartmentAsync(id, db));
+            async (Guid id, ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.DeleteDepartmentAsync(id, principal, db));
 
         app.MapPost("/api/departments/{id:guid}/members",
-            async (Guid id, AddMemberRequest req, AppDbContext db, EmailService email) =>
-                await DepartmentEndpointsService.AddMemberDepartmentAsync(id, req, db, email));
+            async (Guid id, AddMemberRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email) =>
+                await DepartmentEndpointsService.AddMemberDepartmentAsync(id, req, principal, db, email));
 
         app.MapPost("/api/departments/{deptId:guid}/revoke/{memberUserId:guid}",
-            async (Guid deptId, Guid memberUserId, AppDbContext db, EmailService email) =>
-                await DepartmentEndpointsService.RevokeDepartmentMemberAsync(deptId, memberUserId, db, email));
+            async (Guid deptId, Guid memberUserId, ClaimsPrincipal principal, AppDbContext db, EmailService email) =>
+                await DepartmentEndpointsService.RevokeDepartmentMemberAsync(deptId, memberUserId, principal, db, email));
 
         app.MapGet("/api/invitations/{token}",
             async (string token, AppDbContext db) =>
                 await DepartmentEndpointsService.GetInvitationsAsync(token, db));
 
         app.MapGet("/api/invitations",
-            async (AppDbContext db) =>
-                await DepartmentEndpointsService.GetAllInvitationsAsync(db));
+            async (ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.GetAllInvitationsAsync(principal, db));
 
         app.MapPost("/api/invitations",
-            async (CreateInvitationRequest req, AppDbContext db) =>
-                await DepartmentEndpointsService.CreateInvitationAsync(req, db));
+            async (CreateInvitationRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.CreateInvitationAsync(req, principal, db));
 
         app.MapDelete("/api/invitations/{token}",
             async (string token, AppDbContext db) =>
                 await DepartmentEndpointsService.DeleteInvitationsAsync(token, db));
 
         app.MapGet("/api/invitations/pending",
-            async (AppDbContext db) =>
-                await DepartmentEndpointsService.GetPendingInvitationsAsync(db));
+            async (ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.GetPendingInvitationsAsync(principal, db));
 
         app.MapPost("/api/departments/{deptId:guid}/members/{memberUserId:guid}/finalize-key",
-            async (Guid deptId, Guid memberUserId, FinalizeMemberKeyRequest req, AppDbContext db) =>
-                await DepartmentEndpointsService.FinalizeMemberKeyAsync(deptId, memberUserId, req, db));
+            async (Guid deptId, Guid memberUserId, FinalizeMemberKeyRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.FinalizeMemberKeyAsync(deptId, memberUserId, req, principal, db));
 
         app.MapPost("/api/departments/{deptId:guid}/members/{memberUserId:guid}/role",
-            async (Guid deptId, Guid memberUserId, SetMemberRoleRequest req, AppDbContext db) =>
-                await DepartmentEndpointsService.SetMemberRoleAsync(deptId, memberUserId, req, db));
+            async (Guid deptId, Guid memberUserId, SetMemberRoleRequest req, ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.SetMemberRoleAsync(deptId, memberUserId, req, principal, db));
 
         app.MapPost("/api/departments/{id:guid}/request-key-rotation",
-            async (Guid id, AppDbContext db) =>
-                await DepartmentEndpointsService.RequestKeyRotationAsync(id, db));
+            async (Guid id, ClaimsPrincipal principal, AppDbContext db) =>
+                await DepartmentEndpointsService.RequestKeyRotationAsync(id, principal, db));
 
         app.MapPut("/api/user-settings", async (UserSettings req, ClaimsPrincipal principal, AppDbContext db,
             SettingsService settings) =>
@@ -773,8 +777,8 @@ internal partial class Program
         });
 
         // Manage Department
-        app.MapGet("/api/admin/departments", async (AppDbContext db) =>
-            await DepartmentEndpointsService.GetDepartmentAsync(db));
+        app.MapGet("/api/admin/departments", async (ClaimsPrincipal principal, AppDbContext db) =>
+            await DepartmentEndpointsService.GetDepartmentAsync(principal, db));
 
         //--Posts--
         app.MapGet("/api/posts", async (ClaimsPrincipal principal, AppDbContext db) =>
@@ -828,7 +832,7 @@ internal partial class Program
         {
             if (ctx.Request.Path.StartsWithSegments("/api"))
                 return Results.NotFound();
-            var file = Path.Combine(env.WebRootPath, HttpConstants.Index);
+            var file = Path.Combine(env.WebRootPath ?? Path.Combine(env.ContentRootPath, "wwwroot"), HttpConstants.Index);
             if (File.Exists(file))
             {
                 ctx.Response.Headers[HeaderNames.CacheControl] = "no-cache, no-store, must-revalidate";

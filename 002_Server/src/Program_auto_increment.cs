@@ -1,4 +1,5 @@
 using PasswortSafe.Shared;
+using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Security;
 using Microsoft.AspNetCore.Http;
@@ -11,34 +12,9 @@ using System.Threading.Tasks;
 
 internal partial class Program
 {
-    private static async Task<IResult> PurgeDeletedDepartmentItems(Guid id, ClaimsPrincipal principal, AppDbContext db)
-    {
-        var uid = GetUserId(principal);
-        var membership = await db.DepartmentMemberships.FirstOrDefaultAsync(x => x.DepartmentId == id && x.UserId == uid);
-        if (membership == null)
-        {
-            return Results.Forbid();
-        }
-
-        // Members without write access get a 403 with a message; non-members get a plain Forbid.
-        if (membership.CanWrite == false)
-        {
-            return Results.Json(new ApiError("Nur-Lese-Zugriff: Änderungen sind nicht erlaubt."), statusCode: 403);
-        }
-
-        // Only soft-deleted items are removed; live items of the department stay untouched.
-        var items = await db.DepartmentItems.Where(i => i.DepartmentId == id && i.DeletedAt != null).ToListAsync();
-        db.DepartmentItems.RemoveRange(items);
-        await db.SaveChangesAsync();
-        return Results.Ok(new
-        {
-            removed = items.Count
-        });
-    }
-
     private static async Task<IResult> UploadAttachment(ClaimsPrincipal principal, Guid? vaultItemId, Guid? departmentItemId, AppDbContext db, HttpRequest request, string name, string type, long size)
     {
-        var uid = GetUserId(principal);
+        var uid = principal.UserId();
         // Exactly one target entry is allowed; both set is rejected here, and neither set falls
         // through to the final else.
         if (vaultItemId.HasValue && departmentItemId.HasValue)

@@ -39,9 +39,30 @@ public record LoginResponse(string? Token, string TokenType, int ExpiresInSecond
         UserId = userId; Email = email; DataProtectionKey = dataProtectionKey;
     }
 
+    /// <summary>Form der Erneuerung per Refresh-Token (/api/auth/refresh): Laufzeit, Rolle und Name stehen im neuen Token.</summary>
+    public LoginResponse(string token, string? protectedSymmetricKey, string? username, bool canViewEmail, Guid userId,
+        DateTimeOffset? licenseCheckedAt)
+        : this(token, "Bearer", SecondsLeft(token), 0, protectedSymmetricKey, null, null,
+            TokenClaim(token, System.Security.Claims.ClaimTypes.Role) == PasswortSafe.Server.Security.Roles.Admin, null, false,
+            TokenClaim(token, System.Security.Claims.ClaimTypes.Name))
+    {
+        UserId = userId; Username = username; CanViewEmail = canViewEmail; LicenseCheckedAt = licenseCheckedAt;
+    }
+
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public Guid? UserId { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? Email { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? DataProtectionKey { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? Username { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public bool? CanViewEmail { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public DateTimeOffset? LicenseCheckedAt { get; init; }
+    /// <summary>Refresh-Token für /api/auth/refresh (von der Anmeldung ausgestellt).</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? RefreshToken { get; init; }
+
+    private static int SecondsLeft(string token) =>
+        (int)Math.Max(0, (new Microsoft.IdentityModel.JsonWebTokens.JsonWebToken(token).ValidTo - DateTime.UtcNow).TotalSeconds);
+
+    private static string? TokenClaim(string token, string type) =>
+        new Microsoft.IdentityModel.JsonWebTokens.JsonWebToken(token).Claims.FirstOrDefault(c => c.Type == type)?.Value;
 }
 
 // ---- Zwei-Faktor ----
@@ -85,8 +106,18 @@ public record TrashItemDto(Guid Id, VaultItemType Type, string Name, string? Fol
 public record AdConfigDto(bool Enabled, string? Host, int Port, bool UseSsl, string? BaseDn, string AuthMode,
     string? BindUser, bool HasBindPassword, string[] SelectedOuDns, string AuthUsers);
 public record SaveAdConfigRequest(bool Enabled, string? Host, int Port, bool UseSsl, string? BaseDn, string? AuthMode,
-    string? BindUser, string? NewPassword, string[]? SelectedOuDns, string? AuthUsers);
+    string? BindUser, string? NewPassword, string[]? SelectedOuDns, string? AuthUsers)
+{
+    /// <summary>Beim Abgleich (/api/admin/ad-sync/run): nur Vorschau der gewählten OUs, nichts anwenden.</summary>
+    public bool Preview { get; init; }
+}
 public record AdTestResultDto(bool Ok, string? Error, int UserCount, string? BaseDn = null);
 public record AdOuDto(string Dn, string Name, string? ParentDn, int Depth);
 public record AdUserPreviewDto(string Email, string? Name, string SamAccountName, bool Enabled, string Action, bool IsNew);
 public record AdSyncResultDto(int Invited, int Updated, int Disabled, int Skipped, string? Error, List<AdUserPreviewDto> Details);
+
+// ---- Abteilungs-Freigaben / Anhänge ----
+public record MyDepartmentDto(Guid DepartmentId, string Name, string EncryptedDepartmentKey, bool CanWrite);
+public record DepartmentKeyEntry(Guid UserId, string EncryptedDepartmentKey);
+public record DepartmentKeyUpdateRequest(List<DepartmentKeyEntry> Entries);
+public record AttachmentDto(Guid Id, string EncryptedName, string ContentType, long Size, DateTimeOffset CreatedAt);

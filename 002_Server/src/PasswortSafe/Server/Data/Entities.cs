@@ -5,6 +5,7 @@ using PasswortSafe.Server.Services;
 
 namespace PasswortSafe.Server.Data;
 
+[Microsoft.EntityFrameworkCore.Index(nameof(Username), IsUnique = true)]
 public class User
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -42,6 +43,18 @@ public class User
     public string? AdEscrowedPrivateKey { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? LastLoginAt { get; set; }
+    /// <summary>Anmeldename für den Schlüsselabruf per Einmal-Code (/api/auth/get-key-from-otp).</summary>
+    public string? Username { get; set; }
+    /// <summary>Hash des Einmal-Codes (ServerPasswordHasher) für den Schlüsselabruf.</summary>
+    public string OtpHash { get; set; } = "";
+    /// <summary>Schlüssel, den der Einmal-Code freigibt (ausgeliefert per ServerKeyService geschützt).</summary>
+    public byte[] KeyBytes { get; set; } = [];
+    public int FailedLoginCount { get; set; }
+    public DateTimeOffset? LockedUntil { get; set; }
+    /// <summary>E-Mail-Code der Zwei-Faktor-Anmeldung, geschützt per TwoFactorProtector, mit Ablauf und Fehlversuchen.</summary>
+    public string? TwoFactorMailCode { get; set; }
+    public DateTimeOffset? TwoFactorMailCodeExpiresAt { get; set; }
+    public int TwoFactorMailCodeAttempts { get; set; }
 
     /// <summary>Geschützter Tresor-Schlüssel (älterer Name).</summary>
     [NotMapped] public string ProtectedData => ProtectedSymmetricKey;
@@ -65,6 +78,8 @@ public class Invitation
     public bool AdManaged { get; set; }
     public string DepartmentIdsCsv { get; set; } = "";
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
+    /// <summary>Geheimer Schlüssel der Einladung (/api/invitations/{token}).</summary>
+    public string Token { get; set; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 }
 
 public class VaultItem
@@ -87,9 +102,14 @@ public class Department
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
     public int KeyVersion { get; set; }
+    /// <summary>Ein neuer Abteilungsschlüssel ist angefordert (z. B. nach dem Entzug einer Mitgliedschaft).</summary>
+    public bool KeyRotationRequested { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
     public List<DepartmentMembership> Memberships { get; set; } = new();
     public List<DepartmentItem> Items { get; set; } = new();
+
+    /// <summary>Verwalter der Abteilung: Mitglied mit Schreibrecht (Mitgliedschaften geladen).</summary>
+    public bool IsAdmin(Guid userId) => Memberships.Any(m => m.UserId == userId && m.CanWrite);
 }
 
 public class DepartmentMembership

@@ -112,6 +112,17 @@ public class LicenseService : IHostedService
         return (true, null, info.Licensee);
     }
 
+    /// <summary>
+    /// Aktivierung über /api/activate-license: dasselbe wie <see cref="ActivateAsync"/>. Liefert bei Erfolg den
+    /// Lizenznehmer ("" ohne Angabe im Schlüssel), sonst null. Aktivierungscode und Setup-Token haben im
+    /// Schlüsselformat keine Entsprechung: der signierte Schlüssel allein entscheidet.
+    /// </summary>
+    public async Task<string?> TryActivate(string licenseKey, string? activationCode, string? setupToken, SettingsService settings)
+    {
+        var (ok, _, licensee) = await ActivateAsync(licenseKey, settings);
+        return ok ? licensee ?? "" : null;
+    }
+
     public PasswortSafe.Shared.LicenseStatusDto Status()
     {
         if (Edition.IsPrivate) return new("free", false, -1, false, null, 0, null);   // Private: kostenlos, unbegrenzt

@@ -1,27 +1,41 @@
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
+using PasswortSafe.Server.Data;
 
 namespace PasswortSafe.Server.Security;
 
 /// <summary>
 /// Stellt die JWTs aus, die der Host prüft (Schlüssel Server:JwtKey, Aussteller Server:Issuer),
-/// sowie die langlebigen Geräte-Token für die Offline-Anmeldung des Clients.
+/// sowie die langlebigen Geräte-Token für die Offline-Anmeldung des Clients und die
+/// Refresh-Token der Sitzungs-Erneuerung (/api/auth/refresh).
 /// </summary>
 public class TokenService
 {
     private const int DeviceTokenDays = 30;
+    private const int RefreshTokenDays = 30;
     private readonly JsonWebTokenHandler _handler = new();
     private readonly SymmetricSecurityKey _key;
     private readonly string _issuer;
+    private readonly int _lifeSeconds;
+    private readonly AppDbContext? _db;
 
     public TokenService(IConfiguration cfg)
     {
         _issuer = cfg["Server:Issuer"] ?? "passwortsafe";
         _key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(cfg["Server:JwtKey"]
             ?? throw new InvalidOperationException("Server:JwtKey fehlt.")));
+        // Wie AuthService: Server:TokenLifetimeMinutes, mindestens 5, Standard 20 Minuten.
+        _lifeSeconds = (int.TryParse(cfg["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20) * 60;
     }
+
+    /// <summary>Mit Datenbank: nötig für die Refresh-Token.</summary>
+    public TokenService(IConfiguration cfg, AppDbContext db) : this(cfg) => _db = db;
+
+    private AppDbContext Db => _db ?? throw new InvalidOperationException("TokenService ohne Datenbank erzeugt.");
 
     private string DeviceAudience => _issuer + ".device";
 
@@ -29,6 +43,56 @@ public class TokenService
         new Claim(ClaimTypes.NameIdentifier, userId.ToString()),
         new Claim(ClaimTypes.Email, email),
         new Claim(ClaimTypes.Role, isAdmin ? Roles.Admin : Roles.User));
+
+    /// <summary>Anmeldetoken mit Name und Rolle (Laufzeit Server:TokenLifetimeMinutes).</summary>
+    public string Create(Guid userId, string? fullName, string role)
+    {
+        var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, userId.ToString()), new(ClaimTypes.Role, role) };
+        if (!string.IsNullOrWhiteSpace(fullName)) claims.Add(new Claim(ClaimTypes.Name, fullName));
+        return Sign(_issuer, _lifeSeconds, [.. claims]);
+    }
+
+    /// <summary>Neues Refresh-Token (30 Tage); abgelegt wird nur sein Hash.</summary>
+    public async Task<string> IssueRefreshAsync(Guid userId, bool isAdmin)
+    {
+        var token = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
+        Db.RefreshTokens.Add(new RefreshToken
+        {
+            UserId = userId, TokenHash = HashRefresh(token), Role = isAdmin ? Roles.Admin : Roles.User,
+            ExpiresAt = DateTimeOffset.UtcNow.AddDays(RefreshTokenDays)
+        });
+        await Db.SaveChangesAsync();
+        return token;
+    }
+
+    /// <summary>Löst ein Refresh-Token ein: die Angaben der neuen Sitzung oder eine Fehlermeldung.</summary>
+    public async Task<(RefreshGrant? Grant, string? Error)> RedeemRefreshAsync(string token)
+    {
+        var hash = HashRefresh(token);
+        var row = await Db.RefreshTokens.AsNoTracking().FirstOrDefaultAsync(r => r.TokenHash == hash);
+        if (row is null || row.RevokedAt is not null || row.ExpiresAt <= DateTimeOffset.UtcNow)
+            return (null, "Die Sitzung ist abgelaufen. Bitte erneut anmelden.");
+        var user = await Db.Users.FindAsync(row.UserId);
+        if (user is null || !user.Enabled || !user.IsApproved)
+            return (null, "Dieses Konto ist nicht (mehr) freigegeben.");
+        var licenseSeen = (await Db.Settings.FindAsync("License:LastSeenUtc"))?.Value;
+        return (new RefreshGrant(user.Id, row.Role, user.Name, user.ProtectedSymmetricKey, user.Username ?? user.Email,
+            user.IsAdmin || user.IsAuditor,
+            DateTimeOffset.TryParse(licenseSeen, null, System.Globalization.DateTimeStyles.RoundtripKind, out var seen) ? seen : null), null);
+    }
+
+    /// <summary>Widerruft ein Refresh-Token (Abmeldung); unbekannte Token werden ignoriert.</summary>
+    public async Task RevokeRefreshAsync(string? token)
+    {
+        if (string.IsNullOrWhiteSpace(token)) return;
+        var hash = HashRefresh(token);
+        var row = await Db.RefreshTokens.FirstOrDefaultAsync(r => r.TokenHash == hash);
+        if (row is null || row.RevokedAt is not null) return;
+        row.RevokedAt = DateTimeOffset.UtcNow;
+        await Db.SaveChangesAsync();
+    }
+
+    private static string HashRefresh(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
 
     /// <summary>Geräte-Token: nur für /api/auth/device/refresh, gebunden an den Kennwort-Stempel.</summary>
     public string CreateDeviceToken(Guid userId, string stamp) => Sign(DeviceAudience, DeviceTokenDays * 86400,
@@ -56,3 +120,7 @@ public class TokenService
         SigningCredentials = new SigningCredentials(_key, SecurityAlgorithms.HmacSha256)
     });
 }
+
+/// <summary>Eingelöstes Refresh-Token: Konto, Rolle bei der Ausstellung und die Angaben der Anmeldeantwort.</summary>
+public record RefreshGrant(Guid UserId, string Role, string? FullName, string Key, string Username, bool CanViewEmail,
+    DateTimeOffset? LicenseCheckedAt);

@@ -155,6 +155,14 @@ public class AdService
     public async Task<List<AdOuDto>> ListOusAsync()
         => await _dir.ListOusAsync(await EnsureBaseDnAsync(await BuildSettingsAsync(), persist: true));
 
+    /// <summary>Benutzer der angegebenen OUs (samt Unter-OUs); ohne Angabe die ganze Domäne (Basis-DN).</summary>
+    public async Task<List<AdUser>> ListUsersAsync(IEnumerable<string>? ouDns = null)
+    {
+        var s = await EnsureBaseDnAsync(await BuildSettingsAsync(), persist: true);
+        var ous = ouDns?.Where(d => !string.IsNullOrWhiteSpace(d)).ToArray() ?? Array.Empty<string>();
+        return await _dir.ListUsersAsync(s, ous.Length > 0 ? ous : new[] { s.BaseDn });
+    }
+
     // ---------------- Synchronisierung ----------------
 
     /// <summary>Vorschau: zeigt, was geändert würde, ohne etwas anzuwenden.</summary>

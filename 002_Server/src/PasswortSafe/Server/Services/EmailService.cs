@@ -32,6 +32,23 @@ public class EmailService(IServiceScopeFactory scopes, IConfiguration cfg)
         await smtp.SendMailAsync(msg);
     }
 
+    /// <summary>Test-Mail mit den gespeicherten Einstellungen; bei Fehler die Meldung des Versands.</summary>
+    public async Task<(bool ok, string? error)> SendTestAsync(string? to)
+    {
+        if (string.IsNullOrWhiteSpace(to) || !MailAddress.TryCreate(to.Trim(), out _))
+            return (false, "Bitte eine gültige Empfänger-Adresse angeben.");
+        try
+        {
+            await SendAsync(to.Trim(), "PassCircle: Test-E-Mail",
+                "Hallo,\n\ndiese Test-E-Mail bestätigt, dass der Mailversand von PassCircle funktioniert.\n\nPassCircle");
+            return (true, null);
+        }
+        catch (Exception ex)
+        {
+            return (false, "Versand fehlgeschlagen: " + (ex.InnerException?.Message ?? ex.Message));
+        }
+    }
+
     /// <summary>SMTP-Zugangsdaten für den Export, verschlüsselt mit dem Schlüssel credential.key im Datenordner.</summary>
     public static byte[] ProtectCredential(string? server, string? port, string? user, string? password, string ssl,
         string? senderMail, string? senderName, string? senderEmail, string? domain)

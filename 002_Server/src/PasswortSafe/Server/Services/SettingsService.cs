@@ -4,11 +4,17 @@ using PasswortSafe.Server.Data;
 namespace PasswortSafe.Server.Services;
 
 /// <summary>Key/Value-Einstellungen (Tabelle Settings).</summary>
-public class SettingsService
+public partial class SettingsService
 {
     private readonly AppDbContext _db;
 
     public SettingsService(AppDbContext db) => _db = db;
+
+    /// <summary>Datenbank hinter den Einstellungen (Anbieter, Verbindung – für Sicherung und Migration).</summary>
+    public Microsoft.EntityFrameworkCore.Infrastructure.DatabaseFacade Database => _db.Database;
+
+    /// <summary>Synchrones Lesen (für Eigenschaften, z. B. AdMatchSettingsService).</summary>
+    public string? Get(string key, string? fallback = null) => _db.Settings.Find(key)?.Value ?? fallback;
 
     public async Task<string?> GetAsync(string key, string? fallback = null)
     {
