@@ -145,6 +145,7 @@ internal partial class Program
             // Bump Version only if data key is changed? Client sends a new envelope set as a whole,
             // meaning its DEK has always rotated or was initialized. Safe approach: increase Version.
             department.KeyVersion += 1;
+            department.KeyRotationRequested = false;
 
             // ToDictionary throws on a duplicate UserId, so a request listing one user twice fails before
             // any membership is changed.
@@ -178,7 +179,7 @@ internal partial class Program
                 }
             }
 
-            // The version bump, key changes, removals and additions are saved together in one call.
+            // The version bump, the cleared rotation request, key changes, removals and additions are saved together in one call.
             await db.SaveChangesAsync();
             return Results.Ok();
         }).RequireAuthorization();

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Security;
 using PasswortSafe.Server.Services;
@@ -316,7 +317,7 @@ internal partial class Program
             if (index >= 0)
                 dataSource = connectionString.Substring(index + "Data Source=".Length).Split(';')[0].Trim();
 
-            var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "VeltaRen");
+            var dataDir = PathHelper.DataDir;
             return Results.Ok(new SystemInfoDto(provider, dataSource, dataDir, appVersion));
         }
 

@@ -34,7 +34,7 @@ public record LoginResponse(string? Token, string TokenType, int ExpiresInSecond
         string? challengeToken = null, string? protectedSalt = null, string? protectedData = null, bool isAdmin = false,
         int idleMinutes = 0, string? dataProtectionKey = null, DateTimeOffset? idleDeadline = null, bool isAuditor = false,
         bool syncOnly = false, int kdfIterations = 0, int schemaVersion = 0)
-        : this(token, "Bearer", idleMinutes * 60, kdfIterations, protectedData, null, null, isAdmin, null, false, null)
+        : this(token, "Bearer", token is null ? 0 : SecondsLeft(token), kdfIterations, protectedData, null, null, isAdmin, null, false, null)
     {
         UserId = userId; Email = email; DataProtectionKey = dataProtectionKey;
     }
