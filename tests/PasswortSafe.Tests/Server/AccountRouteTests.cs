@@ -18,7 +18,7 @@ namespace PasswortSafe.Tests.Server;
 
 /// <summary>Routen aus Program.MapAccountRoutes. Mails gehen an aiosmtpd auf Loopback; Anmeldungen über Instanz 3.</summary>
 [Collection(ServerCollection.Name)]
-public sealed class AccountJobsTests(ServerFixture s)
+public sealed class AccountRouteTests(ServerFixture s)
 {
     async Task<Reply> Call(HttpMethod m, string path, object? body = null, string? token = null, HttpClient? http = null)
     {
@@ -69,7 +69,7 @@ public sealed class AccountJobsTests(ServerFixture s)
             _p.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
             _p.BeginOutputReadLine();
         }
-        public static async Task<Smtp> Start(AccountJobsTests t, bool configure = true)
+        public static async Task<Smtp> Start(AccountRouteTests t, bool configure = true)
         {
             var m = new Smtp { _undo = await t.Clear("Email:Server", "Email:Port", "Email:User", "Email:Password", "Email:Ssl", "Email:SenderMail", "Email:SenderName") };
             for (var i = 0; i < 100; i++)
