@@ -20,22 +20,20 @@ public class TokenService
     private readonly JsonWebTokenHandler _handler = new();
     private readonly SymmetricSecurityKey _key;
     private readonly string _issuer;
-    private readonly int _lifeSeconds;
-    private readonly AppDbContext? _db;
+    private readonly AppDbContext _db;
 
-    public TokenService(IConfiguration cfg)
+    public TokenService(IConfiguration cfg, AppDbContext db)
     {
+        _db = db;
         _issuer = cfg["Server:Issuer"] ?? "passwortsafe";
         _key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(cfg["Server:JwtKey"]
             ?? throw new InvalidOperationException("Server:JwtKey fehlt.")));
-        // Wie AuthService: Server:TokenLifetimeMinutes, mindestens 5, Standard 20 Minuten.
-        _lifeSeconds = (int.TryParse(cfg["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20) * 60;
+        // Server:TokenLifetimeMinutes, mindestens 5, Standard 20 Minuten.
+        DefaultLifetimeSeconds = (int.TryParse(cfg["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20) * 60;
     }
 
-    /// <summary>Mit Datenbank: nötig für die Refresh-Token.</summary>
-    public TokenService(IConfiguration cfg, AppDbContext db) : this(cfg) => _db = db;
-
-    private AppDbContext Db => _db ?? throw new InvalidOperationException("TokenService ohne Datenbank erzeugt.");
+    /// <summary>Standard-Laufzeit der Anmeldetoken in Sekunden.</summary>
+    public int DefaultLifetimeSeconds { get; }
 
     private string DeviceAudience => _issuer + ".device";
 
@@ -49,19 +47,19 @@ public class TokenService
     {
         var claims = new List<Claim> { new(ClaimTypes.NameIdentifier, userId.ToString()), new(ClaimTypes.Role, role) };
         if (!string.IsNullOrWhiteSpace(fullName)) claims.Add(new Claim(ClaimTypes.Name, fullName));
-        return Sign(_issuer, _lifeSeconds, [.. claims]);
+        return Sign(_issuer, DefaultLifetimeSeconds, [.. claims]);
     }
 
     /// <summary>Neues Refresh-Token (30 Tage); abgelegt wird nur sein Hash.</summary>
     public async Task<string> IssueRefreshAsync(Guid userId, bool isAdmin)
     {
         var token = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
-        Db.RefreshTokens.Add(new RefreshToken
+        _db.RefreshTokens.Add(new RefreshToken
         {
             UserId = userId, TokenHash = HashRefresh(token), Role = isAdmin ? Roles.Admin : Roles.User,
             ExpiresAt = DateTimeOffset.UtcNow.AddDays(RefreshTokenDays)
         });
-        await Db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
         return token;
     }
 
@@ -69,13 +67,13 @@ public class TokenService
     public async Task<(RefreshGrant? Grant, string? Error)> RedeemRefreshAsync(string token)
     {
         var hash = HashRefresh(token);
-        var row = await Db.RefreshTokens.AsNoTracking().FirstOrDefaultAsync(r => r.TokenHash == hash);
+        var row = await _db.RefreshTokens.AsNoTracking().FirstOrDefaultAsync(r => r.TokenHash == hash);
         if (row is null || row.RevokedAt is not null || row.ExpiresAt <= DateTimeOffset.UtcNow)
             return (null, "Die Sitzung ist abgelaufen. Bitte erneut anmelden.");
-        var user = await Db.Users.FindAsync(row.UserId);
+        var user = await _db.Users.FindAsync(row.UserId);
         if (user is null || !user.Enabled || !user.IsApproved)
             return (null, "Dieses Konto ist nicht (mehr) freigegeben.");
-        var licenseSeen = (await Db.Settings.FindAsync("License:LastSeenUtc"))?.Value;
+        var licenseSeen = (await _db.Settings.FindAsync("License:LastSeenUtc"))?.Value;
         return (new RefreshGrant(user.Id, row.Role, user.Name, user.ProtectedSymmetricKey, user.Username ?? user.Email,
             user.IsAdmin || user.IsAuditor,
             DateTimeOffset.TryParse(licenseSeen, null, System.Globalization.DateTimeStyles.RoundtripKind, out var seen) ? seen : null), null);
@@ -86,10 +84,10 @@ public class TokenService
     {
         if (string.IsNullOrWhiteSpace(token)) return;
         var hash = HashRefresh(token);
-        var row = await Db.RefreshTokens.FirstOrDefaultAsync(r => r.TokenHash == hash);
+        var row = await _db.RefreshTokens.FirstOrDefaultAsync(r => r.TokenHash == hash);
         if (row is null || row.RevokedAt is not null) return;
         row.RevokedAt = DateTimeOffset.UtcNow;
-        await Db.SaveChangesAsync();
+        await _db.SaveChangesAsync();
     }
 
     private static string HashRefresh(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)));

@@ -4,14 +4,10 @@ using PasswortSafe.Server.Security;
 namespace PasswortSafe.Server.Services;
 
 /// <summary>Anmeldetoken für ein Konto (dasselbe JWT wie <see cref="TokenService.CreateToken"/>).</summary>
-public class AuthService(TokenService tokens, IConfiguration cfg)
+public class AuthService(TokenService tokens)
 {
-    public string IssueToken(User user, int minutes = 0)
-    {
-        if (minutes <= 0)
-            minutes = int.TryParse(cfg["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20;
-        return tokens.CreateToken(user.Id, user.Email, user.IsAdmin, minutes * 60);
-    }
+    public string IssueToken(User user, int minutes = 0) =>
+        tokens.CreateToken(user.Id, user.Email, user.IsAdmin, minutes > 0 ? minutes * 60 : tokens.DefaultLifetimeSeconds);
 }
 
 /// <summary>Fehler einer Einladungsprüfung mit dem HTTP-Status der Antwort.</summary>
