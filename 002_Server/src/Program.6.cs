@@ -5,7 +5,9 @@ using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using PasswortSafe.Server;
 using PasswortSafe.Server.Config;
@@ -97,7 +99,6 @@ builder.Services.AddCors(o => o.AddPolicy("web", p => p.WithOrigins("http://loca
     .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
 builder.Services.AddCors(o => o.AddPolicy("desktop", p => p.AllowAnyHeader().AllowAnyMethod()));
 
-var httpPort = int.TryParse(builder.Configuration["Server:HttpPort"], out var hp) ? hp : 5055;
 var httpsPort = int.TryParse(builder.Configuration["Server:HttpsPort"], out var sp2) ? sp2 : 7048;
 // für Mobilgeräte/Fernzugriff kann ein externer Hostname (DNS-Name, im LAN bzw. über Port-Forward erreichbar) ins Zertifikat aufgenommen werden
 var publicHost = Environment.GetEnvironmentVariable("PASSCIRCLE_PUBLIC_HOST") ?? builder.Configuration["Server:PublicHost"];
@@ -108,7 +109,6 @@ builder.Services.AddSingleton(tlsCertService);
 builder.WebHost.ConfigureKestrel(options =>
 {
     options.ListenAnyIP(httpsPort, lo => lo.UseHttps(serverCertificate));
-    options.ListenLocalhost(httpPort);
     // API-Pakete sind reine JSON-Texte – mit den Anhängen (je max. 10 MB, als Base64) bis zu ~15 MB
     options.Limits.MaxRequestBodySize = 30_000_000;
 });
@@ -138,6 +138,9 @@ using (var scope = app.Services.CreateScopedSafe())
     var db = scope.Value.ServiceProvider.GetRequiredService<AppDbContext>();
     if (provider.Equals("SqlServer", StringComparison.OrdinalIgnoreCase)) db.Database.Migrate(); else db.Database.EnsureCreated();
     scope.Value.ServiceProvider.GetRequiredService<TotpService>().EnsureKey();
+    // HTTP (nur localhost): gespeicherter Port bzw. abgeschaltet (Admin → http-config/http-disabled), gilt ab dem Start
+    var http = await scope.Value.ServiceProvider.GetRequiredService<SettingsService>().GetHttpSettingsAsync(app.Configuration);
+    if (!http.Disabled) app.Services.GetRequiredService<IOptions<KestrelServerOptions>>().Value.ListenLocalhost(http.Port);
 }
 
 app.UseMiddleware<SecurityHeadersMiddleware>();
@@ -412,13 +415,13 @@ app.MapGet("/api/admin/ad-credential", async (AppDbContext db, IConfiguration cf
     var prot = Convert.ToBase64String(AdService.ProtectCredential(app.Services.GetRequiredService<TlsCertService>().DataProtectionKey(), cfg["AD:User"], cfg["AD:Password"], cfg["AD:Server"], cfg["AD:UseSsl"] ?? "false", cfg["AD:BaseDn"]));
     return Results.Ok(new AdCredentialResponse(prot));
 }).RequireAuthorization();
-app.MapPost("/api/admin/smtp-credential", (AppDbContext db, IConfiguration cfg, ClaimsPrincipal p) =>
+app.MapPost("/api/admin/smtp-credential", async (AppDbContext db, EmailService email, ClaimsPrincipal p) =>
 {
     var admin = db.Users.First(u => u.Id == p.UserId());
     if (!admin.IsAdmin) return Results.StatusCode(403);
     var prot = Convert.ToBase64String(EmailService.ProtectCredential(
-        cfg["Email:Server"], cfg["Email:Port"], cfg["Email:User"], cfg["Email:Password"],
-        cfg["Email:Ssl"] ?? "true", cfg["Email:SenderMail"], cfg["Email:SenderName"], cfg["Email:SenderEmail"], cfg["Email:Domain"]));
+        await email.GetAsync("Email:Server"), await email.GetAsync("Email:Port"), await email.GetAsync("Email:User"), await email.GetAsync("Email:Password"),
+        await email.GetAsync("Email:Ssl") ?? "true", await email.GetAsync("Email:SenderMail"), await email.GetAsync("Email:SenderName"), await email.GetAsync("Email:SenderEmail"), await email.GetAsync("Email:Domain")));
     // das Auslesen der SMTP-Zugangsdaten wird protokolliert
     var log = app.Services.GetRequiredService<EventLogService>();
     log.Notice("Admin:SmtpCredentialRead", $"SMTP-Zugangsdaten exportiert von {admin.Email}");

@@ -455,8 +455,8 @@ internal partial class Program
             async (RestoreRequest req, SettingsService settings) =>
                 await AdminEndpointsService.AdminGetBackupSettingsAsync(settings, req));
 
-        app.MapGet("/api/admin/http-config", async (SettingsService settings) =>
-            Results.Ok(await settings.GetHttpSettingsAsync()));
+        app.MapGet("/api/admin/http-config", async (SettingsService settings, IConfiguration config) =>
+            Results.Ok(await settings.GetHttpSettingsAsync(config)));
 
         app.MapPost("/api/admin/http-config", async (
             string port,

@@ -169,8 +169,8 @@ public sealed class AdminAdTests(ServerFixture s)
     [Fact]
     public async Task Schedules_CreateClampUpdateListDelete_DueOneRunBySyncService()
     {
-        await using var _ = await KeepSettings(AdKeys);
-        object Req(int h, int m) => new { matchAttribute = "mail", direction = "import", createUsers = true, intervalHours = h, intervalMinutes = m, ousCsv = B };
+        await using var _ = await KeepSettings([.. AdKeys, "Backup:Path", "Backup:Retention"]);
+        object Req(int h, int m) => new { matchAttribute = "mail", direction = "import", createUsers = true, backupBeforeRun = true, intervalHours = h, intervalMinutes = m, ousCsv = B };
         var created = await Post("/api/admin/ad-schedules", Req(0, 99));
         var id = Str(created["id"]);
         Assert.Equal((1, 59), ((int)created["intervalHours"]!, (int)created["intervalMinutes"]!));
@@ -178,12 +178,15 @@ public sealed class AdminAdTests(ServerFixture s)
         Assert.Contains((await Get("/api/admin/ad-schedules")).AsArray(), x => Str(x!["id"]) == id && (int)x["intervalHours"]! == 672);
 
         await Post("/api/admin/ad-config", AdConfig("invite", null, B));
+        Assert.Equal(NoContent, await Status("/api/admin/backup-settings", new { retention = 1 }));
+        await File.WriteAllTextAsync(Path.Combine(Directory.CreateDirectory(Path.Combine(s.Dir, "backups")).FullName, "passwortsafe-00000000-000000-000.db"), "");
         await s.Db(db => db.AdSyncSchedules.Where(x => x.Id == Guid.Parse(id)).ExecuteUpdateAsync(u => u.SetProperty(x => x.NextRunAt, DateTimeOffset.UtcNow.AddMinutes(-1))));
         try
         {
             // der gehostete SyncService prüft minütlich
             for (var t = 0; t < 70 && await s.Db(db => db.AdSyncSchedules.AnyAsync(x => x.Id == Guid.Parse(id) && x.LastRunAt == null)); t++) await Task.Delay(1000);
             Assert.True(await s.Db(db => db.Invitations.AnyAsync(i => i.Email == "clara.chef@firma.local")));
+            Assert.DoesNotContain("-00000000-", Assert.Single(Directory.GetFiles(Path.Combine(s.Dir, "backups"))));   // Sicherung davor, mit Aufbewahrung
             var next = await s.Db(db => db.AdSyncSchedules.Where(x => x.Id == Guid.Parse(id)).Select(x => x.NextRunAt).SingleAsync());
             Assert.True(next > DateTimeOffset.UtcNow.AddHours(671));
         }

@@ -136,9 +136,10 @@ public sealed class AdminJobTests(ServerFixture s)
         Assert.Equal(new[] { recent.Id }, await Db(db => db.VaultItems.Where(i => i.Id == old.Id || i.Id == recent.Id).Select(i => i.Id).ToListAsync()));
 
         var backups = Directory.CreateDirectory(Path.Combine(s.Dir, "backups"));
-        var before = backups.GetFiles().Length;
+        await File.WriteAllTextAsync(Path.Combine(backups.FullName, "passwortsafe-00000000-000000-000.db"), "");
+        await using var _ = await s.Setting("Backup:Retention", "1");
         Assert.Equal(NoContent, await Status($"/api/maintenance/run/{MaintenanceService.BackupJob}"));
-        Assert.Equal(before + 1, backups.GetFiles().Length);
+        Assert.DoesNotContain("-00000000-", Assert.Single(backups.GetFiles()).Name);   // wie backup/run: die Aufbewahrung gilt
         Assert.Equal(NotFound, await Status($"/api/maintenance/run/{Guid.NewGuid()}"));
     }
 
@@ -166,6 +167,11 @@ public sealed class AdminJobTests(ServerFixture s)
         Assert.Equal(Forbidden, await s.Status("/api/admin/smtp-credential", null, s.TokenFor(await s.AddUser())));
         var smtp = Str((await Post("/api/admin/smtp-credential"))["protected"]);
         Assert.Equal("mailer", Str(ServerFixture.Open(File.ReadAllBytes(Path.Combine(s.Dir, "credential.key")), smtp)["user"]));
+        await using (await s.Setting("Email:User", "app-mailer"))   // wie /api/setup/mail-settings speichert: vor der Konfiguration
+            smtp = Str((await Post("/api/admin/smtp-credential"))["protected"]);
+        Assert.Equal("app-mailer", Str(ServerFixture.Open(File.ReadAllBytes(Path.Combine(s.Dir, "credential.key")), smtp)["user"]));
+        var exported = (await Get("/api/audit/logs?take=1000&type=SmtpCredentialRead")).AsArray()[0]!;   // das Protokoll gehört dem Admin
+        Assert.Equal(Str(exported["id"]), Str((await Get($"/api/audit/logs/{exported["id"]}"))["id"]));
 
         Assert.Equal(Forbidden, (await s.Get("/api/admin/ad-credential", s.Token)).Status);
         await using var _ = await s.KeepAdmin();

@@ -29,6 +29,7 @@ public sealed class LiveServer : IAsyncLifetime
     public HttpClient Http = null!;
     public string Jwt = null!, DeviceToken = null!, DeptItems = null!;
     public string Url => $"https://localhost:{_httpsPort}";
+    public int HttpPort => _httpPort;
 
     public async Task InitializeAsync()
     {
@@ -281,5 +282,22 @@ public sealed class OfflineProxyServerTests(LiveServer s) : IClassFixture<LiveSe
         Assert.Equal(setup, await http.GetByteArrayAsync(s.Url.TrimEnd('/') + "/api/update/client/download"));
         // AdService: url endet auf "/" (https://host:port/).
         Assert.Equal(setup, await http.GetByteArrayAsync(s.Url + "/" + "api/update/client/download?platform=win"));
+    }
+
+    [Fact]
+    public async Task HttpSettings_SavedPortAndDisabled_TakeEffectAtRestart()
+    {
+        await s.Start();
+        static bool Listens(int port) { try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; } catch (System.Net.Sockets.SocketException) { return false; } }
+        Assert.Equal(s.HttpPort, (int)(await s.Call("GET", "/api/admin/http-config"))!["port"]!);   // nichts gespeichert: der Port der Konfiguration
+        var port = ServerFixture.FreePort();
+        await s.Call("POST", $"/api/admin/http-config?port={port}");
+        s.Stop();
+        await s.Start();
+        Assert.Equal((true, false), (Listens(port), Listens(s.HttpPort)));
+        await s.Call("POST", "/api/admin/http-disabled", new { disabled = true });
+        s.Stop();
+        await s.Start();
+        Assert.False(Listens(port));
     }
 }

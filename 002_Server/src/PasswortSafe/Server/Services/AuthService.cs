@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Security;
 
@@ -31,8 +32,8 @@ public class InvitationService(ServerPasswordHasher hasher)
     }
 }
 
-/// <summary>Schreibt das Ereignisprotokoll (eigener Scope, sofort gespeichert).</summary>
-public class EventLogService(IServiceScopeFactory scopes)
+/// <summary>Schreibt das Ereignisprotokoll (eigener Scope, sofort gespeichert) mit dem angemeldeten Benutzer der Anfrage.</summary>
+public class EventLogService(IServiceScopeFactory scopes, IHttpContextAccessor http)
 {
     public void Notice(string type, string description) => Write(1, type, description);
     public void Warning(string type, string description) => Write(2, type, description);
@@ -41,7 +42,8 @@ public class EventLogService(IServiceScopeFactory scopes)
     {
         using var scope = scopes.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-        var log = new EventLog { Severity = severity, Type = type, Description = description };
+        var userId = Guid.TryParse(http.HttpContext?.User.FindFirstValue(ClaimTypes.NameIdentifier), out var uid) ? uid : (Guid?)null;
+        var log = new EventLog { Severity = severity, Type = type, Description = description, UserId = userId };
         log.Integrity = log.ComputeIntegrity();
         db.EventLogs.Add(log);
         db.SaveChanges();

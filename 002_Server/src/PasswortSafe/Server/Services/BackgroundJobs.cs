@@ -31,7 +31,7 @@ public class MaintenanceService(IServiceScopeFactory scopes) : IHostedService
         var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
         var settings = scope.ServiceProvider.GetRequiredService<SettingsService>();
         if (id == TrashPurgeJob) await TrashPurger.PurgeAsync(db, settings);
-        else if (id == BackupJob) BackupRunner.Run(db, BackupRunner.ResolveDir(await settings.GetAsync("Backup:Path", "")));
+        else if (id == BackupJob) await BackupRunner.RunWithRetentionAsync(db, settings);
         else return false;
         return true;
     }
@@ -86,6 +86,18 @@ public static class BackupRunner
         source.Open();
         source.BackupDatabase(target);
         return file;
+    }
+
+    /// <summary>Gespeicherte Anzahl aufbewahrter Sicherungen (Backup:Retention, Standard 30).</summary>
+    public static async Task<int> RetentionAsync(SettingsService settings) =>
+        int.TryParse(await settings.GetAsync("Backup:Retention", "30"), out var keep) ? keep : 30;
+
+    /// <summary>Sichert in den eingestellten Ordner und behält die eingestellte Anzahl (wie /api/admin/backup/run).</summary>
+    public static async Task RunWithRetentionAsync(AppDbContext db, SettingsService settings)
+    {
+        var dir = ResolveDir(await settings.GetAsync("Backup:Path", ""));
+        Run(db, dir);
+        ApplyRetention(dir, await RetentionAsync(settings));
     }
 
     /// <summary>Behält die neuesten <paramref name="keep"/> Sicherungen, ältere werden gelöscht.</summary>

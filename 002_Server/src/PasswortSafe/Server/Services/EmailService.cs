@@ -10,7 +10,8 @@ namespace PasswortSafe.Server.Services;
 /// </summary>
 public class EmailService(IServiceScopeFactory scopes, IConfiguration cfg)
 {
-    private async Task<string?> GetAsync(string key)
+    /// <summary>Einstellung aus der Tabelle Settings, sonst aus der Konfiguration.</summary>
+    public async Task<string?> GetAsync(string key)
     {
         using var scope = scopes.CreateScope();
         return await scope.ServiceProvider.GetRequiredService<SettingsService>().GetAsync(key) ?? cfg[key];

@@ -27,7 +27,7 @@ public class SyncService(IServiceScopeFactory scopes, ILogger<SyncService> log) 
         foreach (var s in due)
         {
             if (s.BackupBeforeRun && db.Database.IsSqlite())
-                BackupRunner.Run(db, BackupRunner.ResolveDir(await scope.ServiceProvider.GetRequiredService<SettingsService>().GetAsync("Backup:Path", "")));
+                await BackupRunner.RunWithRetentionAsync(db, scope.ServiceProvider.GetRequiredService<SettingsService>());
             var result = await scope.ServiceProvider.GetRequiredService<AdService>()
                 .SyncAsync(s.OusCsv?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             log.LogInformation("AD-Zeitplan {Id}: {Invited} neu, {Updated} aktualisiert, {Disabled} gesperrt.", s.Id, result.Invited, result.Updated, result.Disabled);

@@ -98,8 +98,10 @@ public static class HttpSettingsExtensions
     /// <summary>Standard-Port wie im Host (Program.6.cs, Server:HttpPort).</summary>
     public const int DefaultHttpPort = 5055;
 
-    public static async Task<HttpSettingsDto> GetHttpSettingsAsync(this SettingsService settings) => new(
-        int.TryParse(await settings.GetAsync("Server:HttpPort"), out var port) ? port : DefaultHttpPort,
+    /// <summary>Gespeicherte Werte; ohne gespeicherten Port der aus der Konfiguration (sonst Standard).</summary>
+    public static async Task<HttpSettingsDto> GetHttpSettingsAsync(this SettingsService settings, IConfiguration? config = null) => new(
+        int.TryParse(await settings.GetAsync("Server:HttpPort"), out var port) ? port
+            : int.TryParse(config?["Server:HttpPort"], out var configured) ? configured : DefaultHttpPort,
         await settings.GetBoolAsync("Server:HttpDisabled", false));
 
     public static Task SetHttpDisabledAsync(this SettingsService settings, bool disabled) =>

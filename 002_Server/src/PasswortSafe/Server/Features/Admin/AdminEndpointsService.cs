@@ -176,9 +176,6 @@ public static class AdminEndpointsService
 
     // ---------------- Sicherung ----------------
 
-    private static async Task<int> BackupRetentionAsync(SettingsService settings) =>
-        int.TryParse(await settings.GetAsync("Backup:Retention", "30"), out var keep) ? keep : 30;
-
     /// <summary>Sicherungsdateien, wie BackupRunner sie anlegt (neueste zuerst).</summary>
     private static IEnumerable<string> BackupFiles(string dir) =>
         Directory.GetFiles(dir, "passwortsafe-*.db").OrderByDescending(f => f, StringComparer.Ordinal);
@@ -193,7 +190,7 @@ public static class AdminEndpointsService
         try { resolved = BackupRunner.ResolveDir(path); }
         catch (Exception) { resolved = null; }
         return Results.Ok(new BackupSettingsDto(string.IsNullOrWhiteSpace(path) ? null : path, resolved ?? "",
-            await BackupRetentionAsync(settings)));
+            await BackupRunner.RetentionAsync(settings)));
     }
 
     public static async Task<IResult> AdminPostBackup(SettingsService settings, SaveBackupSettingsRequest req)
