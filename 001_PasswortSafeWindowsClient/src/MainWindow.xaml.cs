@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                     var msg = args.TryGetWebMessageAsString();
                     if (msg == "pc-update")
                     {
-                        await DownloadAndRunUpdateAsync(serverUrl);
+                        await DownloadAndRunUpdateAsync(ResolveServerUrl() ?? serverUrl);   // nach „Server-Adresse ändern“ die neue
                         return;
                     }
                     if (msg == "pc-change-server")
@@ -576,8 +576,8 @@ public partial class MainWindow : Window
                 return url;
             }
         }
-        // Nichts erreichbar: die gespeicherte Adresse nennen, die Meldung ist konkret.
-        var reported = installUrl ?? userUrl;
+        // Nichts erreichbar: die gespeicherte Adresse nennen (Profil zuerst), die Meldung ist konkret.
+        var reported = userUrl ?? installUrl;
         if (reported != null)
         {
             SaveUserServerUrl(reported);

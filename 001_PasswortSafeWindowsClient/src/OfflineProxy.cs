@@ -344,9 +344,11 @@ public sealed class OfflineProxy
                 .FirstOrDefault(x => string.Equals(x["id"]?.GetValue<string>(), itemId, StringComparison.OrdinalIgnoreCase));
             if (node == null) return;
             // The timestamp is read before the cached item is changed. It is the base for conflict
-            // detection. Several offline edits to the same item all record the time set by the
-            // previous local edit.
-            baseUpdatedAt = node["updatedAt"]?.GetValue<string>();
+            // detection: the last known server state. After an earlier queued edit of the same item
+            // the cache holds the local edit time, so that edit's base is taken instead.
+            var earlier = _store.LoadQueue().OfType<JsonObject>().LastOrDefault(op => op["op"]?.GetValue<string>() == "update"
+                && op["deptId"]?.GetValue<string>() == deptId && string.Equals(op["itemId"]?.GetValue<string>(), itemId, StringComparison.OrdinalIgnoreCase));
+            baseUpdatedAt = earlier != null ? earlier["baseUpdatedAt"]?.GetValue<string>() : node["updatedAt"]?.GetValue<string>();
             node["type"] = req["type"]?.DeepClone();
             node["name"] = req["name"]?.DeepClone();
             node["data"] = req["data"]?.DeepClone();

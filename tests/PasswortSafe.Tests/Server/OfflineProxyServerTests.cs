@@ -224,6 +224,7 @@ public sealed class OfflineProxyServerTests(LiveServer s) : IClassFixture<LiveSe
         await s.Start();
         var x = (string)(await s.Call("POST", "/api/vault/items", Item("x")))!["id"]!;
         var y = (string)(await s.Call("POST", "/api/vault/items", Item("y")))!["id"]!;
+        var z = (string)(await s.Call("POST", "/api/vault/items", Item("z")))!["id"]!;
         var dy = (string)(await s.Call("POST", s.DeptItems, Item("dy")))!["id"]!;
         // a: persönlicher Tresor, nachgespielt vom Probe-Takt über den Geräte-Token; b: Abteilung, nachgespielt
         // von der nächsten Anfrage mit echtem Token.
@@ -232,8 +233,9 @@ public sealed class OfflineProxyServerTests(LiveServer s) : IClassFixture<LiveSe
         var (b, storeB) = NewProxy();
         await Via(a, "GET", "/api/vault/items", token: s.Jwt);
         await Via(b, "GET", s.DeptItems, token: s.Jwt);
-        await Task.Delay(1100);   // x ändert sich auf dem Server nach dem Stand im Offline-Speicher
+        await Task.Delay(1100);   // x und z ändern sich auf dem Server nach dem Stand im Offline-Speicher
         await s.Call("PUT", $"/api/vault/items/{x}", Item("x-server"));
+        await s.Call("PUT", $"/api/vault/items/{z}", Item("z-server"));
         s.Stop();
 
         var p = Id((await Via(a, "POST", "/api/vault/items", Item("p"), s.Jwt)).Body);
@@ -241,10 +243,12 @@ public sealed class OfflineProxyServerTests(LiveServer s) : IClassFixture<LiveSe
         var q = Id((await Via(a, "POST", "/api/vault/items", Item("q"), s.Jwt)).Body);
         Assert.Equal((200, """{"trashed":2}"""), await Via(a, "POST", "/api/vault/items/trash", new { ids = new[] { q, y } }, s.Jwt));
         Assert.Equal(200, (await Via(a, "PUT", $"/api/vault/items/{x}", Item("x-offline"), s.Jwt)).Status);
+        foreach (var edit in new[] { "z-offline", "z-offline-2" })   // zweite Änderung: dieselbe Basis wie die erste
+            Assert.Equal(200, (await Via(a, "PUT", $"/api/vault/items/{z}", Item(edit), s.Jwt)).Status);
         var d = Id((await Via(b, "POST", s.DeptItems, Item("d"), s.Jwt)).Body);
         Assert.Equal(200, (await Via(b, "PUT", $"{s.DeptItems}/{d}", Item("d-neu"), s.Jwt)).Status);
         Assert.Equal((200, """{"trashed":1}"""), await Via(b, "POST", s.DeptItems + "/trash", new { ids = new[] { dy } }, s.Jwt));
-        Assert.Equal((5, 3), ((int)Status(a)["queued"]!, (int)Status(b)["queued"]!));
+        Assert.Equal((7, 3), ((int)Status(a)["queued"]!, (int)Status(b)["queued"]!));
 
         await s.Start();
         await Until(() => (int)Status(a)["queued"]! == 0, "Probe-Takt mit Geräte-Token spielt nach");
@@ -259,8 +263,9 @@ public sealed class OfflineProxyServerTests(LiveServer s) : IClassFixture<LiveSe
         Assert.DoesNotContain("q", Names(vault));
         Assert.DoesNotContain("y", Names(vault));
         Assert.Contains("x-server", Names(vault));
-        var conflict = JsonNode.Parse((await Via(a, "GET", "/api/offline/conflicts")).Body)!.AsArray().Single()!;
-        Assert.Equal(("update", x), ((string)conflict["op"]!, (string)conflict["itemId"]!));
+        Assert.Contains("z-server", Names(vault));
+        var conflicts = JsonNode.Parse((await Via(a, "GET", "/api/offline/conflicts")).Body)!.AsArray();
+        Assert.Equal([("update", x), ("update", z), ("update", z)], conflicts.Select(c => ((string)c!["op"]!, (string)c["itemId"]!)));
         await Until(() => Same(vault, storeA.GetBody("vaultItems")), "frische persönliche Liste im Speicher");
 
         var dept = (await s.Raw(s.DeptItems, s.Jwt)).Item2;
