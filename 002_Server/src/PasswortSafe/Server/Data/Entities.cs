@@ -82,10 +82,10 @@ public class Invitation
     public string Token { get; set; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
 }
 
-public class VaultItem
+/// <summary>Felder eines Eintrags, persönlich (VaultItem) oder in einer Abteilung (DepartmentItem).</summary>
+public abstract class ItemBase
 {
     public Guid Id { get; set; } = Guid.NewGuid();
-    public Guid UserId { get; set; }
     public int Type { get; set; }
     public string Name { get; set; } = "";
     public string Data { get; set; } = "";
@@ -95,6 +95,11 @@ public class VaultItem
     public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? DeletedAt { get; set; }
     public string? DeleteReason { get; set; }
+}
+
+public class VaultItem : ItemBase
+{
+    public Guid UserId { get; set; }
 }
 
 public class Department
@@ -122,20 +127,10 @@ public class DepartmentMembership
     public Department Department { get; set; } = null!;
 }
 
-public class DepartmentItem
+public class DepartmentItem : ItemBase
 {
-    public Guid Id { get; set; } = Guid.NewGuid();
     public Guid DepartmentId { get; set; }
-    public int Type { get; set; }
-    public string Name { get; set; } = "";
-    public string Data { get; set; } = "";
-    public string? FolderId { get; set; }
-    public bool Favorite { get; set; }
-    public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
-    public DateTimeOffset? DeletedAt { get; set; }
     public Guid? DeletedByUserId { get; set; }
-    public string? DeleteReason { get; set; }
 }
 
 public class SecureSend

@@ -79,15 +79,10 @@ public static class AuthEndpointsService
         await db.SaveChangesAsync();
 
         // Hinweis-Mail; ein Versandfehler macht die gespeicherte Änderung nicht rückgängig.
-        try
-        {
-            if (await email.IsEnabledAsync())
-                await email.SendAsync(user.Email, "Dein Master-Passwort wurde geändert",
-                    "Hallo,\n\ndas Master-Passwort deines PassCircle-Kontos wurde soeben geändert "
-                    + $"(Zeitpunkt: {now:yyyy-MM-dd HH:mm} UTC). Angemeldete Geräte müssen sich neu anmelden.\n\n"
-                    + "Warst du das nicht? Dann informiere bitte umgehend deinen Administrator.\n\nPassCircle");
-        }
-        catch { }
+        await NotificationMail.TrySendAsync(email, user.Email, "Dein Master-Passwort wurde geändert",
+            "Hallo,\n\ndas Master-Passwort deines PassCircle-Kontos wurde soeben geändert "
+            + $"(Zeitpunkt: {now:yyyy-MM-dd HH:mm} UTC). Angemeldete Geräte müssen sich neu anmelden.\n\n"
+            + "Warst du das nicht? Dann informiere bitte umgehend deinen Administrator.\n\nPassCircle");
         return Results.NoContent();
     }
 
@@ -164,17 +159,10 @@ public static class AuthEndpointsService
         if (!ok) return Results.BadRequest(new ApiError(ErrorMessageService.CodeOrRecoveryInvalid, "2fa_invalid"));
 
         if (byRecovery)
-        {
-            try
-            {
-                if (await email.IsEnabledAsync())
-                    await email.SendAsync(user.Email, "Wiederherstellungsschlüssel verwendet",
-                        "Hallo,\n\nfür dein PassCircle-Konto wurde die Zwei-Faktor-Bestätigung mit dem Wiederherstellungsschlüssel erbracht "
-                        + $"(Zeitpunkt: {DateTimeOffset.UtcNow:yyyy-MM-dd HH:mm} UTC).\n\n"
-                        + "Warst du das nicht? Dann setze bitte einen neuen Wiederherstellungsschlüssel und ändere dein Master-Passwort.\n\nPassCircle");
-            }
-            catch { }
-        }
+            await NotificationMail.TrySendAsync(email, user.Email, "Wiederherstellungsschlüssel verwendet",
+                "Hallo,\n\nfür dein PassCircle-Konto wurde die Zwei-Faktor-Bestätigung mit dem Wiederherstellungsschlüssel erbracht "
+                + $"(Zeitpunkt: {DateTimeOffset.UtcNow:yyyy-MM-dd HH:mm} UTC).\n\n"
+                + "Warst du das nicht? Dann setze bitte einen neuen Wiederherstellungsschlüssel und ändere dein Master-Passwort.\n\nPassCircle");
         return Results.Ok(new OkResult(true));
     }
 

@@ -21,15 +21,7 @@ public static class VaultItemEndpointsService
         if (!access.IsAuthenticated) return Results.Unauthorized();
         if (!Enum.IsDefined(req.Type)) return Results.BadRequest(new ApiError("Unbekannter Eintragstyp."));
 
-        var item = new VaultItem
-        {
-            UserId = access.UserId,
-            Type = (int)req.Type,
-            Name = req.Name ?? "",
-            Data = req.Data ?? "",
-            FolderId = req.FolderId,
-            Favorite = req.Favorite,
-        };
+        var item = Apply(new VaultItem { UserId = access.UserId }, req);
         db.VaultItems.Add(item);
         await db.SaveChangesAsync();
         return Results.Ok(ToDto(item));
@@ -45,11 +37,7 @@ public static class VaultItemEndpointsService
         var item = await db.VaultItems.FirstOrDefaultAsync(i => i.Id == id && i.UserId == access.UserId && i.DeletedAt == null);
         if (item == null) return Results.NotFound(new ApiError("Eintrag nicht gefunden."));
 
-        item.Type = (int)req.Type;
-        item.Name = req.Name ?? "";
-        item.Data = req.Data ?? "";
-        item.FolderId = req.FolderId;
-        item.Favorite = req.Favorite;
+        Apply(item, req);
         // The server clock sets UpdatedAt: the client's offline replay compares it with its base.
         item.UpdatedAt = DateTimeOffset.UtcNow;
         await db.SaveChangesAsync();
@@ -159,15 +147,7 @@ public static class VaultItemEndpointsService
         if (await DenyWriteAsync(db, deptId, access) is { } denied) return denied;
         if (!Enum.IsDefined(req.Type)) return Results.BadRequest(new ApiError("Unbekannter Eintragstyp."));
 
-        var item = new DepartmentItem
-        {
-            DepartmentId = deptId,
-            Type = (int)req.Type,
-            Name = req.Name ?? "",
-            Data = req.Data ?? "",
-            FolderId = req.FolderId,
-            Favorite = req.Favorite,
-        };
+        var item = Apply(new DepartmentItem { DepartmentId = deptId }, req);
         db.DepartmentItems.Add(item);
         await db.SaveChangesAsync();
         return Results.Ok(ToDto(item));
@@ -182,11 +162,7 @@ public static class VaultItemEndpointsService
         var item = await db.DepartmentItems.FirstOrDefaultAsync(i => i.Id == itemId && i.DepartmentId == deptId && i.DeletedAt == null);
         if (item == null) return Results.NotFound(new ApiError("Eintrag nicht gefunden."));
 
-        item.Type = (int)req.Type;
-        item.Name = req.Name ?? "";
-        item.Data = req.Data ?? "";
-        item.FolderId = req.FolderId;
-        item.Favorite = req.Favorite;
+        Apply(item, req);
         item.UpdatedAt = DateTimeOffset.UtcNow;
         await db.SaveChangesAsync();
         return Results.Ok(ToDto(item));
@@ -234,11 +210,19 @@ public static class VaultItemEndpointsService
         return Results.Ok(new { trashed = rows.Count });
     }
 
-    internal static VaultItemDto ToDto(VaultItem i) =>
+    internal static VaultItemDto ToDto(ItemBase i) =>
         new(i.Id, (VaultItemType)i.Type, i.Name, i.Data, i.FolderId, i.Favorite, i.CreatedAt, i.UpdatedAt);
 
-    internal static VaultItemDto ToDto(DepartmentItem i) =>
-        new(i.Id, (VaultItemType)i.Type, i.Name, i.Data, i.FolderId, i.Favorite, i.CreatedAt, i.UpdatedAt);
+    // Felder aus der Anfrage übernehmen (Anlegen und Ändern, persönlich und in der Abteilung).
+    private static T Apply<T>(T item, SaveVaultItemRequest req) where T : ItemBase
+    {
+        item.Type = (int)req.Type;
+        item.Name = req.Name ?? "";
+        item.Data = req.Data ?? "";
+        item.FolderId = req.FolderId;
+        item.Favorite = req.Favorite;
+        return item;
+    }
 
     // 401 without token, 403 for non-members and for members without write access, otherwise null.
     private static async Task<IResult?> DenyWriteAsync(AppDbContext db, Guid deptId, AccessContext access)
