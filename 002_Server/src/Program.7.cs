@@ -334,8 +334,7 @@ internal partial class Program
                 var file = BackupRunner.Run(db, dir);
                 // Retention is applied only after a successful backup. An unparsable setting means
                 // 30.
-                var retention = int.TryParse(await s.GetAsync("Backup:Retention", "30"), out var parsed) ? parsed : 30;
-                BackupRunner.ApplyRetention(dir, retention);
+                BackupRunner.ApplyRetention(dir, await BackupRunner.RetentionAsync(s));
                 return Results.Ok(new ValueResponse<string>(file));
             }
             catch (Exception ex)
