@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -112,7 +113,7 @@ public partial class MainWindow : Window
                 Web.CoreWebView2.NavigateToString(ServerErrorHtml(ResolveServerUrl() ?? ""));
             };
 
-            var unlockInit = await BuildUnlockInjectionAsync();
+            var unlockInit = await BuildUnlockInjectionAsync(serverUrl);
             await Web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 $"window.pcNative=true;window.pcClientVersion='{ClientVersion()}';window.pcCanWindowsUnlock=true;" +
                 $"window.pcOffline={(startOffline ? "true" : "false")};{unlockInit}");
@@ -287,7 +288,7 @@ public partial class MainWindow : Window
         return Path.Combine(dir, "unlock.dat");
     }
 
-    private async Task<string> BuildUnlockInjectionAsync()
+    private async Task<string> BuildUnlockInjectionAsync(string serverUrl)
     {
         try
         {
@@ -304,7 +305,10 @@ public partial class MainWindow : Window
             // erfolgreicher Bestätigung an den Browser übergeben.
             if (hello && !await VerifyWindowsHelloAsync())
                 return js;
-            return js + "window.pcUnlockData=" + JsonSerializer.Serialize(payload) + ";";
+            // Das Skript läuft in jedem Dokument des Fensters: den Schlüssel erhält nur die App selbst
+            // (lokal oder vom Server), keine Seite einer anderen Herkunft.
+            var origins = JsonSerializer.Serialize(new[] { $"https://{AppHostName}", new Uri(serverUrl).GetLeftPart(UriPartial.Authority) });
+            return js + $"if({origins}.includes(location.origin))window.pcUnlockData=" + JsonSerializer.Serialize(payload) + ";";
         }
         catch
         {
@@ -506,13 +510,19 @@ public partial class MainWindow : Window
             var baseUrl = serverUrl.TrimEnd('/');
             var target = Path.Combine(Path.GetTempPath(), "PassCircle-Update-Setup.exe");
             // Das Setup wird selbst geladen; das Server-Zertifikat wird dabei von der
-            // Zertifikatsprüfung des Systems bestätigt, bevor das Setup gestartet wird.
+            // Zertifikatsprüfung des Systems bestätigt, die Authenticode-Signatur des Setups von
+            // WinVerifyTrust, bevor das Setup gestartet wird.
             var handler = new HttpClientHandler();
             using (var handler1 = handler)
             using (var http = new HttpClient(handler1) { Timeout = TimeSpan.FromMinutes(10) })
             {
                 var setupBytes = await http.GetByteArrayAsync(baseUrl + "/api/update/client/download");
                 await File.WriteAllBytesAsync(target, setupBytes);
+                if (!HasValidSignature(target))
+                {
+                    File.Delete(target);
+                    throw new InvalidDataException("Das Setup ist nicht gültig signiert und wird nicht gestartet.");
+                }
                 Process.Start(new ProcessStartInfo(target)
                 {
                     UseShellExecute = true,
@@ -528,6 +538,47 @@ public partial class MainWindow : Window
                 "\n\nBitte später erneut versuchen oder das Setup manuell vom Administrator beziehen.",
                 "PassCircle – Update", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
+    }
+
+    // Authenticode-Prüfung ohne Dialog (WINTRUST_ACTION_GENERIC_VERIFY_V2); 0 = vertrauenswürdig signiert.
+    private static bool HasValidSignature(string file)
+    {
+        var pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        try
+        {
+            Marshal.StructureToPtr(new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = file }, pFile, false);
+            var data = new WinTrustData { cbStruct = (uint)Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+            return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+            Marshal.FreeHGlobal(pFile);
+        }
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile, pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData, pSIPClientData;
+        public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData, pwszURLReference;
+        public uint dwProvFlags, dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 
     /// Erste gültige gespeicherte Adresse: zuerst die vom Anwender im Profil gespeicherte,

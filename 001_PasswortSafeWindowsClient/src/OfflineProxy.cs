@@ -527,10 +527,15 @@ public sealed class OfflineProxy
             }
 
             // This map holds temp ids from offline creates and the ids the server assigned to
-            // them. Later updates and trashes in the same run use it, so queue order matters: a
-            // create has to be replayed before any operation that refers to its temp id.
+            // them. Later updates and trashes use it, in this run and (saved below) in later runs,
+            // so queue order matters: a create has to be replayed before any operation that refers
+            // to its temp id; while that create waits for the next run, those operations wait too.
             var idMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);   // tempId -> Server-Id
+            foreach (var (tempId, serverId) in JsonNode.Parse(_store.GetBody("idMap") ?? "{}") as JsonObject ?? new JsonObject())
+                if (serverId != null) idMap[tempId] = serverId.GetValue<string>();
             var remaining = new JsonArray();
+            bool CreatePending(string? tempId) => remaining.OfType<JsonObject>().Any(r => r["op"]?.GetValue<string>() == "create"
+                && string.Equals(r["tempId"]?.GetValue<string>(), tempId, StringComparison.OrdinalIgnoreCase));
             foreach (var op in queue.OfType<JsonObject>().ToList())
             {
                 var opType = op["op"]?.GetValue<string>();
@@ -564,8 +569,9 @@ public sealed class OfflineProxy
                             var itemId = op["itemId"]?.GetValue<string>() ?? "";
                             // An item created offline has no earlier server state to compare
                             // against, so it skips the conflict check and is sent to its new
-                            // server id.
+                            // server id, or waits for its create.
                             if (idMap.TryGetValue(itemId, out var mapped)) itemId = mapped;
+                            else if (CreatePending(itemId)) { remaining.Add(op.DeepClone()); break; }
                             else if (!map.TryGetValue(itemId, out var srvUpdated))
                             {
                                 _store.AddConflict(WithReason(op, "Eintrag wurde auf dem Server gelöscht oder verschoben."));
@@ -592,6 +598,8 @@ public sealed class OfflineProxy
                         {
                             // Temporäre IDs offline angelegter Einträge durch die Server-IDs ersetzen.
                             var req = JsonNode.Parse(reqBody) as JsonObject;
+                            if (req?["ids"] is JsonArray waiting && waiting.Any(i => CreatePending(i?.GetValue<string>())))
+                            { remaining.Add(op.DeepClone()); break; }
                             if (req?["ids"] is JsonArray ids)
                                 for (var i = 0; i < ids.Count; i++)
                                 {
@@ -625,6 +633,10 @@ public sealed class OfflineProxy
                 .Select(op => op["id"]?.GetValue<string>()).Where(id => id != null).Cast<string>()
                 .Where(id => !remainingIds.Contains(id)).ToHashSet();
             _store.RemoveQueued(doneIds);
+            // Zuordnungen, die noch wartende Vorgänge brauchen, für den nächsten Lauf aufheben.
+            var queued = _store.LoadQueue().ToJsonString();
+            _store.SaveBody("idMap", new JsonObject(idMap.Where(m => queued.Contains(m.Key, StringComparison.OrdinalIgnoreCase))
+                .Select(m => KeyValuePair.Create(m.Key, (JsonNode?)m.Value))).ToJsonString());
 
             // Frische Daten nachladen – die nächste Ansicht bleibt dadurch offline brauchbar.
             foreach (var (scope, _) in serverStates)
