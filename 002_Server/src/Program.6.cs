@@ -253,14 +253,14 @@ app.MapGet("/api/update/client/download", (string? platform) =>
     return latest is null ? Results.NotFound() : Results.File(File.OpenRead(latest.Value.path), "application/octet-stream", Path.GetFileName(latest.Value.path));
 });
 
-app.MapPost("/api/auth/totp/recover", async (TotpRecoverRequest req, AppDbContext db, AuthService auth, IConfiguration cfg, ServerPasswordHasher hasher) =>
+app.MapPost("/api/auth/totp/recover", async (TotpRecoverRequest req, AppDbContext db, AuthService auth, IConfiguration cfg, ServerPasswordHasher hasher, EventLogService log) =>
 {
     var user = await db.Users.FirstOrDefaultAsync(u => u.Email == req.Email.Trim().ToLower());
     if (user is null) return Results.BadRequest(new ApiError(invalid));
     if (string.IsNullOrWhiteSpace(cfg["Admin:Email"]) || !string.Equals(user.Email, cfg["Admin:Email"], StringComparison.OrdinalIgnoreCase)) return Results.StatusCode(StatusCodes.Status403Forbidden);
     if (!hasher.Verify(req.AuthHash, user.MasterPasswordHashStored)) return Results.BadRequest(new ApiError(invalid));
+    if (string.IsNullOrWhiteSpace(req.RecoveryCode) || string.IsNullOrEmpty(user.RecoveryCodeHash) || !CryptoCompat.VerifyPassword(req.RecoveryCode.Trim(), user.RecoverySalt!, user.RecoveryCodeHash)) return Results.BadRequest(new ApiError(invalid));
     user.TotpRequired = false;
-    var log = app.Services.GetRequiredService<EventLogService>();
     log.Warning("Security:TotpRecovered", $"Admin-2FA per Wiederherstellungscode entfernt: {user.Email}");
     await db.SaveChangesAsync();
     var idleMinutes = int.TryParse(cfg["Settings:AppIdleTimeoutMinutes"], out var im) ? Math.Clamp(im, 5, 240) : 30;
@@ -324,7 +324,7 @@ app.MapGet("/api/server/info", (IConfiguration _cfg) =>
     return Results.Ok(new { host, port = httpsPort });
 });
 
-app.MapPost("/api/security/recover", async (SecureRecoveryRequest req, AppDbContext db, AuthService auth, AdService ad) =>
+app.MapPost("/api/security/recover", async (SecureRecoveryRequest req, AppDbContext db, AuthService auth, AdService ad, EventLogService log) =>
 {
     var user = await db.Users.FirstOrDefaultAsync(u => u.Email == req.Email.Trim().ToLower());
     if (user is null || !user.Enabled) return Results.BadRequest(new ApiError(invalid));
@@ -333,7 +333,6 @@ app.MapPost("/api/security/recover", async (SecureRecoveryRequest req, AppDbCont
         ok = ad.ValidateUser(user.AdSamAccountName, req.AuthHash!);
     if (!ok) return Results.BadRequest(new ApiError(invalid));
 
-    var log = app.Services.GetRequiredService<EventLogService>();
     log.Warning("AdminAction:RecoveryUserRecovered", $"Sicherungszugang für {user.Email} genutzt");
     await db.SaveChangesAsync();
     var idleMinutes = int.TryParse(app.Configuration["Settings:AppIdleTimeoutMinutes"], out var im) ? Math.Clamp(im, 5, 240) : 30;
@@ -343,7 +342,7 @@ app.MapPost("/api/security/recover", async (SecureRecoveryRequest req, AppDbCont
     return Results.Ok(new LoginResponse(user.Id, user.Email, auth.IssueToken(user), false, true, false, null, user.ProtectedSalt, user.ProtectedData!, user.IsAdmin, idleMinutes, dataProtectionKey, DateTimeOffset.UtcNow.AddMinutes(idleMinutes), user.IsAuditor, user.SyncOnly, user.KdfIterations, user.ProtectedDataSchemaVersion));
 }).RequireRateLimiting("login");
 
-app.MapPost("/api/invite/{id:guid}/accept", async (Guid id, InviteRequest req, AppDbContext db, IConfiguration cfg, InvitationService invitations) =>
+app.MapPost("/api/invite/{id:guid}/accept", async (Guid id, InviteRequest req, AppDbContext db, IConfiguration cfg, InvitationService invitations, AuthService auth) =>
 {
     var license = await LicenseHardLimit(db);
     if (license is not null) return Results.BadRequest(new ApiError(license));
@@ -354,7 +353,6 @@ app.MapPost("/api/invite/{id:guid}/accept", async (Guid id, InviteRequest req, A
     var idleMinutes = int.TryParse(app.Configuration["Settings:AppIdleTimeoutMinutes"], out var im) ? Math.Clamp(im, 5, 240) : 30;
     var idleDeadline = DateTimeOffset.UtcNow.AddMinutes(idleMinutes);
     var dataProtectionKey = Convert.ToBase64String(app.Services.GetRequiredService<TlsCertService>().DataProtectionKey());
-    var auth = app.Services.GetRequiredService<AuthService>();
     user.LastLoginAt = DateTimeOffset.UtcNow;
     await db.SaveChangesAsync();
     return Results.Ok(new LoginResponse(user.Id, user.Email, auth.IssueToken(user), false, true, false, null, user.ProtectedSalt, user.ProtectedData!, user.IsAdmin, idleMinutes, dataProtectionKey, idleDeadline, user.IsAuditor, user.SyncOnly, user.KdfIterations, user.ProtectedDataSchemaVersion));
@@ -405,8 +403,8 @@ app.MapPost("/api/audit/logs/verify", async (AppDbContext db, ClaimsPrincipal p,
     return Results.Ok(new { total = all.Count, broken = broken.Count, firstBroken = broken.FirstOrDefault()?.Id });
 }).RequireAuthorization();
 
-app.MapPost("/api/sync/ad", async (SyncOrchestrator sync, AuthService auth) => Results.Ok(await sync.SyncActiveDirectoryAsync(auth))).RequireAuthorization();
-app.MapPost("/api/maintenance/run/{id:guid}", async (Guid id, MaintenanceService maintenance) => await maintenance.RunJob(id) ? Results.NoContent() : Results.NotFound()).RequireAuthorization();
+app.MapPost("/api/sync/ad", async (SyncOrchestrator sync, AuthService auth) => Results.Ok(await sync.SyncActiveDirectoryAsync(auth))).RequireAuthorization(Roles.AdminPolicy);
+app.MapPost("/api/maintenance/run/{id:guid}", async (Guid id, MaintenanceService maintenance) => await maintenance.RunJob(id) ? Results.NoContent() : Results.NotFound()).RequireAuthorization(Roles.AdminPolicy);
 
 app.MapGet("/api/admin/ad-credential", async (AppDbContext db, IConfiguration cfg, ClaimsPrincipal p) =>
 {
@@ -415,7 +413,7 @@ app.MapGet("/api/admin/ad-credential", async (AppDbContext db, IConfiguration cf
     var prot = Convert.ToBase64String(AdService.ProtectCredential(app.Services.GetRequiredService<TlsCertService>().DataProtectionKey(), cfg["AD:User"], cfg["AD:Password"], cfg["AD:Server"], cfg["AD:UseSsl"] ?? "false", cfg["AD:BaseDn"]));
     return Results.Ok(new AdCredentialResponse(prot));
 }).RequireAuthorization();
-app.MapPost("/api/admin/smtp-credential", async (AppDbContext db, EmailService email, ClaimsPrincipal p) =>
+app.MapPost("/api/admin/smtp-credential", async (AppDbContext db, EmailService email, ClaimsPrincipal p, EventLogService log) =>
 {
     var admin = db.Users.First(u => u.Id == p.UserId());
     if (!admin.IsAdmin) return Results.StatusCode(403);
@@ -423,7 +421,6 @@ app.MapPost("/api/admin/smtp-credential", async (AppDbContext db, EmailService e
         await email.GetAsync("Email:Server"), await email.GetAsync("Email:Port"), await email.GetAsync("Email:User"), await email.GetAsync("Email:Password"),
         await email.GetAsync("Email:Ssl") ?? "true", await email.GetAsync("Email:SenderMail"), await email.GetAsync("Email:SenderName"), await email.GetAsync("Email:SenderEmail"), await email.GetAsync("Email:Domain")));
     // das Auslesen der SMTP-Zugangsdaten wird protokolliert
-    var log = app.Services.GetRequiredService<EventLogService>();
     log.Notice("Admin:SmtpCredentialRead", $"SMTP-Zugangsdaten exportiert von {admin.Email}");
     return Results.Ok(new SmtpCredentialResponse(prot));
 }).RequireAuthorization();

@@ -159,11 +159,18 @@ internal partial class Program
             return Results.NoContent();
         });
 
+        // Nach abgeschlossener Einrichtung nur noch für Administratoren
         app.MapGet("/api/setup/mail-settings",
-            async (SettingsService settings) => Results.Ok(await settings.GetMailSettingsAsync()));
+            async (SettingsService settings, AppDbContext db, ClaimsPrincipal principal) =>
+                await SetupGuard.IsCompleteAsync(db) && !principal.IsInRole(Roles.Admin)
+                    ? Results.Forbid()
+                    : Results.Ok(await settings.GetMailSettingsAsync()));
 
-        app.MapPost("/api/setup/mail-settings", async (SaveMailSettingsRequest req, SettingsService settings) =>
+        app.MapPost("/api/setup/mail-settings", async (SaveMailSettingsRequest req, SettingsService settings,
+            AppDbContext db, ClaimsPrincipal principal) =>
         {
+            if (await SetupGuard.IsCompleteAsync(db) && !principal.IsInRole(Roles.Admin))
+                return Results.Forbid();
             await settings.SaveMailSettingsAsync(req);
             return Results.NoContent();
         });
@@ -419,55 +426,55 @@ internal partial class Program
         //--Admin settings--
         app.MapGet("/api/admin/settings",
             async (SettingsService settings) =>
-                await AdminEndpointsService.AdminGetSettingsAsync(settings));
+                await AdminEndpointsService.AdminGetSettingsAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/settings",
             async (AdminSettingsDto req, SettingsService settings) =>
-                await AdminEndpointsService.AdminPostSettingsAsync(settings, req));
+                await AdminEndpointsService.AdminPostSettingsAsync(settings, req)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/analytics",
             async (AppDbContext db, SettingsService settings) =>
-                await AdminEndpointsService.AdminGetAnalyticsAsync(db, settings));
+                await AdminEndpointsService.AdminGetAnalyticsAsync(db, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         //--Database Migration--
         app.MapGet("/api/admin/migration/caps",
             async (SettingsService settings) =>
-                await AdminEndpointsService.Get(settings));
+                await AdminEndpointsService.Get(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/migration/export",
             async (AppDbContext db, SettingsService settings) =>
-                await AdminEndpointsService.MigrationExportAsync(settings, db));
+                await AdminEndpointsService.MigrationExportAsync(settings, db)).RequireAuthorization(Roles.AdminPolicy);
 
         //--Backup Config--
         app.MapGet("/api/admin/backup-settings",
             async (SettingsService settings) =>
-                await AdminEndpointsService.AdminGetBackupAsync(settings));
+                await AdminEndpointsService.AdminGetBackupAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/backup-settings",
             async (SaveBackupSettingsRequest req, SettingsService settings) =>
-                await AdminEndpointsService.AdminPostBackup(settings, req));
+                await AdminEndpointsService.AdminPostBackup(settings, req)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/backups",
             async (SettingsService settings) =>
-                await AdminEndpointsService.AdminGetBackupListAsync(settings));
+                await AdminEndpointsService.AdminGetBackupListAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/backups/restore",
             async (RestoreRequest req, SettingsService settings) =>
-                await AdminEndpointsService.AdminGetBackupSettingsAsync(settings, req));
+                await AdminEndpointsService.AdminGetBackupSettingsAsync(settings, req)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/http-config", async (SettingsService settings, IConfiguration config) =>
-            Results.Ok(await settings.GetHttpSettingsAsync(config)));
+            Results.Ok(await settings.GetHttpSettingsAsync(config))).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/http-config", async (
             string port,
             SettingsService settings) =>
-            await AdminEndpointsService.GetPostAsync(port, settings));
+            await AdminEndpointsService.GetPostAsync(port, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/http-disabled", async (HttpDisabledRequest req, SettingsService settings) =>
         {
             await settings.SetHttpDisabledAsync(req.Disabled);
             return Results.NoContent();
-        });
+        }).RequireAuthorization(Roles.AdminPolicy);
 
         //--Admin clear user lockout--
         app.MapPost("/api/admin/users/{id:guid}/clear-lockout", async (Guid id, AppDbContext db) =>
@@ -478,46 +485,46 @@ internal partial class Program
             u.LockedUntil = null;
             await db.SaveChangesAsync();
             return Results.NoContent();
-        });
+        }).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/users/{id:guid}/role", async (Guid id, ClaimsPrincipal principal, AppDbContext db,
             SettingsService settings) =>
-            await AdminEndpointsService.SetUserRoleAsync(id, principal, db, settings));
+            await AdminEndpointsService.SetUserRoleAsync(id, principal, db, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapDelete("/api/admin/users/{id:guid}",
             async (Guid id, AppDbContext db) =>
-                await AdminEndpointsService.DeleteUser(id, db));
+                await AdminEndpointsService.DeleteUser(id, db)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/users/{id:guid}/reset-password",
             async (Guid id, AdminResetPasswordRequest req, AppDbContext db, ServerPasswordHasher hasher) =>
-                await AdminEndpointsService.ResetAdminTempPassword(id, req, db, hasher));
+                await AdminEndpointsService.ResetAdminTempPassword(id, req, db, hasher)).RequireAuthorization(Roles.AdminPolicy);
 
         //--Active Directory configuration / authentication--
         app.MapGet("/api/admin/ad-config",
             async (SettingsService settings) =>
-                await AdminEndpointsService.GetAdAsync(settings));
+                await AdminEndpointsService.GetAdAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/ad-config",
             async (SaveAdConfigRequest req, SettingsService settings) =>
-                await AdminEndpointsService.SaveAdConfigAsync(settings, req));
+                await AdminEndpointsService.SaveAdConfigAsync(settings, req)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/ad-discover", async (SaveAdConfigRequest? req, AdService ad) =>
-            await AdminEndpointsService.DiscoverForestAsync(ad, req));
+            await AdminEndpointsService.DiscoverForestAsync(ad, req)).RequireAuthorization(Roles.AdminPolicy);
 
         // --- AD Sync ---
         app.MapGet("/api/admin/ad-sync", async (AdService ad) =>
-            await AdminEndpointsService.GetAdSync(ad));
+            await AdminEndpointsService.GetAdSync(ad)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/ad-sync/run", async (SaveAdConfigRequest? req, AdService ad) =>
-            await AdminEndpointsService.AdminAdSync(req, ad));
+            await AdminEndpointsService.AdminAdSync(req, ad)).RequireAuthorization(Roles.AdminPolicy);
 
         // --- Greylist ---
         app.MapGet("/api/admin/ad-sync/greylist", async (AdService ad) =>
-            await AdminEndpointsService.GetAdList(ad));
+            await AdminEndpointsService.GetAdList(ad)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapDelete("/api/admin/ad-sync/greylist/{id:guid}", async (Guid id, AdService ad,
             HttpContext http) => await AdminEndpointsService.DeleteAdList(id, ad,
-            http.User.FindFirstValue(ClaimTypes.NameIdentifier)));
+            http.User.FindFirstValue(ClaimTypes.NameIdentifier))).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/greylist/{id:guid}/action",
             async (Guid id, Models.GreylistActionRequest req, ClaimsPrincipal principal, AppDbContext db,
@@ -527,6 +534,8 @@ internal partial class Program
 
                 var greylisted = await db.GreylistedHits.FindAsync(id);
                 if (greylisted == null) return Results.NotFound();
+                // "nuke" eines persönlichen Eintrags eskaliert den Treffer statt ihn zu erledigen
+                greylisted.Status = GreylistStatus.Resolved;
 
                 switch (req.Action)
                 {
@@ -654,47 +663,45 @@ internal partial class Program
                         return Results.BadRequest($"Invalid action {req.Action}");
                 }
 
-                greylisted.Status = GreylistStatus.Resolved;
-
                 await db.SaveChangesAsync();
                 return Results.Ok();
-            });
+            }).RequireAuthorization(Roles.AdminPolicy);
 
         // Set the AD match attribute
         app.MapPatch("/api/admin/ad-config/match-attribute",
             async (SetAdMatchAttributeRequest req, SettingsService settings) =>
-                await AdminEndpointsService.SetAdMatchAttributeAsync(req, settings));
+                await AdminEndpointsService.SetAdMatchAttributeAsync(req, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         // Browse the AD directory tree
         app.MapPost("/api/admin/ad-browse", async (BrowseRequest? req, AdService ad) =>
-            await AdminEndpointsService.BrowseAsync(ad, req));
+            await AdminEndpointsService.BrowseAsync(ad, req)).RequireAuthorization(Roles.AdminPolicy);
 
         // Nested OU tree
         app.MapPost("/api/admin/ad-ou-tree", async (BrowseRequest? req, AdService ad) =>
-            await AdminEndpointsService.OuTreeAsync(ad, req));
+            await AdminEndpointsService.OuTreeAsync(ad, req)).RequireAuthorization(Roles.AdminPolicy);
 
         // List the users in an OU tree
         app.MapPost("/api/admin/ad-ou-users", async (BrowseRequest? req, AdService ad) =>
-            await AdminEndpointsService.OuUsersAsync(ad, req));
+            await AdminEndpointsService.OuUsersAsync(ad, req)).RequireAuthorization(Roles.AdminPolicy);
 
         // Validate a username + password against AD
         app.MapPost("/api/admin/ad-test-auth",
             async (VerifyAdAuthRequest req, AdVerificationService verify) =>
-                await AdminEndpointsService.VerifyAdAsync(req, verify));
+                await AdminEndpointsService.VerifyAdAsync(req, verify)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/ad-groups/test-lookup",
             async (AdGroupLookupRequest req, AdVerificationService verify) =>
-                await AdminEndpointsService.GroupLookupAsync(req, verify));
+                await AdminEndpointsService.GroupLookupAsync(req, verify)).RequireAuthorization(Roles.AdminPolicy);
 
         // Inspect one AD user
         app.MapPost("/api/admin/ad-inspect", async (InspectAdUserRequest req, AdService ad) =>
-            await AdminEndpointsService.InspectAdAsync(ad, req));
+            await AdminEndpointsService.InspectAdAsync(ad, req)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapDelete("/api/admin/sync-log", async (AppDbContext db) =>
-            await AdminEndpointsService.AdminDeleteLog(db));
+            await AdminEndpointsService.AdminDeleteLog(db)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/ad-schedules", async (AppDbContext db) => Results.Ok(await db.AdSyncSchedules
-            .OrderByDescending(s => s.CreatedAt).ToListAsync()));
+            .OrderByDescending(s => s.CreatedAt).ToListAsync())).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/ad-schedules",
             async (CreateScheduleRequest req, AppDbContext db, HttpContext ctx) =>
@@ -729,7 +736,7 @@ internal partial class Program
                 db.AdSyncSchedules.Add(entity);
                 await db.SaveChangesAsync();
                 return Results.Ok(entity);
-            });
+            }).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPut("/api/admin/ad-schedules/{id:guid}",
             async (Guid id, UpdateScheduleRequest req, AppDbContext db) =>
@@ -750,7 +757,7 @@ internal partial class Program
                 s.OuRecursive = req.OuRecursive;
                 await db.SaveChangesAsync();
                 return Results.Ok(s);
-            });
+            }).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapDelete("/api/admin/ad-schedules/{id:guid}", async (Guid id, AppDbContext db) =>
         {
@@ -759,7 +766,7 @@ internal partial class Program
             db.AdSyncSchedules.Remove(s);
             await db.SaveChangesAsync();
             return Results.Ok();
-        });
+        }).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/ad-config/service", (AdMatchSettingsService match) =>
         {
@@ -774,11 +781,11 @@ internal partial class Program
                 match.RemoveUsers,
                 match.GreylistRemovals);
             return Results.Ok(cfg);
-        });
+        }).RequireAuthorization(Roles.AdminPolicy);
 
         // Manage Department
         app.MapGet("/api/admin/departments", async (ClaimsPrincipal principal, AppDbContext db) =>
-            await DepartmentEndpointsService.GetDepartmentAsync(principal, db));
+            await DepartmentEndpointsService.GetDepartmentAsync(principal, db)).RequireAuthorization(Roles.AdminPolicy);
 
         //--Posts--
         app.MapGet("/api/posts", async (ClaimsPrincipal principal, AppDbContext db) =>
@@ -803,21 +810,21 @@ internal partial class Program
         //-Branding-
         app.MapPut("/api/admin/branding",
             async (SaveBrandingRequest req, SettingsService settings) =>
-                await SetupEndpointsService.SetBrandingAsync(req, settings));
+                await SetupEndpointsService.SetBrandingAsync(req, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/branding-image",
             async (HttpContext http,
                 IWebHostEnvironment env,
                 SettingsService settings
             ) =>
-                await SetupEndpointsService.PostBrandingImageAsync(http, env, settings));
+                await SetupEndpointsService.PostBrandingImageAsync(http, env, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapDelete("/api/admin/branding-image",
             async (
                 IWebHostEnvironment env,
                 SettingsService settings
             ) =>
-                await SetupEndpointsService.DeleteBrandingAsync(settings, env));
+                await SetupEndpointsService.DeleteBrandingAsync(settings, env)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/branding/image",
             async (

@@ -114,6 +114,8 @@ public sealed class AccountRouteTests(ServerFixture s)
         Assert.Equal(NoContent, await PostS("/api/setup/complete"));
         Assert.Equal((true, false, true), await Status());
         Assert.Equal(Conflict, await PostS("/api/setup/complete"));
+        // abgeschlossen: Mail-Einstellungen nur noch für Administratoren
+        Assert.Equal((Forbidden, Forbidden, OK), ((await s.Get("/api/setup/mail-settings")).Status, await s.Status("/api/setup/mail-settings", new { server = "x" }), (await Get("/api/setup/mail-settings")).Status));
 
         async Task<(bool, bool, bool)> Status()
         {

@@ -93,6 +93,7 @@ public sealed class AdminAdTests(ServerFixture s)
         Assert.Equal(BadRequest, await Status($"/api/admin/users/{s.AdminId}/role"));
 
         object Reset = new { masterPasswordHash = "temp", protectedSymmetricKey = "psk2", kdfIterations = 700_000 };
+        Assert.Equal((Unauthorized, Forbidden), (await s.Status($"/api/admin/users/{u.Id}/clear-lockout"), await s.Status($"/api/admin/users/{u.Id}/reset-password", Reset, s.TokenFor(u))));
         Assert.Equal((NoContent, BadRequest, BadRequest), (await Status($"/api/admin/users/{u.Id}/reset-password", Reset), await Status($"/api/admin/users/{ad.Id}/reset-password", Reset), await Status($"/api/admin/users/{s.AdminId}/reset-password", Reset)));
         Assert.Equal(NoContent, await Status($"/api/admin/users/{u.Id}/clear-lockout"));
         var row = await s.Db(db => db.Users.AsNoTracking().SingleAsync(x => x.Id == u.Id));

@@ -132,6 +132,7 @@ public sealed class AdminJobTests(ServerFixture s)
     {
         VaultItem old = new() { UserId = s.AdminId, DeletedAt = DateTimeOffset.UtcNow.AddDays(-91) }, recent = new() { UserId = s.AdminId, DeletedAt = DateTimeOffset.UtcNow.AddDays(-89) };
         await s.Add(old, recent);
+        Assert.Equal(Forbidden, await s.Status($"/api/maintenance/run/{MaintenanceService.TrashPurgeJob}", null, s.TokenFor(await s.AddUser())));
         Assert.Equal(NoContent, await Status($"/api/maintenance/run/{MaintenanceService.TrashPurgeJob}"));
         Assert.Equal(new[] { recent.Id }, await Db(db => db.VaultItems.Where(i => i.Id == old.Id || i.Id == recent.Id).Select(i => i.Id).ToListAsync()));
 
@@ -147,6 +148,7 @@ public sealed class AdminJobTests(ServerFixture s)
     public async Task AdSync_InvitesTheSelectedOusUsersOnce()
     {
         await using var baseDn = await s.Setting("Ad:BaseDn", null);   // der Abgleich legt die erkannte Basis-DN ab
+        Assert.Equal(Forbidden, await s.Status("/api/sync/ad", null, s.TokenFor(await s.AddUser())));
         Assert.NotNull((await Post("/api/sync/ad"))["error"]);
         await using var _ = await s.Setting("Ad:SelectedOus", """["OU=IT,DC=firma,DC=local"]""");
         try

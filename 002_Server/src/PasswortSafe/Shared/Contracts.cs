@@ -69,7 +69,7 @@ public record LoginResponse(string? Token, string TokenType, int ExpiresInSecond
 public record TotpSetupResponse(string ProvisioningUri);
 public record TotpEnableRequest(string Code);
 public record TotpDisableRequest(string? CurrentAuthHash = null, string? AdminAuthHash = null, string? Code = null);
-public record TotpRecoverRequest(string Email, string AuthHash);
+public record TotpRecoverRequest(string Email, string AuthHash, string? RecoveryCode = null);
 
 // ---- Branding / Lizenz / Updates ----
 public record BrandingDto(string FooterText, string? PrivacyUrl, string? HomepageUrl, string Version,

@@ -89,7 +89,7 @@ public class AdService
             : Unprotect(await _settings.GetAsync("Ad:BindPasswordEnc"));
 
         if (reqOverride != null)
-            return new AdSettings(reqOverride.Host ?? "", reqOverride.Port,
+            return new AdSettings(reqOverride.Host ?? "", reqOverride.Port <= 0 ? (reqOverride.UseSsl ? 636 : 389) : reqOverride.Port,
                 reqOverride.UseSsl, reqOverride.BaseDn ?? "",
                 reqOverride.AuthMode == "service" ? "service" : "integrated",
                 reqOverride.BindUser, pw);

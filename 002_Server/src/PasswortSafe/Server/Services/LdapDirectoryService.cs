@@ -105,6 +105,11 @@ public class LdapDirectoryService : IDirectoryService
                 var resp = (SearchResponse)conn.SendRequest(req);
                 return new PasswortSafe.Shared.AdTestResultDto(true, null, resp.Entries.Count);
             }
+            // Mehr als fünf Treffer: das Größenlimit greift, die Verbindung funktioniert trotzdem.
+            catch (DirectoryOperationException ex) when (ex.Response is SearchResponse { ResultCode: ResultCode.SizeLimitExceeded } partial)
+            {
+                return new PasswortSafe.Shared.AdTestResultDto(true, null, partial.Entries.Count);
+            }
             catch (System.Exception ex)
             {
                 // Diagnose-Log mit der vollständigen Ausnahme; der Client
@@ -239,7 +244,8 @@ public class LdapDirectoryService : IDirectoryService
     private static byte[]? FirstBytes(SearchResultEntry e, string attr)
     {
         if (!e.Attributes.Contains(attr) || e.Attributes[attr].Count == 0) return null;
-        return e.Attributes[attr][0] as byte[];
+        // GetValues(byte[]) liefert auch Werte, die der Indexer als Zeichenkette zurückgäbe.
+        return e.Attributes[attr].GetValues(typeof(byte[]))[0] as byte[];
     }
 
     private static string Readable(System.Exception ex)
