@@ -41,7 +41,7 @@ internal partial class Program
         };
     }
 
-    /// <summary>Werte des Hosts (Program.6.cs), einmal beim Start übergeben.</summary>
+    /// <summary>Werte des Hosts (Program.cs), einmal beim Start übergeben.</summary>
     private sealed partial class EndpointHandlers
     {
         private readonly int tokenLifetime;   // Sekunden

@@ -184,17 +184,17 @@ internal partial class Program
             return Results.Ok();
         }).RequireAuthorization();
 
-        // Papierkorb einer Abteilung (Program.3.cs, Program.4.cs)
+        // Papierkorb einer Abteilung (Program.DepartmentTrashList.cs, Program.DepartmentTrashActions.cs)
         app.MapGet("/api/departments/{id:guid}/trash", GetAdminTrash).RequireAuthorization();
         app.MapPost("/api/departments/{id:guid}/trash/restore", RestoreAsync).RequireAuthorization();
         app.MapPost("/api/departments/{id:guid}/trash/purge", PurgeAsync).RequireAuthorization();
         app.MapDelete("/api/departments/{id:guid}/trash", EmptyTrashAsync).RequireAuthorization();
 
-        // Anhänge (Program.5.cs, Program_auto_increment.cs)
+        // Anhänge (Program.AttachmentList.cs, Program.AttachmentUpload.cs)
         app.MapGet("/api/attachments", ListAttachments).RequireAuthorization();
         app.MapPost("/api/attachments", UploadAttachment).RequireAuthorization();
 
-        // Persönlicher Papierkorb (Program.8.cs)
+        // Persönlicher Papierkorb (Program.DtoMappings.cs)
         app.MapGet("/api/vault/items/trash", async (ClaimsPrincipal principal, AppDbContext db, SettingsService settings) =>
         {
             var days = await TrashPurger.GetRetentionDaysAsync(settings);

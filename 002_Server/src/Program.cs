@@ -122,7 +122,7 @@ var clientUpdateDir = PathHelper.DataFile("updates");
 // kurze Einmal-/Sitzungs-Tokens: begrenzt die Wirkung eines gestohlenen Tokens
 var tokenLifetime = int.TryParse(builder.Configuration["Server:TokenLifetimeMinutes"], out var tl) ? Math.Max(5, tl) : 20;
 
-// Dienste aus Program.cs; Ratenbegrenzung: eine Konfiguration für alle Richtlinien
+// Dienste aus Program.AccountRoutes.cs; Ratenbegrenzung: eine Konfiguration für alle Richtlinien
 AddAccountServices(builder);
 builder.Services.AddRateLimiter(o => o.RejectionStatusCode = StatusCodes.Status429TooManyRequests);
 builder.Services.AddRateLimiter(o => o
@@ -443,7 +443,7 @@ app.MapGet("/api/departments/{id:guid}/members", async (Guid id, AppDbContext db
     return Results.Ok(members);
 }).RequireAuthorization();
 
-// Registrierung, Anmeldung, Geräte-Token und Verwaltung (Program.7.cs)
+// Registrierung, Anmeldung, Geräte-Token und Verwaltung (Program.EndpointHandlers.cs)
 var handlers = new EndpointHandlers(tokenLifetime * 60, appVersion, connectionString, provider, publicHost, httpsPort, LicenseHardLimit);
 app.MapPost("/api/auth/register", handlers.RegisterAsync);
 app.MapPost("/api/auth/login", handlers.LoginAsync).RequireRateLimiting("login");

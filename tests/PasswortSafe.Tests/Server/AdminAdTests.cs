@@ -8,7 +8,7 @@ using static System.Net.HttpStatusCode;
 
 namespace PasswortSafe.Tests.Server;
 
-/// <summary>Verwaltungs- und AD-Routen aus Program.cs (AdminEndpointsService) über FakeDirectoryService.</summary>
+/// <summary>Verwaltungs- und AD-Routen aus Program.AccountRoutes.cs (AdminEndpointsService) über FakeDirectoryService.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class AdminAdTests(ServerFixture s)
 {

@@ -7,7 +7,7 @@ using static System.Net.HttpStatusCode;
 
 namespace PasswortSafe.Tests.Server;
 
-/// <summary>Abteilungs-Freigaben, Abteilungs- und persönlicher Papierkorb, Anhänge (Program.2.cs–5.cs, 8).</summary>
+/// <summary>Abteilungs-Freigaben, Abteilungs- und persönlicher Papierkorb, Anhänge (Program.DepartmentShareRoutes.cs, Program.DepartmentTrash*.cs, Program.Attachment*.cs, Program.DtoMappings.cs).</summary>
 [Collection(ServerCollection.Name)]
 public sealed class DepartmentShareTests(ServerFixture s)
 {

@@ -95,7 +95,7 @@ public class AdMatchSettingsService(SettingsService settings)
 /// <summary>HTTP-Zugang (unverschlüsselter Port) in den Einstellungen: Server:HttpPort, Server:HttpDisabled.</summary>
 public static class HttpSettingsExtensions
 {
-    /// <summary>Standard-Port wie im Host (Program.6.cs, Server:HttpPort).</summary>
+    /// <summary>Standard-Port wie im Host (Program.cs, Server:HttpPort).</summary>
     public const int DefaultHttpPort = 5055;
 
     /// <summary>Gespeicherte Werte; ohne gespeicherten Port der aus der Konfiguration (sonst Standard).</summary>

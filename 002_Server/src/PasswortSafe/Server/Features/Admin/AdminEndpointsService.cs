@@ -11,9 +11,9 @@ using PasswortSafe.Shared;
 namespace PasswortSafe.Server.Features.Admin;
 
 /// <summary>
-/// Verwaltungs- und Active-Directory-Routen (Program.cs). Die Routen sind ohne Gruppe gemappt:
+/// Verwaltungs- und Active-Directory-Routen (Program.AccountRoutes.cs). Die Routen sind ohne Gruppe gemappt:
 /// jede Methode prüft selbst, ob der Aufrufer ein aktiver Administrator ist (401 ohne Anmeldung,
-/// 403 sonst). Wo Program.cs keinen ClaimsPrincipal übergibt, kommen Aufrufer und weitere Dienste
+/// 403 sonst). Wo Program.AccountRoutes.cs keinen ClaimsPrincipal übergibt, kommen Aufrufer und weitere Dienste
 /// aus dem HttpContext der Anfrage (IHttpContextAccessor, im Host zu registrieren).
 /// </summary>
 public static class AdminEndpointsService

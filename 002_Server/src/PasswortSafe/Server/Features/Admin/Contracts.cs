@@ -50,7 +50,7 @@ public record UpdateScheduleRequest(string? MatchAttribute, string? Direction, b
     bool GreylistRemovals, bool MergeDuplicateItems, bool BackupBeforeRun, int IntervalHours, int IntervalMinutes,
     string? GroupsCsv, string? OusCsv, bool OuRecursive);
 
-/// <summary>Hält die Anfrage der Greylist-Aktion (Program.cs schreibt <c>Models.GreylistActionRequest</c>).</summary>
+/// <summary>Hält die Anfrage der Greylist-Aktion (Program.AccountRoutes.cs schreibt <c>Models.GreylistActionRequest</c>).</summary>
 public static class Models
 {
     /// <summary>Action: move, itemdelete, itemnuke, nuke oder dismiss.</summary>
