@@ -1,12 +1,8 @@
-using System.Runtime.InteropServices;
 using System.Security.Claims;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Net.Http.Headers;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Features;
@@ -284,7 +280,7 @@ internal partial class Program
         //--Single Vault Item requests--
         app.MapPut("/api/vault/items/{id:guid}", async (Guid id, SaveVaultItemRequest req, ClaimsPrincipal principal,
             AppDbContext db) =>
-            await VaultItemEndpointsService.SingleVaultAsync(id, req, principal, db));
+            await VaultItemEndpointsService.UpdateVaultItemAsync(id, req, principal, db));
 
         //--Move item to another folder in the same vault--
         app.MapPut("/api/vault/items/{id:guid}/move", async (
@@ -360,7 +356,7 @@ internal partial class Program
         app.MapPost("/api/departments/{deptId:guid}/items/trash",
             async (Guid deptId, TrashRequest req, ClaimsPrincipal principal,
                     AppDbContext db) =>
-                await VaultItemEndpointsService.DeleteDepartmentItemAsync(deptId, req, principal,
+                await VaultItemEndpointsService.TrashDepartmentItemsAsync(deptId, req, principal,
                     db));
 
         //--User settings--
@@ -381,7 +377,7 @@ internal partial class Program
 
         app.MapPost("/api/departments/{id:guid}/members",
             async (Guid id, AddMemberRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email) =>
-                await DepartmentEndpointsService.AddMemberDepartmentAsync(id, req, principal, db, email));
+                await DepartmentEndpointsService.AddDepartmentMemberAsync(id, req, principal, db, email));
 
         app.MapPost("/api/departments/{deptId:guid}/revoke/{memberUserId:guid}",
             async (Guid deptId, Guid memberUserId, ClaimsPrincipal principal, AppDbContext db, EmailService email) =>
@@ -389,7 +385,7 @@ internal partial class Program
 
         app.MapGet("/api/invitations/{token}",
             async (string token, AppDbContext db) =>
-                await DepartmentEndpointsService.GetInvitationsAsync(token, db));
+                await DepartmentEndpointsService.GetInvitationAsync(token, db));
 
         app.MapGet("/api/invitations",
             async (ClaimsPrincipal principal, AppDbContext db) =>
@@ -401,7 +397,7 @@ internal partial class Program
 
         app.MapDelete("/api/invitations/{token}",
             async (string token, AppDbContext db) =>
-                await DepartmentEndpointsService.DeleteInvitationsAsync(token, db));
+                await DepartmentEndpointsService.DeleteInvitationAsync(token, db));
 
         app.MapGet("/api/invitations/pending",
             async (ClaimsPrincipal principal, AppDbContext db) =>
@@ -439,7 +435,7 @@ internal partial class Program
         //--Database Migration--
         app.MapGet("/api/admin/migration/caps",
             async (SettingsService settings) =>
-                await AdminEndpointsService.Get(settings)).RequireAuthorization(Roles.AdminPolicy);
+                await AdminEndpointsService.AdminGetMigrationCapsAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/migration/export",
             async (AppDbContext db, SettingsService settings) =>
@@ -460,7 +456,7 @@ internal partial class Program
 
         app.MapPost("/api/admin/backups/restore",
             async (RestoreRequest req, SettingsService settings) =>
-                await AdminEndpointsService.AdminGetBackupSettingsAsync(settings, req)).RequireAuthorization(Roles.AdminPolicy);
+                await AdminEndpointsService.AdminRestoreBackupAsync(settings, req)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/admin/http-config", async (SettingsService settings, IConfiguration config) =>
             Results.Ok(await settings.GetHttpSettingsAsync(config))).RequireAuthorization(Roles.AdminPolicy);
@@ -468,7 +464,7 @@ internal partial class Program
         app.MapPost("/api/admin/http-config", async (
             string port,
             SettingsService settings) =>
-            await AdminEndpointsService.GetPostAsync(port, settings)).RequireAuthorization(Roles.AdminPolicy);
+            await AdminEndpointsService.AdminPostHttpPortAsync(port, settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/http-disabled", async (HttpDisabledRequest req, SettingsService settings) =>
         {
@@ -497,12 +493,12 @@ internal partial class Program
 
         app.MapPost("/api/admin/users/{id:guid}/reset-password",
             async (Guid id, AdminResetPasswordRequest req, AppDbContext db, ServerPasswordHasher hasher) =>
-                await AdminEndpointsService.ResetAdminTempPassword(id, req, db, hasher)).RequireAuthorization(Roles.AdminPolicy);
+                await AdminEndpointsService.AdminResetPasswordAsync(id, req, db, hasher)).RequireAuthorization(Roles.AdminPolicy);
 
         //--Active Directory configuration / authentication--
         app.MapGet("/api/admin/ad-config",
             async (SettingsService settings) =>
-                await AdminEndpointsService.GetAdAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
+                await AdminEndpointsService.GetAdConfigAsync(settings)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/ad-config",
             async (SaveAdConfigRequest req, SettingsService settings) =>
@@ -520,10 +516,10 @@ internal partial class Program
 
         // --- Greylist ---
         app.MapGet("/api/admin/ad-sync/greylist", async (AdService ad) =>
-            await AdminEndpointsService.GetAdList(ad)).RequireAuthorization(Roles.AdminPolicy);
+            await AdminEndpointsService.AdminGetGreylistAsync(ad)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapDelete("/api/admin/ad-sync/greylist/{id:guid}", async (Guid id, AdService ad,
-            HttpContext http) => await AdminEndpointsService.DeleteAdList(id, ad,
+            HttpContext http) => await AdminEndpointsService.AdminDeleteGreylistHitAsync(id, ad,
             http.User.FindFirstValue(ClaimTypes.NameIdentifier))).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapPost("/api/admin/greylist/{id:guid}/action",
@@ -785,7 +781,7 @@ internal partial class Program
 
         // Manage Department
         app.MapGet("/api/admin/departments", async (ClaimsPrincipal principal, AppDbContext db) =>
-            await DepartmentEndpointsService.GetDepartmentAsync(principal, db)).RequireAuthorization(Roles.AdminPolicy);
+            await DepartmentEndpointsService.GetDepartmentsAsync(principal, db)).RequireAuthorization(Roles.AdminPolicy);
 
         //--Posts--
         app.MapGet("/api/posts", async (ClaimsPrincipal principal, AppDbContext db) =>
@@ -794,7 +790,7 @@ internal partial class Program
         app.MapPost("/api/posts/{id:guid}/reply",
             async (Guid id, ReplyRequest req, ClaimsPrincipal principal, AppDbContext db,
                 EmailService email) =>
-                await PostsEndpointsService.DoReplyAsync(id, req, principal, db, email));
+                await PostsEndpointsService.ReplyAsync(id, req, principal, db, email));
 
         //--Audit--
         app.MapGet("/api/audits", async (ClaimsPrincipal principal, AppDbContext db) =>
@@ -805,7 +801,7 @@ internal partial class Program
 
         app.MapDelete("/api/posts/{id:guid}",
             async (Guid id, ClaimsPrincipal principal, AppDbContext db) =>
-                await PostsEndpointsService.DeletePostsAsync(id, principal, db));
+                await PostsEndpointsService.DeletePostAsync(id, principal, db));
 
         //-Branding-
         app.MapPut("/api/admin/branding",
@@ -824,7 +820,7 @@ internal partial class Program
                 IWebHostEnvironment env,
                 SettingsService settings
             ) =>
-                await SetupEndpointsService.DeleteBrandingAsync(settings, env)).RequireAuthorization(Roles.AdminPolicy);
+                await SetupEndpointsService.DeleteBrandingImageAsync(settings, env)).RequireAuthorization(Roles.AdminPolicy);
 
         app.MapGet("/api/branding/image",
             async (
@@ -832,7 +828,7 @@ internal partial class Program
                 IWebHostEnvironment env,
                 SettingsService settings
             ) =>
-                await SetupEndpointsService.GetBrandingAsync(http, env, settings));
+                await SetupEndpointsService.GetBrandingImageAsync(http, env, settings));
 
 
         app.MapFallback((HttpContext ctx, IWebHostEnvironment env) =>

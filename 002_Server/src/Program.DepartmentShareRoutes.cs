@@ -185,7 +185,7 @@ internal partial class Program
         }).RequireAuthorization();
 
         // Papierkorb einer Abteilung (Program.DepartmentTrashList.cs, Program.DepartmentTrashActions.cs)
-        app.MapGet("/api/departments/{id:guid}/trash", GetAdminTrash).RequireAuthorization();
+        app.MapGet("/api/departments/{id:guid}/trash", GetDepartmentTrashAsync).RequireAuthorization();
         app.MapPost("/api/departments/{id:guid}/trash/restore", RestoreAsync).RequireAuthorization();
         app.MapPost("/api/departments/{id:guid}/trash/purge", PurgeAsync).RequireAuthorization();
         app.MapDelete("/api/departments/{id:guid}/trash", EmptyTrashAsync).RequireAuthorization();

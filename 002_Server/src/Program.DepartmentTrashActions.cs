@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
-using PasswortSafe.Server.Security;
 using PasswortSafe.Shared;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,24 +1,8 @@
-using System.Linq;
-using System.Runtime.Versioning;
 using System.Security.Claims;
-using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authentication.JwtBearer;
-using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.AspNetCore.Identity;
-using Microsoft.Net.Http.Headers;
-using Microsoft.IdentityModel.Tokens;
-using QRCoder;
-using System.Text.Json;
-using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.AspNetCore.Mvc;
-
-
 using PasswortSafe.Server;
 using PasswortSafe.Server.Data;
 using PasswortSafe.Server.Services;
-using PasswortSafe.Shared;
 
 internal partial class Program
 {
@@ -26,7 +10,7 @@ internal partial class Program
     /// Lists one department's trashed entries, newest deletion first, to members only; each row
     /// carries the deleter's display name and the purge date.
     /// </summary>
-    private async static Task<IResult> GetAdminTrash(Guid id, System.Security.Claims.ClaimsPrincipal principal, AppDbContext db, SettingsService settings)
+    private static async Task<IResult> GetDepartmentTrashAsync(Guid id, ClaimsPrincipal principal, AppDbContext db, SettingsService settings)
     {
         var uid = principal.UserId();
         // Membership is checked before any item is read, so non-members get 403 and learn nothing

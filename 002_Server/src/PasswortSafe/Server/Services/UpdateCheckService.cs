@@ -1,5 +1,3 @@
-using PasswortSafe.Shared;
-
 namespace PasswortSafe.Server.Services;
 
 /// <summary>

@@ -139,7 +139,7 @@ public static class AdminEndpointsService
         : settings.Database.ProviderName ?? "";
 
     /// <summary>Was der Migrations-Export kann: Datenbank-Anbieter, Formate und Inhalte.</summary>
-    public static async Task<IResult> Get(SettingsService settings)
+    public static async Task<IResult> AdminGetMigrationCapsAsync(SettingsService settings)
     {
         var (deny, _) = await CheckAdminAsync();
         if (deny != null) return deny;
@@ -231,7 +231,7 @@ public static class AdminEndpointsService
     /// Stellt eine Sicherung aus der Liste wieder her: per SQLite-Online-Backup IN die laufende Datenbankdatei,
     /// die der Server danach liest. Angenommen werden nur Namen aus der Liste (kein Pfad).
     /// </summary>
-    public static async Task<IResult> AdminGetBackupSettingsAsync(SettingsService settings, RestoreRequest req)
+    public static async Task<IResult> AdminRestoreBackupAsync(SettingsService settings, RestoreRequest req)
     {
         var (deny, _) = await CheckAdminAsync();
         if (deny != null) return deny;
@@ -270,7 +270,7 @@ public static class AdminEndpointsService
     // ---------------- HTTP-Zugang ----------------
 
     /// <summary>Speichert den HTTP-Port (Server:HttpPort); wirksam beim nächsten Start des Servers.</summary>
-    public static async Task<IResult> GetPostAsync(string port, SettingsService settings)
+    public static async Task<IResult> AdminPostHttpPortAsync(string port, SettingsService settings)
     {
         var (deny, _) = await CheckAdminAsync();
         if (deny != null) return deny;
@@ -337,7 +337,7 @@ public static class AdminEndpointsService
     /// Setzt ein vorläufiges Master-Passwort: der Client schickt dessen Hash und das damit neu verschlüsselte
     /// Schlüsselmaterial; gespeichert wird der Hash per ServerPasswordHasher.
     /// </summary>
-    public static async Task<IResult> ResetAdminTempPassword(Guid id, AdminResetPasswordRequest req, AppDbContext db,
+    public static async Task<IResult> AdminResetPasswordAsync(Guid id, AdminResetPasswordRequest req, AppDbContext db,
         ServerPasswordHasher hasher)
     {
         var (deny, me) = await CheckAdminAsync(db);
@@ -363,7 +363,7 @@ public static class AdminEndpointsService
     // ---------------- Active Directory: Konfiguration ----------------
 
     /// <summary>AD-Konfiguration (AdService.GetConfigAsync); das Bind-Passwort wird nie ausgeliefert.</summary>
-    public static async Task<IResult> GetAdAsync(SettingsService settings)
+    public static async Task<IResult> GetAdConfigAsync(SettingsService settings)
     {
         var (deny, _) = await CheckAdminAsync();
         if (deny != null) return deny;
@@ -463,7 +463,7 @@ public static class AdminEndpointsService
 
     // ---------------- Greylist ----------------
 
-    public static async Task<IResult> GetAdList(AdService ad)
+    public static async Task<IResult> AdminGetGreylistAsync(AdService ad)
     {
         var (deny, _) = await CheckAdminAsync();
         if (deny != null) return deny;
@@ -497,7 +497,7 @@ public static class AdminEndpointsService
     }
 
     /// <summary>Entfernt einen Greylist-Eintrag (der Tresor-Eintrag selbst bleibt unberührt).</summary>
-    public static async Task<IResult> DeleteAdList(Guid id, AdService ad, string? adminId)
+    public static async Task<IResult> AdminDeleteGreylistHitAsync(Guid id, AdService ad, string? adminId)
     {
         var (deny, _) = await CheckAdminAsync(callerId: adminId);
         if (deny != null) return deny;

@@ -60,7 +60,7 @@ public static partial class SetupEndpointsService
     }
 
     /// <summary>Liefert das Logo als Bild (öffentlich, wie /api/branding).</summary>
-    public static async Task<IResult> GetBrandingAsync(HttpContext http, IWebHostEnvironment env, SettingsService settings)
+    public static async Task<IResult> GetBrandingImageAsync(HttpContext http, IWebHostEnvironment env, SettingsService settings)
     {
         var uri = await settings.GetAsync(LogoKey);
         var comma = uri?.IndexOf(',') ?? -1;
@@ -74,7 +74,7 @@ public static partial class SetupEndpointsService
         return Results.File(bytes, mime);
     }
 
-    public static async Task<IResult> DeleteBrandingAsync(SettingsService settings, IWebHostEnvironment env)
+    public static async Task<IResult> DeleteBrandingImageAsync(SettingsService settings, IWebHostEnvironment env)
     {
         await settings.RemoveAsync(LogoKey);
         return Results.NoContent();

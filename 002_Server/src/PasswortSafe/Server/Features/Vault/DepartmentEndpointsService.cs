@@ -58,7 +58,7 @@ public static class DepartmentEndpointsService
     /// Nimmt einen Benutzer auf. Ohne Schlüssel wartet die Mitgliedschaft, bis ein Verwalter ihn
     /// nachreicht (finalize-key); bis dahin fehlt sie in /api/departments/my.
     /// </summary>
-    public static async Task<IResult> AddMemberDepartmentAsync(Guid id, AddMemberRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email)
+    public static async Task<IResult> AddDepartmentMemberAsync(Guid id, AddMemberRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email)
     {
         if (await DenyManagerAsync(db, id, principal) is { } denied) return denied;
         var dept = await db.Departments.FindAsync(id);
@@ -110,7 +110,7 @@ public static class DepartmentEndpointsService
     }
 
     // Einladung zu einem Schlüssel: wer den Schlüssel kennt, darf sie lesen (Registrierungsseite).
-    public static async Task<IResult> GetInvitationsAsync(string token, AppDbContext db)
+    public static async Task<IResult> GetInvitationAsync(string token, AppDbContext db)
     {
         var inv = await db.Invitations.FirstOrDefaultAsync(i => i.Token == token);
         return inv == null ? Results.NotFound(new ApiError("Einladung nicht gefunden.")) : Results.Ok(ToDto(inv));
@@ -151,7 +151,7 @@ public static class DepartmentEndpointsService
     }
 
     // Zurückziehen bzw. Ablehnen: der Schlüssel der Einladung genügt als Nachweis.
-    public static async Task<IResult> DeleteInvitationsAsync(string token, AppDbContext db)
+    public static async Task<IResult> DeleteInvitationAsync(string token, AppDbContext db)
     {
         var inv = await db.Invitations.FirstOrDefaultAsync(i => i.Token == token);
         if (inv == null) return Results.NotFound(new ApiError("Einladung nicht gefunden."));
@@ -229,7 +229,7 @@ public static class DepartmentEndpointsService
     }
 
     // Alle Abteilungen für die Verwaltung.
-    public static async Task<IResult> GetDepartmentAsync(ClaimsPrincipal principal, AppDbContext db)
+    public static async Task<IResult> GetDepartmentsAsync(ClaimsPrincipal principal, AppDbContext db)
     {
         if (DenyAdmin(principal) is { } denied) return denied;
         return Results.Ok(await ToManagedDtos(db.Departments).ToListAsync());

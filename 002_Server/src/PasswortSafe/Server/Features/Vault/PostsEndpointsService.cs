@@ -45,7 +45,7 @@ public static class PostsEndpointsService
     /// des Eintrags, oder – antwortet der Besitzer selbst (z. B. auf einen Hinweis der Verwaltung) – an
     /// die Administratoren. Die Empfänger werden per Mail benachrichtigt.
     /// </summary>
-    public static async Task<IResult> DoReplyAsync(Guid id, ReplyRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email)
+    public static async Task<IResult> ReplyAsync(Guid id, ReplyRequest req, ClaimsPrincipal principal, AppDbContext db, EmailService email)
     {
         var access = AccessContext.From(principal);
         if (!access.IsAuthenticated) return Results.Unauthorized();
@@ -96,7 +96,7 @@ public static class PostsEndpointsService
         return Results.Ok(new UserAnalyticsDto(items, trashed, sends, departments));
     }
 
-    public static async Task<IResult> DeletePostsAsync(Guid id, ClaimsPrincipal principal, AppDbContext db)
+    public static async Task<IResult> DeletePostAsync(Guid id, ClaimsPrincipal principal, AppDbContext db)
     {
         var access = AccessContext.From(principal);
         if (!access.IsAuthenticated) return Results.Unauthorized();

@@ -28,7 +28,7 @@ public static class VaultItemEndpointsService
     }
 
     // Ändern eines eigenen Eintrags; Einträge im Papierkorb gelten als nicht vorhanden.
-    public static async Task<IResult> SingleVaultAsync(Guid id, SaveVaultItemRequest req, ClaimsPrincipal principal, AppDbContext db)
+    public static async Task<IResult> UpdateVaultItemAsync(Guid id, SaveVaultItemRequest req, ClaimsPrincipal principal, AppDbContext db)
     {
         var access = AccessContext.From(principal);
         if (!access.IsAuthenticated) return Results.Unauthorized();
@@ -189,7 +189,7 @@ public static class VaultItemEndpointsService
     }
 
     // Abteilungs-Einträge in den Papierkorb der Abteilung (mit löschendem Benutzer).
-    public static async Task<IResult> DeleteDepartmentItemAsync(Guid deptId, TrashRequest req, ClaimsPrincipal principal, AppDbContext db)
+    public static async Task<IResult> TrashDepartmentItemsAsync(Guid deptId, TrashRequest req, ClaimsPrincipal principal, AppDbContext db)
     {
         var access = AccessContext.From(principal);
         if (await DenyWriteAsync(db, deptId, access) is { } denied) return denied;
