@@ -26,9 +26,9 @@ internal partial class Program
         foreach (var r in rows) { r.DeletedAt = null; r.DeleteReason = null; r.DeletedByUserId = null; r.UpdatedAt = DateTimeOffset.UtcNow; }
         await db.SaveChangesAsync();
 
-        // Folders are items of Type 5; only non-deleted ones count, so the lookup runs after the
+        // Folders are items of type Folder; only non-deleted ones count, so the lookup runs after the
         // first save and sees folders restored in this same call.
-        var activeFolderIds = (await db.DepartmentItems.Where(i => i.DepartmentId == id && i.DeletedAt == null && i.Type == 5).Select(i => i.Id).ToListAsync())
+        var activeFolderIds = (await db.DepartmentItems.Where(i => i.DepartmentId == id && i.DeletedAt == null && i.Type == (int)VaultItemType.Folder).Select(i => i.Id).ToListAsync())
             .Select(g => g.ToString()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var changed = false;
         // A restored entry whose folder is absent or still deleted is detached to the root instead
@@ -53,11 +53,9 @@ internal partial class Program
         if (!mem.CanWrite) return Results.Json(new ApiError("Nur-Lese-Zugriff: Änderungen sind nicht erlaubt."), statusCode: 403);
         // Live entries are never hard-deleted here; an id must already be in the trash.
         var rows = await db.DepartmentItems.Where(i => i.DepartmentId == id && req.Ids.Contains(i.Id) && i.DeletedAt != null).ToListAsync();
-        // Count is taken before RemoveRange and SaveChangesAsync.
-        var cnt = rows.Count;
         db.DepartmentItems.RemoveRange(rows);
         await db.SaveChangesAsync();
-        return Results.Ok(new { count = cnt });
+        return Results.Ok(new { count = rows.Count });
     }
 
     private static async Task<IResult> EmptyTrashAsync(Guid id, ClaimsPrincipal principal, AppDbContext db)

@@ -98,7 +98,7 @@ builder.Services.AddCors(o => o.AddPolicy("web", p => p.WithOrigins("http://loca
     .AllowAnyHeader().AllowAnyMethod().AllowCredentials()));
 builder.Services.AddCors(o => o.AddPolicy("desktop", p => p.AllowAnyHeader().AllowAnyMethod()));
 
-var httpsPort = int.TryParse(builder.Configuration["Server:HttpsPort"], out var sp2) ? sp2 : 7048;
+var httpsPort = int.TryParse(builder.Configuration["Server:HttpsPort"], out var configuredPort) ? configuredPort : 7048;
 // für Mobilgeräte/Fernzugriff kann ein externer Hostname (DNS-Name, im LAN bzw. über Port-Forward erreichbar) ins Zertifikat aufgenommen werden
 var publicHost = Environment.GetEnvironmentVariable("PASSCIRCLE_PUBLIC_HOST") ?? builder.Configuration["Server:PublicHost"];
 // TLS immer: selbstsigniertes Zertifikat aus dem Datenordner (lokale CA, wird beim Setup vertrauenswürdig installiert)
@@ -227,11 +227,10 @@ app.MapGet("/api/branding", async (SettingsService settings) =>
     var footer = (await settings.GetAsync("Branding:FooterText", "TORTARIO-IT")) ?? "TORTARIO-IT";
     var privacy = await settings.GetAsync("Branding:PrivacyUrl");
     var homepage = await settings.GetAsync("Branding:HomepageUrl");
-    var version = appVersion;
     var accent = await settings.GetAsync("Branding:AccentColor");
     var logo = await settings.GetAsync("Branding:LogoDataUri");
     var customer = await settings.GetAsync("Branding:CustomerName");
-    return Results.Ok(new BrandingDto(footer, privacy, homepage, version, accent, logo, customer));
+    return Results.Ok(new BrandingDto(footer, privacy, homepage, appVersion, accent, logo, customer));
 });
 
 // Client-Update-Check: prüft, ob für die gewünschte Plattform eine neuere Version
@@ -316,7 +315,7 @@ app.MapGet("/api/health", () => Results.Ok(new { status = "ok" }));
 
 // Host/Port unter dem die Clients den Server erreichen – nutzbar für den Einlade-QR im Tresor (gleicher
 // Server, über den der Login-QR läuft), ohne dass der Einlade-Code diese Angaben zusätzlich transportieren muss.
-app.MapGet("/api/server/info", (IConfiguration _cfg) =>
+app.MapGet("/api/server/info", () =>
 {
     var host = publicHost
                ?? System.Net.Dns.GetHostName();
@@ -341,7 +340,7 @@ app.MapPost("/api/security/recover", async (SecureRecoveryRequest req, AppDbCont
     return Results.Ok(new LoginResponse(user.Id, user.Email, auth.IssueToken(user), false, true, false, null, user.ProtectedSalt, user.ProtectedData!, user.IsAdmin, idleMinutes, dataProtectionKey, DateTimeOffset.UtcNow.AddMinutes(idleMinutes), user.IsAuditor, user.SyncOnly, user.KdfIterations, user.ProtectedDataSchemaVersion));
 }).RequireRateLimiting("login");
 
-app.MapPost("/api/invite/{id:guid}/accept", async (Guid id, InviteRequest req, AppDbContext db, IConfiguration cfg, InvitationService invitations, AuthService auth) =>
+app.MapPost("/api/invite/{id:guid}/accept", async (Guid id, InviteRequest req, AppDbContext db, InvitationService invitations, AuthService auth) =>
 {
     var license = await LicenseHardLimit(db);
     if (license is not null) return Results.BadRequest(new ApiError(license));
@@ -393,7 +392,7 @@ app.MapGet("/api/audit/logs/{id:guid}", async (Guid id, AppDbContext db, ClaimsP
     return Results.Ok(new EventLogDto(l.Id, l.Timestamp, l.Severity, Substitute(l.Type), Substitute(l.Description), l.EventUserId));
 }).RequireAuthorization();
 // Integritätsprüfung der Ereignisprotokolle (nur Admins)
-app.MapPost("/api/audit/logs/verify", async (AppDbContext db, ClaimsPrincipal p, HttpRequest req) =>
+app.MapPost("/api/audit/logs/verify", async (AppDbContext db, ClaimsPrincipal p) =>
 {
     var user = await db.Users.AsNoTracking().FirstAsync(u => u.Id == p.UserId());
     if (user.MasterAccess != "Admin" && !user.IsAdmin) return Results.StatusCode(StatusCodes.Status403Forbidden);
@@ -408,14 +407,14 @@ app.MapPost("/api/maintenance/run/{id:guid}", async (Guid id, MaintenanceService
 app.MapGet("/api/admin/ad-credential", async (AppDbContext db, IConfiguration cfg, ClaimsPrincipal p) =>
 {
     var actor = await db.Users.FirstAsync(u => u.Id == p.UserId());
-    if (actor.MasterAccess != "Admin" || !actor.DomainAuth) return Results.StatusCode(403);
+    if (actor.MasterAccess != "Admin" || !actor.DomainAuth) return Results.StatusCode(StatusCodes.Status403Forbidden);
     var prot = Convert.ToBase64String(AdService.ProtectCredential(app.Services.GetRequiredService<TlsCertService>().DataProtectionKey(), cfg["AD:User"], cfg["AD:Password"], cfg["AD:Server"], cfg["AD:UseSsl"] ?? "false", cfg["AD:BaseDn"]));
     return Results.Ok(new AdCredentialResponse(prot));
 }).RequireAuthorization();
 app.MapPost("/api/admin/smtp-credential", async (AppDbContext db, EmailService email, ClaimsPrincipal p, EventLogService log) =>
 {
     var admin = db.Users.First(u => u.Id == p.UserId());
-    if (!admin.IsAdmin) return Results.StatusCode(403);
+    if (!admin.IsAdmin) return Results.StatusCode(StatusCodes.Status403Forbidden);
     var prot = Convert.ToBase64String(EmailService.ProtectCredential(
         await email.GetAsync("Email:Server"), await email.GetAsync("Email:Port"), await email.GetAsync("Email:User"), await email.GetAsync("Email:Password"),
         await email.GetAsync("Email:Ssl") ?? "true", await email.GetAsync("Email:SenderMail"), await email.GetAsync("Email:SenderName"), await email.GetAsync("Email:SenderEmail"), await email.GetAsync("Email:Domain")));

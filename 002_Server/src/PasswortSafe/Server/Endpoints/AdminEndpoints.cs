@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PasswortSafe.Server.Data;
+using PasswortSafe.Server.Security;
 using PasswortSafe.Shared;
 
 namespace PasswortSafe.Server.Endpoints;
@@ -10,7 +11,7 @@ public static class AdminEndpoints
     {
         // Every admin route below inherits the "Admin" authorization policy from this group, so
         // new routes added to it need no separate check.
-        var group = app.MapGroup("/api/admin").RequireAuthorization("Admin");
+        var group = app.MapGroup("/api/admin").RequireAuthorization(Roles.AdminPolicy);
 
         group.MapGet("/stats", async (AppDbContext db) =>
         {

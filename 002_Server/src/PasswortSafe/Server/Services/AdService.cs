@@ -13,13 +13,13 @@ public class AdService
     private readonly AppDbContext _db;
     private readonly IDataProtector _protector;   // schützt das AD-Bind-Passwort
     private readonly IDataProtector _escrow;      // hält den User-Schlüssel für SSO-Logins vor
-    private readonly Microsoft.Extensions.Logging.ILogger<AdService> _log;
+    private readonly ILogger<AdService> _log;
     private readonly EmailService _mail;
-    private readonly Microsoft.Extensions.Configuration.IConfiguration _config;
+    private readonly IConfiguration _config;
 
     public AdService(SettingsService settings, IDirectoryService dir, AppDbContext db,
-        IDataProtectionProvider dp, Microsoft.Extensions.Logging.ILogger<AdService> log,
-        EmailService mail, Microsoft.Extensions.Configuration.IConfiguration config)
+        IDataProtectionProvider dp, ILogger<AdService> log,
+        EmailService mail, IConfiguration config)
     {
         _settings = settings; _dir = dir; _db = db; _log = log; _mail = mail; _config = config;
         _protector = dp.CreateProtector("PassCircle.Ad.BindPassword.v1");
@@ -145,8 +145,7 @@ public class AdService
 
     public async Task<AdTestResultDto> TestAsync(SaveAdConfigRequest req)
     {
-        var s0 = await BuildSettingsAsync(req);
-        var s = await EnsureBaseDnAsync(s0, false);
+        var s = await EnsureBaseDnAsync(await BuildSettingsAsync(req), false);
         var r = await _dir.TestAsync(s);
         return r with { BaseDn = s.BaseDn };   // erkannte Basis-DN zurückmelden
     }
@@ -386,7 +385,7 @@ public class AdService
         using var rsa = RSA.Create(2048);
         var pub = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
         var priv = Convert.ToBase64String(rsa.ExportPkcs8PrivateKey());
-        var symKey = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        var symKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         _db.Users.Add(new User
         {
             Email = ad.Email, Name = ad.Name,

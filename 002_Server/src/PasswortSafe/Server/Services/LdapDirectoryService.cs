@@ -83,7 +83,7 @@ public class LdapDirectoryService : IDirectoryService
                 using var conn = Open(s, userPrincipal, password);
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Logs the principal and exception only, never the password.
                 _log.LogInformation(ex, "AD-Anmeldung fehlgeschlagen für {User}", userPrincipal);
@@ -92,7 +92,7 @@ public class LdapDirectoryService : IDirectoryService
         }, ct);
     }
 
-    public Task<PasswortSafe.Shared.AdTestResultDto> TestAsync(AdSettings s, CancellationToken ct = default)
+    public Task<AdTestResultDto> TestAsync(AdSettings s, CancellationToken ct = default)
     {
         return Task.Run(() =>
         {
@@ -103,19 +103,19 @@ public class LdapDirectoryService : IDirectoryService
                 // sample, not the number of users.
                 var req = new SearchRequest(s.BaseDn, "(&(objectCategory=person)(objectClass=user))", SearchScope.Subtree, "sAMAccountName") { SizeLimit = 5 };
                 var resp = (SearchResponse)conn.SendRequest(req);
-                return new PasswortSafe.Shared.AdTestResultDto(true, null, resp.Entries.Count);
+                return new AdTestResultDto(true, null, resp.Entries.Count);
             }
             // Mehr als fünf Treffer: das Größenlimit greift, die Verbindung funktioniert trotzdem.
             catch (DirectoryOperationException ex) when (ex.Response is SearchResponse { ResultCode: ResultCode.SizeLimitExceeded } partial)
             {
-                return new PasswortSafe.Shared.AdTestResultDto(true, null, partial.Entries.Count);
+                return new AdTestResultDto(true, null, partial.Entries.Count);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Diagnose-Log mit der vollständigen Ausnahme; der Client
                 // sieht nur die vereinfachte Readable()-Zeile.
                 _log.LogWarning(ex, "AD-Verbindungstest fehlgeschlagen");
-                return new PasswortSafe.Shared.AdTestResultDto(false, Readable(ex), 0);
+                return new AdTestResultDto(false, Readable(ex), 0);
             }
         }, ct);
     }
@@ -183,8 +183,7 @@ public class LdapDirectoryService : IDirectoryService
             foreach (var ou in ouDns.Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 // Unter-OUs mit durchsuchen.
-                var sm = SearchScope.Subtree;
-                foreach (var e in PagedSearch(conn, ou, "(&(objectCategory=person)(objectClass=user)(mail=*))", sm, attrs, ct))
+                foreach (var e in PagedSearch(conn, ou, "(&(objectCategory=person)(objectClass=user)(mail=*))", SearchScope.Subtree, attrs, ct))
                 {
                     // Entries without a 16-byte objectGUID are skipped, since the GUID is the
                     // dedup key.
@@ -203,7 +202,7 @@ public class LdapDirectoryService : IDirectoryService
                     // Mail is trimmed and lower-cased so email comparisons elsewhere stay
                     // consistent.
                     byGuid[g] = new AdUser(
-                        mail!.Trim().ToLowerInvariant(),
+                        mail.Trim().ToLowerInvariant(),
                         FirstString(e, "displayName") ?? FirstString(e, "cn"),
                         FirstString(e, "sAMAccountName") ?? "",
                         g,
@@ -248,7 +247,7 @@ public class LdapDirectoryService : IDirectoryService
         return e.Attributes[attr].GetValues(typeof(byte[]))[0] as byte[];
     }
 
-    private static string Readable(System.Exception ex)
+    private static string Readable(Exception ex)
     {
         return ex switch
         {
