@@ -1,10 +1,8 @@
-using System.Buffers;
 using System.Net;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
@@ -512,9 +510,8 @@ public partial class MainWindow : Window
             // Das Setup wird selbst geladen; das Server-Zertifikat wird dabei von der
             // Zertifikatsprüfung des Systems bestätigt, die Authenticode-Signatur des Setups von
             // WinVerifyTrust, bevor das Setup gestartet wird.
-            var handler = new HttpClientHandler();
-            using (var handler1 = handler)
-            using (var http = new HttpClient(handler1) { Timeout = TimeSpan.FromMinutes(10) })
+            using (var handler = new HttpClientHandler())
+            using (var http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) })
             {
                 var setupBytes = await http.GetByteArrayAsync(baseUrl + "/api/update/client/download");
                 await File.WriteAllBytesAsync(target, setupBytes);
@@ -526,7 +523,7 @@ public partial class MainWindow : Window
                 Process.Start(new ProcessStartInfo(target)
                 {
                     UseShellExecute = true,
-                    Arguments = "/SERVERURL=\"" + serverUrl.TrimEnd('/') + "\""
+                    Arguments = "/SERVERURL=\"" + baseUrl + "\""
                 });
                 Application.Current.Shutdown();
             }

@@ -200,7 +200,7 @@ public sealed class OfflineProxy
                     {
                         ["message"] = "Offline-Anmeldung nicht möglich: E-Mail oder Master-Passwort falsch – oder dieses Konto war auf diesem Gerät noch nie online angemeldet."
                     });
-                // This prefix is what line 61 checks for once the proxy is back online.
+                // This prefix is what HandleAsync checks for once the proxy is back online.
                 result["token"] = "offline-" + Guid.NewGuid().ToString("N");
                 result["expiresInSeconds"] = 28800;
                 return Json(200, result);
@@ -229,12 +229,12 @@ public sealed class OfflineProxy
                 return QueueUpdate(null, itemId, bodyText);
             if (post && PathIs(path, "/api/vault/items/trash"))
                 return QueueTrash(null, bodyText);
-            if (post && TryDeptItemsPath(path, out var d1))
-                return QueueCreate(d1, bodyText);
-            if (put && TryDeptItemPath(path, out var d2, out var i2))
-                return QueueUpdate(d2, i2, bodyText);
-            if (post && TryDeptTrashPath(path, out var d3))
-                return QueueTrash(d3, bodyText);
+            if (post && TryDeptItemsPath(path, out var createDeptId))
+                return QueueCreate(createDeptId, bodyText);
+            if (put && TryDeptItemPath(path, out var updateDeptId, out var updateItemId))
+                return QueueUpdate(updateDeptId, updateItemId, bodyText);
+            if (post && TryDeptTrashPath(path, out var trashDeptId))
+                return QueueTrash(trashDeptId, bodyText);
         }
         catch { /* Speicher kaputt? Dann unten der Fehler */ }
         return OfflineError();
@@ -455,12 +455,12 @@ public sealed class OfflineProxy
                 // queue waits until a request carrying a real token arrives.
                 SetOffline(false);
                 // Token-Tausch: der Offline-Token hat mit dem Server-JWT nichts zu tun.
-                var dt = DeviceTokenProvider?.Invoke();
+                var deviceToken = DeviceTokenProvider?.Invoke();
                 // Nothing is queued, so no token exchange is needed. The web interface logs in
-                // again through line 61.
-                if (dt != null && _store.QueueCount() > 0)
+                // again through the offline-token check in HandleAsync.
+                if (deviceToken != null && _store.QueueCount() > 0)
                 {
-                    var jwt = await RefreshTokenAsync(dt);
+                    var jwt = await RefreshTokenAsync(deviceToken);
                     if (jwt != null) await ReplayQueueAsync("Bearer " + jwt);
                 }
             }
@@ -510,8 +510,8 @@ public sealed class OfflineProxy
             // stands for the personal vault, and any other value is a department id.
             foreach (var scope in queue.OfType<JsonObject>().Select(op => op["deptId"]?.GetValue<string>() ?? "").Distinct().ToList())
             {
-                var q = scope == "" ? "/api/vault/items" : $"/api/departments/{scope}/items";
-                var json = await GetWithAuthAsync(q, authorizationHeader);
+                var path = scope == "" ? "/api/vault/items" : $"/api/departments/{scope}/items";
+                var json = await GetWithAuthAsync(path, authorizationHeader);
                 // If any scope cannot be fetched, the whole replay stops without removing
                 // anything. The finally block still releases the gate.
                 if (json == null) return;   // Server doch nicht erreichbar – alles bleibt
@@ -520,8 +520,8 @@ public sealed class OfflineProxy
                     if (item is JsonObject o)
                     {
                         var id = o["id"]?.GetValue<string>();
-                        var ua = o["updatedAt"]?.GetValue<string>();
-                        if (id != null && ua != null) map[id] = ua;
+                        var updatedAt = o["updatedAt"]?.GetValue<string>();
+                        if (id != null && updatedAt != null) map[id] = updatedAt;
                     }
                 serverStates[scope] = map;
             }
@@ -641,8 +641,8 @@ public sealed class OfflineProxy
             // Frische Daten nachladen – die nächste Ansicht bleibt dadurch offline brauchbar.
             foreach (var (scope, _) in serverStates)
             {
-                var q = scope == "" ? "/api/vault/items" : $"/api/departments/{scope}/items";
-                var json = await GetWithAuthAsync(q, authorizationHeader);
+                var path = scope == "" ? "/api/vault/items" : $"/api/departments/{scope}/items";
+                var json = await GetWithAuthAsync(path, authorizationHeader);
                 if (json != null)
                 {
                     if (scope == "") _store.SaveBody("vaultItems", json);
